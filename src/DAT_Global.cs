@@ -13,7 +13,7 @@ using MaterialDesignThemes.Wpf;
 
 namespace NORRELIX
 {
-    public static class DAT_Global
+    public static partial class DAT_Global
     {
         public static ResourceDictionary  dict;
         public const double MISSINGTHS = 1.8;

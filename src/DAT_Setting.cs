@@ -117,6 +117,8 @@ namespace NORRELIX
         public bool ViewGauge { get; set; }  // []
         public bool ViewBBest { get; set; }  // []
         public bool ViewPrjM { get; set; }  // []
+        public bool UseSectorGap { get; set; }  // []
+        public bool ExcludeFirstLapBest { get; set; }  // []
         public int AlertLastSec { get; set; }  // []
         public bool ShowTeam { get; set; }  // []
         public bool ShowCar { get; set; }  // []

@@ -22,7 +22,7 @@ namespace NORRELIX
     /// and grouping; they still open message boxes and dialogs, so calls must come from a thread
     /// that can show WPF windows.
     /// </summary>
-    public class ENG_General
+    public partial class ENG_General
     {
 
         /// <summary>

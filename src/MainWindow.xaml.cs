@@ -95,7 +95,7 @@ namespace NORRELIX
                         Application.Current.Resources.MergedDictionaries.Add(DAT_Global.dict);
                         DAT_Global.Log.LogWrite("Localization updates done");
 
-                        MessageBoxResult mb = System.Windows.MessageBox.Show(DAT_Global.dict["MB_NewRevision"].ToString(), Engine_NORRELIX.Model.DAT_Global.msgCaption, MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                        MessageBoxResult mb = System.Windows.MessageBox.Show(DAT_Global.dict["MB_NewRevision"].ToString(), DAT_Global.msgCaption, MessageBoxButton.YesNo, MessageBoxImage.Warning);
                         if (mb == MessageBoxResult.Yes)
                         {
                             // If the user agrees, the Setting.xml shipped beside the executable
@@ -169,7 +169,7 @@ namespace NORRELIX
                 }
                 else if (!Directory.Exists(DAT_Global.CurrentSetting.RootDirCategory))
                 {
-                    MessageBox.Show(DAT_Global.dict["MB_TextMissDir1"].ToString().Replace("<Folder Name>", DAT_Global.CurrentSetting.RootDirCategory), Engine_NORRELIX.Model.DAT_Global.msgCaption, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(DAT_Global.dict["MB_TextMissDir1"].ToString().Replace("<Folder Name>", DAT_Global.CurrentSetting.RootDirCategory), DAT_Global.msgCaption, MessageBoxButton.OK, MessageBoxImage.Error);
                     DAT_Global.CurrentSetting.RootDirCategory = DAT_Global.StdFolder + "Categorie\\";
                 }
 
@@ -213,7 +213,7 @@ namespace NORRELIX
                         if (!condit)
                         {
                             System.Windows.MessageBox.Show(DAT_Global.dict["MB_TextHW_Fail"].ToString(),
-                                Engine_NORRELIX.Model.DAT_Global.msgCaption,
+                                DAT_Global.msgCaption,
                                 MessageBoxButton.OK, MessageBoxImage.Warning);
                             DAT_Global.Log.LogWrite("HW N/A");
                             DAT_Global.CurrentSetting.HwVersion = "NO DEVICE";
@@ -350,7 +350,7 @@ namespace NORRELIX
         {
             if (DAT_Global.CurrentSetting.ConfirmClose)
             {
-                if (System.Windows.MessageBox.Show(DAT_Global.dict["MB_QuitApp"].ToString(), Engine_NORRELIX.Model.DAT_Global.msgCaption, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
+                if (System.Windows.MessageBox.Show(DAT_Global.dict["MB_QuitApp"].ToString(), DAT_Global.msgCaption, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                     return;
             }
             this.Close();
@@ -388,7 +388,7 @@ namespace NORRELIX
             else
             {
                 DAT_Global.Log.LogWrite("SW execute with Free Licence");
-                MessageBox.Show(DAT_Global.dict["FreeLic_MsgBox"].ToString(), Engine_NORRELIX.Model.DAT_Global.msgCaption, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(DAT_Global.dict["FreeLic_MsgBox"].ToString(), DAT_Global.msgCaption, MessageBoxButton.OK, MessageBoxImage.Warning);
                 // Without a full licence these three display options are turned off.
                 DAT_Global.CurrentSetting.NORRELIX2RaceOriz = false;
                 DAT_Global.CurrentSetting.NORRELIX2RaceVert = false;
@@ -399,12 +399,12 @@ namespace NORRELIX
             // starting below. A date within 15 days shows an informational warning instead.
             if (System.DateTime.Now >= DAT_Global.RegData.WebExpDate)
             {
-                MessageBox.Show(DAT_Global.dict["MB_DateWarning"].ToString() + DAT_Global.RegData.WebExpDate.Date.ToString("dd/MM/yyyy"), Engine_NORRELIX.Model.DAT_Global.msgCaption, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(DAT_Global.dict["MB_DateWarning"].ToString() + DAT_Global.RegData.WebExpDate.Date.ToString("dd/MM/yyyy"), DAT_Global.msgCaption, MessageBoxButton.OK, MessageBoxImage.Warning);
                 DAT_Global.RegData.WebExpDate = new DateTime(0);
             }
             else if (System.DateTime.Now > DAT_Global.RegData.WebExpDate.AddDays(-15))
             {
-                MessageBox.Show(DAT_Global.dict["MB_DateWarning"].ToString() + DAT_Global.RegData.WebExpDate.Date.ToString("dd/MM/yyyy"), Engine_NORRELIX.Model.DAT_Global.msgCaption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show(DAT_Global.dict["MB_DateWarning"].ToString() + DAT_Global.RegData.WebExpDate.Date.ToString("dd/MM/yyyy"), DAT_Global.msgCaption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
 
 

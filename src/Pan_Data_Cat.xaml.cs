@@ -10,7 +10,7 @@
  */
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
-using NORRELIX.it;
+using it;
 using System;
 using System.Collections.Generic;
 using System.Data;

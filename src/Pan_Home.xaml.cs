@@ -8,8 +8,7 @@
  * also call StopHomeVerification before opening their windows, so detection ends there even
  * without a reply.
  */
-using Datatransporter;
-using NORRELIX.DAT;
+using static NORRELIX.Datatransporter;
 using NORRELIX.ENG;
 using System;
 using System.Windows;

@@ -9,6 +9,10 @@
  * window asks first.
  */
 using FluentFTP;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.IO;
@@ -410,7 +414,7 @@ namespace NORRELIX
                     // other.
                     Task.Run(async () =>
                     {
-                        string ReturnMessage = DAT_Global.dict[Keys.MESSAGE_RETURN];
+                        string ReturnMessage = DAT_Global.dict[Keys.MESSAGE_RETURN].ToString();
                         try
                         {
                             var resultFtp = await SaveFtpAsync().ConfigureAwait(false);

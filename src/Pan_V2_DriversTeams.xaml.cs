@@ -16,7 +16,6 @@ using ScottPlot.DataSources;
 using System.Windows.Input;
 using Microsoft.Win32;
 using ColorPicker;
-using ColorPicker.Models;
 using System.CodeDom;
 using System.Runtime.Versioning;
 using Drawing = System.Drawing;

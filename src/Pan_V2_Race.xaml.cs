@@ -11,8 +11,7 @@
  * panel. The listeners are detached while the warm-up or sector dialogs are open and reattached
  * afterwards.
  */
-using ENG_System;
-using HWR;
+using static NORRELIX.ENG_System;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -895,12 +894,12 @@ namespace NORRELIX
                         {
                             if (drv_UC[i].DrvPointer != null)
                             {
-                                int TmpID = ThisRace.ThisRaceHeat.Find(x => x.Lane == i).Driver.ID_Driver;
-                                if (TmpID != -1)
+                                int LaneDrvID = ThisRace.ThisRaceHeat.Find(x => x.Lane == i).Driver.ID_Driver;
+                                if (LaneDrvID != -1)
                                 {
                                     // UpdateManchePosition gives a 0-based place, stored here
                                     // 1-based.
-                                    ThisRace.ThisRaceHeat.Find(x => x.Driver.ID_Driver == TmpID).Driver.ManchePos = ThisRace.UpdateManchePosition(TmpID) + 1;
+                                    ThisRace.ThisRaceHeat.Find(x => x.Driver.ID_Driver == LaneDrvID).Driver.ManchePos = ThisRace.UpdateManchePosition(LaneDrvID) + 1;
                                     drv_UC[i].UpdateMancheRank(drv_UC[i].DrvPointer.ManchePos);
                                     // The lane display is refreshed without the best-lap or
                                     // slow-lap highlight.

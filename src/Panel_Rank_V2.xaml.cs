@@ -96,7 +96,7 @@ namespace NORRELIX
                 List<DAT_Driver_in_Race> ListOrd = tmp.Cast<DAT_Driver_in_Race>().ToList();
                 // The last argument is Duration × LaneNumber × 1000. For example, Duration 3 on 4
                 // lanes gives 12000.
-                List<DAT_Driver_in_Race> list = DAT_Global.General.RankOrder(ListOrd, (int)DAT_Global.CurrentSetting.RaceTrack.FinishLane, 1, (int)(DAT_Global.CurrentSetting.Duration * DAT_Global.CurrentSetting.RaceTrack.LaneNumber * 1000));
+                List<DAT_Driver_in_Race> list = DAT_Global.General.RankOrder(ListOrd, DAT_Global.CurrentSetting.RaceTrack.FinishLane, 1, (int)(DAT_Global.CurrentSetting.Duration * DAT_Global.CurrentSetting.RaceTrack.LaneNumber * 1000));
 
                 // Lookup from drvID to the position currently shown in the list.
                 var officialRankMap = new Dictionary<int, int>();

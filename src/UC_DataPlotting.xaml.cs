@@ -62,7 +62,7 @@ namespace NORRELIX {
                         LineSmoothness = 0.5
                     });
                     // The lane number is passed 1-based to match the series name.
-                    var histControl = ChartUtils.CreateHistogram(yValues, i + 1, skColor, binWidth: 5, showCurve: true, curveSensitivity: 0.1);
+                    var histControl = ChartUtils.CreateHistogram(yValues, i + 1, skColor, bucketsCount: 5);
                     otherPlots.ColumnDefinitions.Add(new ColumnDefinition {
                         Width = new GridLength(1, GridUnitType.Star)
                     });

@@ -6,7 +6,6 @@
  * brush otherwise, and the three labels are set. The constructor must have filled `Rect` before
  * `Update` runs.
  */
-using NORRELIX.Widget;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

@@ -974,12 +974,11 @@ namespace NORRELIX
                     // the lane's palette colour, so each histogram matches its chart line and
                     // table caption; binSeconds is 0.1 and autoScrollIndex 5.
                     var container = ChartUtils.CreateHistogram(
-                        laps: laps,
-                        driverLane: lane + 1,
-                        laneColor: skColor,
-                        autoScrollIndex: 5,
-                        hideScrollbarIfAllVisible: false,
-                        binSeconds: 0.1
+                        laneLaps: laps,
+                        laneIndex: lane + 1,
+                        col: skColor,
+                        useFixedBinSize: true,
+                        fixedBinSize: 0.1
                     );
 
                     // ApplyPrintTheme later searches these added containers for charts and labels

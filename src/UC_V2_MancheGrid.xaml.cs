@@ -8,7 +8,6 @@
  * enclosing WrapPanel, while IsReadOnly blocks header drags and heat-to-heat drops.
  */
 using Hardware.Info;
-using NORRELIX.Classes.Control_Extend.ManageHeat;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

@@ -8,9 +8,8 @@
  * Double-clicking the driver name opens a ViewDriver picker whose choice is written back into the
  * driver record.
  */
-using NORRELIX.Commons;
+using DRV = NORRELIX;
 using NORRELIX.Interfaces;
-using NORRELIXEvents;
 using System;
 using System.ComponentModel;
 using System.Linq;

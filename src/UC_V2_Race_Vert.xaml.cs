@@ -15,7 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using static DAT_Global;
+using static NORRELIX.DAT_Global;
 
 namespace NORRELIX;
 

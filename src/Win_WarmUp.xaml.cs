@@ -173,7 +173,7 @@ namespace NORRELIX
         {
             try
             {
-                DAT_Global.SRSsys.Interpreter(e.RxData, new DateTime(0), rr.h(), Datatransporter.RxStates.TIMEWAP);
+                DAT_Global.SRSsys.Interpreter(e.RxData, new DateTime(0), rr.h(), Datatransporter.RxStates.TIMEWAP, null);
                 UIupdate(e.RxData);
             }
             catch { }
@@ -182,7 +182,7 @@ namespace NORRELIX
         {
             try
             {
-                DAT_Global.SRSsys.Interpreter(e.RxData, new DateTime(0), rr.h(), Datatransporter.RxStates.TIMEWAP);
+                DAT_Global.SRSsys.Interpreter(e.RxData, new DateTime(0), rr.h(), Datatransporter.RxStates.TIMEWAP, null);
                 UIupdate(e.RxData);
             }
             catch { }

@@ -2,9 +2,7 @@
  * Defines the members every race panel implements, so one caller can push driver, lane, rank, lap,
  * gauge, penalty and reaction updates through a single type.
  */
-using NORRELIX.Database_Std_Classes;
 using System;
-using static NORRELIX.Windows.RaceWindow_V2;
 
 namespace NORRELIX.Interfaces
 {
