@@ -221,9 +221,6 @@ namespace NORRELIX
                 rxData.RxMessage = qr.aS();
             }
 
-            // Every path ends with RxMessage overwritten by the raw line or an error text,
-            // replacing the messages set above, including SKIP.
-            rxData.RxMessage = errMessage;
             return errMessage;
         }
     }

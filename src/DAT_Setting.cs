@@ -129,6 +129,7 @@ namespace NORRELIX
         public bool ShowDetails { get; set; }  // []
         public int AutonextSec { get; set; }  // []
         public bool UseUDP { get; set; }  // []
+        public string UDPAddress { get; set; }  // []
         public DAT_Track RaceTrack { get; set; }  // []
 
         public DAT_Category RaceCat { get; set; }  // []
@@ -227,6 +228,7 @@ namespace NORRELIX
             ShowDetails = true;
             AutonextSec = 0;
             UseUDP = false;
+            UDPAddress = "255.255.255.255";
             RaceTrack = new DAT_Track();
             RaceCat = new DAT_Category();
             DefCreationMode = 0;

@@ -44,6 +44,8 @@ namespace NORRELIX
                 Directory.CreateDirectory(folderName + @"\Export\");
                 Directory.CreateDirectory(folderName + @"\Lang\");
                 Directory.CreateDirectory(folderName + @"\Users\");
+                Directory.CreateDirectory(folderName + @"\Logos\");
+                Directory.CreateDirectory(folderName + @"\Categorie\");
                 // The overwrite flag is true, but these copies only run when the folder did not
                 // exist before.
                 File.Copy(itemPath + @"\Setting.xml", folderName + @"\Setting.xml", true);

@@ -42,8 +42,7 @@ namespace NORRELIX
 
             foreach (string tagLine in records)
             {
-                tagLine.Trim();
-                Lines.Add(tagLine);
+                Lines.Add(tagLine.Trim());
             }
             return Lines;
 
@@ -105,9 +104,8 @@ namespace NORRELIX
 
 
         /// <summary>
-        /// Because the XmlWriter writes into a StringWriter, the Encoding setting does not choose
-        /// the text's encoding; the result passes through one Replace before SaveXML writes it as
-        /// UTF-8.
+        /// The XmlWriter writes into a MemoryStream, so the declaration names the Encoding setting
+        /// (UTF-8); the result passes through one Replace before SaveXML writes it as UTF-8.
         /// </summary>
         public string SerializeToXml<T>(T obj)
         {
@@ -121,11 +119,11 @@ namespace NORRELIX
                 OmitXmlDeclaration = false
             };
 
-            using (StringWriter sw = new StringWriter())
-            using (XmlWriter xw = XmlWriter.Create(sw, settings))
+            using (MemoryStream ms = new MemoryStream())
+            using (XmlWriter xw = XmlWriter.Create(ms, settings))
             {
                 serializer.Serialize(xw, obj!);
-                return sw.ToString().Replace(it.rr.bq(),it.rr.bR());
+                return Encoding.UTF8.GetString(ms.ToArray()).Replace(it.rr.bq(),it.rr.bR());
             }
         }
 

@@ -77,7 +77,7 @@ namespace NORRELIX
                 using UdpClient udpClient = new UdpClient();
                 udpClient.EnableBroadcast = true;
                 byte[] b = Encoding.UTF8.GetBytes(msg);
-                IPEndPoint ip = new IPEndPoint(IPAddress.Broadcast, Port);
+                IPEndPoint ip = new IPEndPoint(IPAddress.Parse(DAT_Global.CurrentSetting.UDPAddress), Port);
                 await udpClient.SendAsync(b, b.Length, ip);
             }
             catch

@@ -70,14 +70,14 @@ namespace NORRELIX
 					case 0x83:	//EL time message
 						// Little-endian millisecond count, e.g. bytes 3..6 = E8 03 00 00 gives
 						// 1000 ms.
-						long Time = Command[6] << 24 | Command[5] << 16 | Command[4] << 8 | Command[3];
+						long Time = (long)Command[6] << 24 | Command[5] << 16 | Command[4] << 8 | Command[3];
 						rxData.RxState = Datatransporter.RxStates.TIME;
 						TimeSpan tst = TimeSpan.FromMilliseconds(Time);
 						break;
 
 					case 0x84:	//El laps message
 						int Laps = Command[5] << 16 | Command[4] << 8 | Command[3];
-						long LapTime = Command[10] << 24 | Command[9] << 16 | Command[8] << 8 | Command[7];
+						long LapTime = (long)Command[10] << 24 | Command[9] << 16 | Command[8] << 8 | Command[7];
 						rxData.RxState = Datatransporter.RxStates.LAPS;
 						TimeSpan tst2 = TimeSpan.FromMilliseconds(LapTime);
 						// The lap time travels as a time of day on today's date; DateTime.Parse

@@ -274,6 +274,7 @@ namespace it
         public static string HN() => nameof(HN);
         public static string Hn() => nameof(Hn);
         public static string HO() => nameof(HO);
+        // A time format (ENG_System speech): hidden, so it does not parse.
         public static string hP() => nameof(hP);
         public static string hp() => nameof(hp);
         public static string hQ() => nameof(hQ);
@@ -390,6 +391,7 @@ namespace ia
         public static string Co() => nameof(Co);
         public static string dN() => nameof(dN);
         public static string dn() => nameof(dn);
+        // A colour (Pan_Intro background, through ChangeColor): hidden, so it does not parse.
         public static string dO() => nameof(dO);
         public static string dP() => nameof(dP);
         public static string dp() => nameof(dp);
@@ -610,6 +612,7 @@ namespace NORRELIX
 
     public static partial class DAT_Global
     {
+        // INT_GLNodata is a colour and Regex_InputAllChar a regex: hidden, so the colour does not parse.
         public const string COR_ConfirmRemove = nameof(COR_ConfirmRemove);
         public const string COR_Time = nameof(COR_Time);
         public const string CST_LblNA = nameof(CST_LblNA);

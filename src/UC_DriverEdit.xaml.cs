@@ -4,7 +4,7 @@
  * controls by mode. InitDrv must then be called, after LocalList holds the driver, to bind the
  * row, build the car popup and, at idle priority, paint the lane colours. VerifyAndSave copies
  * time, sectors, car and tag into LocalList. Typing Enter in the car or tag combo adds or removes
- * an entry and saves Car.xml or Drivers.xml in the driver folder.
+ * an entry and saves CarList.xml or DriverList.xml in the driver folder.
  */
 using System;
 using System.Collections.Generic;
@@ -251,7 +251,7 @@ namespace NORRELIX
         }
 
         /// <summary>
-        /// Writes the whole ElencoCar to Car.xml; a failure is only logged and the in-memory list
+        /// Writes the whole ElencoCar to CarList.xml; a failure is only logged and the in-memory list
         /// keeps the change.
         /// </summary>
         private void SaveCar()
@@ -259,7 +259,7 @@ namespace NORRELIX
             ENG_Serialization Save = new ENG_Serialization();
             try
             {
-                Save.SaveXML<DAT_Car>(Path.Combine(DAT_Global.CurrentSetting.DriverFolder, "Car.xml"), DAT_Global.ElencoCar);
+                Save.SaveXML<DAT_Car>(Path.Combine(DAT_Global.CurrentSetting.DriverFolder, "CarList.xml"), DAT_Global.ElencoCar);
                 DAT_Global.Log.LogWrite("Car saved");
             }
             catch
@@ -333,7 +333,7 @@ namespace NORRELIX
             ENG_Serialization Save = new ENG_Serialization();
             try
             {
-                Save.SaveXML<List<DAT_Driver>>(Path.Combine(DAT_Global.CurrentSetting.DriverFolder, "Drivers.xml"), DAT_Global.ElencoDriver);
+                Save.SaveXML<List<DAT_Driver>>(Path.Combine(DAT_Global.CurrentSetting.DriverFolder, "DriverList.xml"), DAT_Global.ElencoDriver);
                 DAT_Global.Log.LogWrite("Driver saved");
             }
             catch
