@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using NORRELIX;
 using Xunit;
 
+// The tests share the program's static state (DAT_Global), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NORRELIX.Tests
 {
     public class RaceEngineTests
