@@ -88,6 +88,7 @@ namespace it
         public static string Cj() => nameof(Cj);
         public static string cJ() => nameof(cJ);
         public static string cj() => nameof(cj);
+        // A Bluetooth service GUID (ENG_System): hidden, so it does not parse.
         public static string CK() => nameof(CK);
         public static string Cm() => nameof(Cm);
         public static string CN() => nameof(CN);

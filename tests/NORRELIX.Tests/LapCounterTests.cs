@@ -1,0 +1,132 @@
+// Lap counters: ENG_System's framing (GetCompleteLines, ProcessDsAndAuxBytes) is private and reached only from the SerialPort DataReceived handler, which needs an open port that InitCom finds in GetPortNames: not tested here.
+using System;
+using System.Linq;
+using System.Text;
+using NORRELIX;
+using Xunit;
+using static NORRELIX.Datatransporter;
+
+namespace NORRELIX.Tests
+{
+    public class LapCounterTests
+    {
+        [Fact]
+        public void NORRELIX_lap_line_becomes_a_lap_on_the_module_lane()
+        {
+            var nx = new NORRELIX_interface();
+            nx.Init();
+
+            string line = it.rr.cd() + "2;5;" + it.rr.cE() + ";00:00:05.120";
+            Assert.Equal(line, nx.RxTranslate(line, 4, 1));
+
+            Assert.Equal(RxStates.LAPS, nx.rxData.RxState);
+            Assert.Equal((6, 5, true), (nx.rxData.RxLane, nx.rxData.RxLaps, nx.rxData.RxBest));
+            Assert.Equal(TimeSpan.FromMilliseconds(5120), nx.rxData.RxTime.TimeOfDay);
+        }
+
+        public static TheoryData<string, int, RxStates> Lines => new()
+        {
+            { it.rr.cc(), 0, RxStates.GO },
+            // Race control counts from the first port only; an unused line elsewhere is skipped.
+            { it.rr.cc(), 1, RxStates.SKIP },
+            { "?", 0, RxStates.NONE },
+            { it.rr.CU() + "-2-late", 1, RxStates.PENALTY },
+            { it.rr.CN() + "90;", 0, RxStates.TIME },
+        };
+
+        [Theory, MemberData(nameof(Lines))]
+        public void NORRELIX_control_lines_set_their_state(string line, int port, RxStates state)
+        {
+            var nx = new NORRELIX_interface();
+            nx.Init();
+            nx.RxTranslate(line, 4, port);
+            Assert.Equal(state, nx.rxData.RxState);
+            if (state == RxStates.PENALTY) Assert.Equal((6, "late"), (nx.rxData.RxLane, nx.rxData.RxMessage));
+            if (state == RxStates.TIME) Assert.Equal(TimeSpan.FromSeconds(90), nx.rxData.RxTime.TimeOfDay);
+        }
+
+        [Fact]
+        public void NORRELIX_bad_lap_line_still_reports_LAPS_and_is_logged_as_an_error()
+        {
+            var nx = new NORRELIX_interface();
+            nx.Init();
+            string line = it.rr.cd() + "x;5";
+            Assert.Equal(it.rr.Cv() + line, nx.RxTranslate(line, 0, 0));
+            Assert.Equal(RxStates.LAPS, nx.rxData.RxState);
+        }
+
+        // A 21-byte DS300 frame: E0, type, 15 ... checksum at 18 = low byte of bytes 1..17 plus byte 19, EB.
+        static int[] Frame(int type, int msg, int b8, int module = 0, int b9 = 0, int b10 = 0, int b11 = 0, int b12 = 0)
+        {
+            var f = new int[21];
+            (f[0], f[1], f[2], f[4], f[7], f[8], f[9], f[10], f[11], f[12], f[20]) = (0xE0, type, 0x15, module, msg, b8, b9, b10, b11, b12, 0xEB);
+            f[18] = (f.Skip(1).Take(17).Sum() + f[19]) & 0xFF;
+            return f;
+        }
+
+        [Fact]
+        public void DSx00_frame_with_a_good_checksum_is_read_and_one_with_a_bad_checksum_is_dropped()
+        {
+            var ds = new DSx00_interface();
+            ds.Init();
+            int[] go = Frame(0xA3, 0x00, 0xA3);
+            int[] bad = Frame(0xA4, 0x00, 0xA4);
+            bad[18] ^= 1;
+
+            ds.RxTranslate(bad, new int[21], 0, 0, 3);
+            Assert.Equal((RxStates.NONE, ""), (ds.rxData.RxState, ds.rxData.RxMessage));
+
+            ds.RxTranslate(go, new int[21], 0, 0, 3);
+            Assert.Equal((RxStates.GO, ia.qr.aP()), (ds.rxData.RxState, ds.rxData.RxMessage));
+
+            // The same type byte as the previous frame is a held button: dropped as NONE with a hex dump.
+            ds.RxTranslate(go, go, 0, 0, 3);
+            Assert.Equal(RxStates.NONE, ds.rxData.RxState);
+        }
+
+        [Fact]
+        public void DSx00_lap_frame_gives_lane_laps_and_best()
+        {
+            var ds = new DSx00_interface();
+            ds.Init();
+            // Module 2 with 3 lanes a module: offset (3+1)*2 = 8; lane bit 0x20 = lane 3; laps BCD 01 23 = 123; A8 = best.
+            int[] lap = Frame(0x1B, 0x1B, 0, module: 2, b9: 0xA8, b10: 0x20, b11: 0x01, b12: 0x23);
+
+            // The lap time text is built with hidden format strings (qr.aT/at/aU), so its parse fails here.
+            Assert.Throws<FormatException>(() => ds.RxTranslate(lap, new int[21], 1, 0, 3));
+            Assert.Equal(RxStates.LAPS, ds.rxData.RxState);
+            Assert.Equal((12, 123, true), (ds.rxData.RxLane, ds.rxData.RxLaps, ds.rxData.RxBest));
+        }
+
+        static int[] Bytes(string s) => Encoding.UTF8.GetBytes(s + "\r\n").Select(b => (int)b).ToArray();
+
+        [Fact]
+        public void BART_lap_line_becomes_a_lap()
+        {
+            var bart = new BART_interface();
+            bart.Init();
+            bart.RxTranslate(Bytes(ia.qr.BC() + ",0,0,2,7,5120"), 2);
+
+            Assert.Equal(RxStates.LAPS, bart.rxData.RxState);
+            Assert.Equal((4, 7), (bart.rxData.RxLane, bart.rxData.RxLaps));
+            Assert.Equal(TimeSpan.FromMilliseconds(5120), bart.rxData.RxTime.TimeOfDay);
+
+            string bad = ia.qr.BC() + ",0,0,x";
+            Assert.Equal(ia.qr.Bc() + bad + "\r\n", bart.RxTranslate(Bytes(bad), 0));
+        }
+
+        [Fact]
+        public void EasyLap_lap_message_becomes_a_timed_pass_and_the_time_message_a_tick()
+        {
+            var ez = new EasyLap_interface();
+            // Length, -, 84 lap, bytes 3..5 = 0x000102 (sent on as text, which the practice screen matches to a lane), -, lap 5120 ms in bytes 7..10.
+            ez.RxTranslate(new[] { 11, 0, 0x84, 0x02, 0x01, 0, 0, 0x00, 0x14, 0, 0 });
+            Assert.Equal(RxStates.LAPS, ez.rxData.RxState);
+            Assert.Equal("258", ez.rxData.RxMessage);
+            Assert.Equal(TimeSpan.FromMilliseconds(5120), ez.rxData.RxTime.TimeOfDay);
+
+            ez.RxTranslate(new[] { 7, 0, 0x83, 0xE8, 0x03, 0, 0 });
+            Assert.Equal(RxStates.TIME, ez.rxData.RxState);
+        }
+    }
+}
