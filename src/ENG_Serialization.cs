@@ -11,7 +11,6 @@ using System.IO;
 using System.Windows;
 using System.Xml;
 using System.Xml.Serialization;
-using System.IO.Ports;
 using System.Text;
 
 namespace NORRELIX

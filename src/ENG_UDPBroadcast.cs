@@ -4,7 +4,6 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Threading;
-using static System.Net.Mime.MediaTypeNames;
 
 
 

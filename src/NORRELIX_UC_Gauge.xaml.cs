@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using DAT_Global;
-using System.Windows;
 
 namespace NORRELIX
 {

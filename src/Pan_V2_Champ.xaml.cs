@@ -6,7 +6,6 @@
  * the categories file at once, and closing saves it again.
  */
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;

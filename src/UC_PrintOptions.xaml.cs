@@ -5,7 +5,6 @@
  * set.
  */
 using System.ComponentModel;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 

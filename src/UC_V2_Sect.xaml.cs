@@ -5,7 +5,6 @@
  * exceeds Sectors, it is reset to MRM._1 with a warning. Sectors stays 0 until InitDrv runs, so
  * before then any positive entry is reset.
  */
-using NORRELIX.Interfaces;
 using System;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -14,7 +13,6 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Controls.Primitives;
 
 namespace NORRELIX
 {

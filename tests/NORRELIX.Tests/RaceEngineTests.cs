@@ -20,17 +20,22 @@ namespace NORRELIX.Tests
             return d;
         }
 
-        [Fact]
-        public void Update_Race_records_laps_and_ranks_the_heat()
+        private static ENG_Race TwoLaneRace(out DAT_Driver_in_Race a, out DAT_Driver_in_Race b)
         {
             DAT_Global.CurrentSetting.RaceTrack = new DAT_Track { LaneNumber = 2 };
-            var a = Driver(1);
-            var b = Driver(2);
-            var race = new ENG_Race
+            a = Driver(1);
+            b = Driver(2);
+            return new ENG_Race
             {
                 ThisRaceDrivers = new List<DAT_Driver_in_Race> { a, b },
                 ThisRaceHeat = new List<Heat> { new Heat { Lane = 0, Driver = a }, new Heat { Lane = 1, Driver = b } }
             };
+        }
+
+        [Fact]
+        public void Update_Race_records_laps_and_ranks_the_heat()
+        {
+            var race = TwoLaneRace(out var a, out var b);
             DateTime Lap(double s) => new DateTime(TimeSpan.FromSeconds(s).Ticks);
 
             Assert.Equal(1, race.Update_Race(1, 1, 1, Lap(5.0), true));
@@ -48,14 +53,7 @@ namespace NORRELIX.Tests
         [Fact]
         public void Whole_race_ranking_counts_a_lap_correction_from_its_time_on()
         {
-            DAT_Global.CurrentSetting.RaceTrack = new DAT_Track { LaneNumber = 2 };
-            var a = Driver(1);
-            var b = Driver(2);
-            var race = new ENG_Race
-            {
-                ThisRaceDrivers = new List<DAT_Driver_in_Race> { a, b },
-                ThisRaceHeat = new List<Heat> { new Heat { Lane = 0, Driver = a }, new Heat { Lane = 1, Driver = b } }
-            };
+            var race = TwoLaneRace(out var a, out var b);
             DateTime T(double s) => new DateTime(TimeSpan.FromSeconds(s).Ticks);
             race.Update_Race(1, 1, 1, T(5), false);
             race.Update_Race(1, 1, 2, T(5), false);
