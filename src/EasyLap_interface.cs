@@ -73,6 +73,7 @@ namespace NORRELIX
 						long Time = (long)Command[6] << 24 | Command[5] << 16 | Command[4] << 8 | Command[3];
 						rxData.RxState = Datatransporter.RxStates.TIME;
 						TimeSpan tst = TimeSpan.FromMilliseconds(Time);
+						rxData.RxTime = DateTime.Today + tst;
 						break;
 
 					case 0x84:	//El laps message
@@ -85,6 +86,7 @@ namespace NORRELIX
 						// message.
 						rxData.RxTime = DateTime.Parse(tst2.ToString());
 						// A zero lap count yields an empty message rather than "0".
+						rxData.RxLaps = Laps;
 						if (Laps != 0) { rxData.RxMessage = Laps.ToString(); }
 						else { rxData.RxMessage = string.Empty; }
 						break;

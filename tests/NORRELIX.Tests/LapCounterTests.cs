@@ -116,17 +116,19 @@ namespace NORRELIX.Tests
         }
 
         [Fact]
-        public void EasyLap_lap_message_becomes_a_timed_pass_and_the_time_message_a_tick()
+        public void EasyLap_decodes_the_lap_count_and_a_time_past_the_sign_bit()
         {
             var ez = new EasyLap_interface();
-            // Length, -, 84 lap, bytes 3..5 = 0x000102 (sent on as text, which the practice screen matches to a lane), -, lap 5120 ms in bytes 7..10.
+            // Length, -, 84 lap, bytes 3..5 = 0x000102 (also sent on as text, which the practice screen matches to a lane), -, lap 5120 ms in bytes 7..10.
             ez.RxTranslate(new[] { 11, 0, 0x84, 0x02, 0x01, 0, 0, 0x00, 0x14, 0, 0 });
             Assert.Equal(RxStates.LAPS, ez.rxData.RxState);
-            Assert.Equal("258", ez.rxData.RxMessage);
+            Assert.Equal((258, "258"), (ez.rxData.RxLaps, ez.rxData.RxMessage));
             Assert.Equal(TimeSpan.FromMilliseconds(5120), ez.rxData.RxTime.TimeOfDay);
 
-            ez.RxTranslate(new[] { 7, 0, 0x83, 0xE8, 0x03, 0, 0 });
+            // Time message with a top byte of 0x80: 2^31 ms, not a negative time.
+            ez.RxTranslate(new[] { 7, 0, 0x83, 0, 0, 0, 0x80 });
             Assert.Equal(RxStates.TIME, ez.rxData.RxState);
+            Assert.Equal(TimeSpan.FromMilliseconds(0x80000000L), ez.rxData.RxTime - DateTime.Today);
         }
     }
 }
