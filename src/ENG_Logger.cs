@@ -121,7 +121,7 @@ namespace NORRELIX
                 Driver_Data = drivers,
                 RaceFileName = DAT_Global.LogName,
                 IsEndurance = DAT_Global.CurrentSetting.IsEndurance,
-                mancheLogTime = DateTime.Now,
+                mancheLogTime = DAT_Global.raceduration,
                 CurrentStatus = DAT_Global.stato
             };
             Directory.CreateDirectory(folder);

@@ -33,7 +33,7 @@ public partial class FloatingWindow : Window
         /// </summary>
         public DateTime                  ProgrTime  { get; set; }
         /// <summary>
-        /// Scanned only for an extra-lap row; both race controls supply a single blank placeholder
+        /// Scanned only for an extra-lap row; the race controls supply a single blank placeholder
         /// here.
         /// </summary>
         public List<DAT_Global.LbxItem>  StringLaps { get; set; }
@@ -117,6 +117,16 @@ public partial class FloatingWindow : Window
                 Driver.Best       = v.drvPointer.Best_Laps[Driver.Lane - 1];
                 Driver.StringLaps = [new DAT_Global.LbxItem { Column1 = "", Column2 = "" }];
                 Driver.DrvID      = v.drvPointer.ID_Driver;
+                break;
+            case UC_V2_Race_X x:
+                Driver.Lane       = Convert.ToInt32(x.LaneNum.Content);
+                Driver.ProgrTime  = x.drvPointer.progTmanche[Driver.Lane - 1];
+                Driver.Name       = x.LBL_Driver.Content!.ToString()!;
+                Driver.TLaps      = x.drvPointer.newLapTimes[Driver.Lane - 1];
+                Driver.AveBest    = x.drvPointer.AvgManche[Driver.Lane - 1];
+                Driver.Best       = x.drvPointer.Best_Laps[Driver.Lane - 1];
+                Driver.StringLaps = [new DAT_Global.LbxItem { Column1 = "", Column2 = "" }];
+                Driver.DrvID      = x.drvPointer.ID_Driver;
                 break;
         }
 
@@ -206,7 +216,7 @@ public partial class FloatingWindow : Window
             Series.Add(new LiveChartsCore.SkiaSharpView.LineSeries<double>
             {
                 Values = aveLine,
-                Name   = DAT_Global.dict[99].ToString(),
+                Name   = DAT_Global.dict["99"].ToString(),
                 Fill   = null,
                 Stroke = new LiveChartsCore.SkiaSharpView.Painting.SolidColorPaint(new SkiaSharp.SKColor(bestColor.R, bestColor.G, bestColor.B)) { StrokeThickness = 2, PathEffect = new LiveChartsCore.SkiaSharpView.Painting.Effects.DashEffect([5, 5]) },
                 GeometryFill   = new LiveChartsCore.SkiaSharpView.Painting.SolidColorPaint(new SkiaSharp.SKColor(bestColor.R, bestColor.G, bestColor.B)),
@@ -246,7 +256,7 @@ public partial class FloatingWindow : Window
                 Series.Add(new LiveChartsCore.SkiaSharpView.LineSeries<LiveChartsCore.Defaults.ObservablePoint>
                 {
                     Values = ave5,
-                    Name   = DAT_Global.dict[101].ToString() + AppStrings.AverageLaps + DAT_Global.CurrentSetting.AveLaps + AppStrings.NumLap,
+                    Name   = DAT_Global.dict["101"].ToString() + AppStrings.AverageLaps + DAT_Global.CurrentSetting.AveLaps + AppStrings.NumLap,
                     Fill   = null,
                     Stroke = new LiveChartsCore.SkiaSharpView.Painting.SolidColorPaint(new SkiaSharp.SKColor(ave5Color.R, ave5Color.G, ave5Color.B)) { StrokeThickness = 3 },
                     GeometryFill   = new LiveChartsCore.SkiaSharpView.Painting.SolidColorPaint(new SkiaSharp.SKColor(ave5Color.R, ave5Color.G, ave5Color.B)),
@@ -271,9 +281,9 @@ public partial class FloatingWindow : Window
         // Summary listbox
         var times = new List<DAT_Global.LbxItem>
         {
-            new() { Column1 = DAT_Global.dict[98].ToString(), Column2 = DAT_Global.Log.PrintDatetime(Driver.Best) },
-            new() { Column1 = DAT_Global.dict[99].ToString(), Column2 = DAT_Global.Log.PrintDatetime(aveVal) },
-            new() { Column1 = DAT_Global.dict[101].ToString() + AppStrings.AverageLaps + DAT_Global.CurrentSetting.AveLaps + AppStrings.NumLap, Column2 = DAT_Global.Log.PrintDatetime(Driver.AveBest) },
+            new() { Column1 = DAT_Global.dict["98"].ToString(), Column2 = DAT_Global.Log.PrintDatetime(Driver.Best) },
+            new() { Column1 = DAT_Global.dict["99"].ToString(), Column2 = DAT_Global.Log.PrintDatetime(aveVal) },
+            new() { Column1 = DAT_Global.dict["101"].ToString() + AppStrings.AverageLaps + DAT_Global.CurrentSetting.AveLaps + AppStrings.NumLap, Column2 = DAT_Global.Log.PrintDatetime(Driver.AveBest) },
             new() { Column1 = AppStrings.NumOutliers, Column2 = $"{Outliers}" }
         };
         // Summary rows: best lap, estimated average, the AveBest value labelled as the average

@@ -60,13 +60,16 @@ namespace NORRELIX
         }
 
         /// <summary>
-        /// The race folder and the status files are named after the race.
+        /// The race folder and the status files are named after the race, which starts with no
+        /// fastest lap and no lap average.
         /// </summary>
         private void SetRaceName()
         {
             DAT_Global.FolderRace = TB_RaceName.Text;
             DAT_Global.LogName = TB_RaceName.Text;
             DAT_Global.RaceDay = DateTime.Now;
+            DAT_Global.TheFastest = new DateTime(DateTime.MaxValue.Ticks);
+            DAT_Global.RaceLapAve_ms = 0;
         }
 
         /// <summary>
@@ -128,15 +131,15 @@ namespace NORRELIX
             }
             else
             {
-                Pan_RaceFinal Pan = new(ref ParentDock, false, RaceDrivers);
+                Pan_RaceFinal Pan = new(ref ParentDock, true, RaceDrivers);
                 Pan.Update_FinalStanding(true);
                 DAT_Global.SRSsys.ChangePanel(ParentDock, Pan, this);
             }
         }
 
         /// <summary>
-        /// Opens a race status file, restores the race it names and resumes it at the saved heat
-        /// and manche.
+        /// Opens a race status file, restores the race it names and resumes it at the saved heat,
+        /// manche and elapsed manche time.
         /// </summary>
         private void BTN_Reload_Click(object sender, RoutedEventArgs e)
         {
@@ -157,6 +160,7 @@ namespace NORRELIX
             DAT_Global.RaceLapAve_ms = race.RaceLapAve_ms;
             DAT_Global.CurrentSession = race.CurrentHeat;
             DAT_Global.currManche = race.CurrentManche;
+            DAT_Global.raceduration = race.mancheLogTime;
             RaceDrivers = race.Driver_Data;
 
             List<Heat> RaceHeat = new List<Heat>();

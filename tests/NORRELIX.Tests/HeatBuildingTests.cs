@@ -44,7 +44,7 @@ namespace NORRELIX.Tests
         }
 
         [Fact]
-        public void A_reloaded_race_status_puts_the_drivers_back_where_the_rotation_had_them()
+        public void A_reloaded_race_status_puts_the_drivers_back_where_the_rotation_had_them_at_the_saved_manche_time()
         {
             var drivers = FiveDrivers();
             var track = DAT_Global.CurrentSetting.RaceTrack;
@@ -54,20 +54,24 @@ namespace NORRELIX.Tests
             DAT_Global.General.RotateHeat(running, ref DAT_Global.currManche, track.LaneNumber, 1, 2);
             foreach (var h in running) h.Driver.MancheLaps[h.Lane] = 10 + h.Lane;
             DAT_Global.CurrentSession = 1;
+            DAT_Global.raceduration = new System.DateTime(0).AddSeconds(45);
             string folder = Directory.CreateTempSubdirectory().FullName;
             DAT_Global.Log.Save_Race_Status(folder, "GT-Raceend", drivers, false);
 
             // What Pan_V2_Start's Reload does with the file.
             DAT_Global.currManche = 0;
+            DAT_Global.raceduration = new System.DateTime(0);
             DAT_Race race = new ENG_Serialization().LoadXML<DAT_Race>(Path.Combine(folder, "GT-Raceend"));
             DAT_Global.CurrentSetting.RaceTrack = race.RaceTrack;
             DAT_Global.currManche = race.CurrentManche;
+            DAT_Global.raceduration = race.mancheLogTime;
             var reloaded = new List<Heat>();
             DAT_Global.General.PrepareReload(reloaded, race.Driver_Data, race.CurrentHeat, race.RaceTrack.LaneNumber, race.RaceTrack.LaneRotationSequence);
 
             Assert.Equal(running.Select(h => (h.Lane, h.Driver.ID_Driver)), reloaded.Select(h => (h.Lane, h.Driver.ID_Driver)));
             Assert.Equal(new[] { 10, 12, 11, 13 }, reloaded.Select(h => h.Driver.LapsForRestoredrace));
             Assert.Equal(2, DAT_Global.totSession);
+            Assert.Equal(45, DAT_Global.raceduration.TimeOfDay.TotalSeconds);
         }
     }
 }
