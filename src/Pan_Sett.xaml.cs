@@ -91,9 +91,6 @@ namespace NORRELIX
 
                 CBX_SYS_Lang.ItemsSource = DAT_Global.availableLang;
                 CBX_SYS_Voice.ItemsSource = DAT_Global.availableVoice;
-                // Index 0 is the first voice. The selection is not restored from the saved
-                // settings.
-                CBX_SYS_Voice.SelectedIndex = 0;
 
                 // Each of the three WrapPanels declares exactly seven UC_V2_AddCom children in
                 // XAML. A panel with fewer would throw ArgumentOutOfRangeException here and skip
@@ -250,8 +247,8 @@ namespace NORRELIX
 
 
 
-            // Set outside the try so that the XAML bindings (SpeechRate, Duration, PictureFolder
-            // and others) bind to CurrentSetting even when the try block above failed.
+            // Set outside the try so that the XAML bindings (VoiceSel, VoiceRate, PracticeDur,
+            // RootDirCategory and others) bind to CurrentSetting even when the try block above failed.
             this.DataContext = DAT_Global.CurrentSetting;
 
             // Builds the same preview as ChangeRaceGraphic. Each layout gets its own fixed design
@@ -375,7 +372,7 @@ namespace NORRELIX
         }
         /// <summary>
         /// Writes the chosen path into the given box. The box's Text is bound in XAML to a settings
-        /// property such as RepositoryMain or PictureFolder. A cancelled dialog leaves the text
+        /// property such as DriverFolder or RootDirCategory. A cancelled dialog leaves the text
         /// unchanged.
         /// </summary>
         private void SelectFolder(ref System.Windows.Controls.TextBox TB)
@@ -1264,9 +1261,9 @@ namespace NORRELIX
                 string fileUser = DAT_Global.StdFolder + it.rr.ah();
                 try
                 {
-                    // ReadAllLines throws when the user file is missing, so the first account can
-                    // be added only if the file already exists; the error is shown by the catch.
-                    var lines = File.ReadAllLines(fileUser).ToList();
+                    // A missing user file counts as empty; AppendAllText below creates it with the
+                    // first account.
+                    var lines = File.Exists(fileUser) ? File.ReadAllLines(fileUser).ToList() : new List<string>();
                     // verifica che non esista già lo stesso utente
                     if (lines.FindIndex(s => s.StartsWith(TB_LogUser.Text + it.rr.cB())) == -1)
                     {

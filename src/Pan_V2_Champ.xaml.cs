@@ -102,9 +102,9 @@ namespace NORRELIX {
         }
 
         private void PreviewRank(object sender, TextCompositionEventArgs e) {
-            // Same check for the ranking points, which allow only digits and commas, as in
-            // '10,8,6'.
-            var regex = new Regex("[^0-9,]+");
+            // Same check for the ranking points, which allow only digits and the '-' that
+            // Pan_RaceFinal.ReloadRank splits on, as in '10-8-6'.
+            var regex = new Regex("[^0-9-]+");
             e.Handled = regex.IsMatch(e.Text);
         }
        

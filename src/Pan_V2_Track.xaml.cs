@@ -77,7 +77,7 @@ namespace NORRELIX
             SelectedTrack = new DAT_Track();
 
             // mostra la sequenza corrente come testo (senza togliere spazi)
-            TB_LaneRotation.Text = string.Join(" ", SelectedTrack.LaneRotationSequence.Select(x => (x + 1).ToString()));
+            TB_LaneRotation.Text = string.Join("-", SelectedTrack.LaneRotationSequence.Select(x => (x + 1).ToString()));
             // The handler is attached only after the first text is set, so the initial fill does
             // not clear or re-parse the new track's sequence.
             TB_LaneRotation.TextChanged += TB_LaneRotationChanged;
@@ -162,8 +162,8 @@ namespace NORRELIX
             // LinAltCust 0 is linear, 1 is alternate and any other value is custom. Checking a
             // radio that was not already checked fires ChangeRotation, which regenerates the
             // rotation text. The text is then set again from the stored sequence, so the saved
-            // order wins. Values are stored zero-based and shown one-based: [0,2,1] appears as "1
-            // 3 2".
+            // order wins. Values are stored zero-based and shown one-based, joined with the '-' that
+            // TB_LaneRotationChanged splits on: [0,2,1] appears as "1-3-2".
             if (SelectedTrack.LinAltCust == 0)
             {
                 LinRot.IsChecked = true;
@@ -178,7 +178,7 @@ namespace NORRELIX
             }
 
             // mostra la sequenza corrente come testo (senza togliere spazi)
-            TB_LaneRotation.Text = string.Join(" ", SelectedTrack.LaneRotationSequence.Select(x => (x + 1).ToString()));
+            TB_LaneRotation.Text = string.Join("-", SelectedTrack.LaneRotationSequence.Select(x => (x + 1).ToString()));
 
             #endregion
 

@@ -1,9 +1,9 @@
 /*
  * Lets the user pick a serial port and a lane number for one timing module, and writes both
  * straight into the shared settings. The module's slot in COM_LIST and ModuleLanes comes from the
- * number after the DRONE_, AUX_ or PMeter_ prefix in the control's Name, and it stays 0 when that
- * parse fails. Init fills the port list first and then selects the saved values. Those assignments
- * raise the selection and text handlers, which write the values back.
+ * number after the last '_' in the control's Name (DRONE_n, AUX_n, PMeter_n, NORRELIX_n, DS_n), and
+ * it stays 0 when that parse fails. Init fills the port list first and then selects the saved
+ * values. Those assignments raise the selection and text handlers, which write the values back.
  */
 using System;
 using System.Collections.Generic;
@@ -48,7 +48,7 @@ namespace NORRELIX
             }
             else
             {
-                Int16.TryParse(Name.RemovePrefix("PMeter_"), out index);
+                Int16.TryParse(Name.Substring(Name.LastIndexOf('_') + 1), out index);
             }
 
             if (CBX_COM_Port.Items.Contains(DAT_Global.CurrentSetting.COM_LIST[index]))
@@ -105,7 +105,7 @@ namespace NORRELIX
             }
             else
             {
-                Int16.TryParse(Name.RemovePrefix("PMeter_"), out index);
+                Int16.TryParse(Name.Substring(Name.LastIndexOf('_') + 1), out index);
             }
 
             DAT_Global.CurrentSetting.COM_LIST[index] = cb.SelectedValue.ToString();
@@ -125,7 +125,7 @@ namespace NORRELIX
             }
             else
             {
-                Int16.TryParse(Name.RemovePrefix("PMeter_"), out index);
+                Int16.TryParse(Name.Substring(Name.LastIndexOf('_') + 1), out index);
             }
 
             // Text that does not parse, such as an empty box, leaves the stored lane unchanged.

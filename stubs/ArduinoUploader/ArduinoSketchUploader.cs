@@ -1,5 +1,6 @@
 // Stand-in for the ArduinoUploader package (not served), a device flasher: it checks the firmware
-// file and the board's serial port, reports progress, and writes nothing to the board.
+// file and the board's serial port, writes nothing to the board and throws an IOException saying
+// that no board answered, so the caller shows its upload failure.
 using System;
 using System.IO;
 using System.IO.Ports;
@@ -47,7 +48,7 @@ namespace ArduinoUploader
             progress?.Report(0);
             using (var port = new SerialPort(options.PortName)) { port.Open(); }
             logger?.Info(options.ArduinoModel + " " + options.PortName);
-            progress?.Report(1);
+            throw new IOException("No " + options.ArduinoModel + " board answered on " + options.PortName + " (stand-in flasher: nothing written).");
         }
     }
 }

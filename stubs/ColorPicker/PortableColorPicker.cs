@@ -1,7 +1,9 @@
 // Stand-in for PixiEditor.ColorPicker (package not served): PortableColorPicker with the
-// SelectedColor that Pan_V2_Track.xaml binds and the Color channels that Pan_Sett sets.
+// SelectedColor that Pan_V2_Track.xaml binds and the Color channels that Pan_Sett sets. It draws
+// SelectedColor as a swatch; a click opens the Windows Forms ColorDialog to pick a new one.
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace ColorPicker
@@ -10,7 +12,7 @@ namespace ColorPicker
     {
         public static readonly DependencyProperty SelectedColorProperty =
             DependencyProperty.Register(nameof(SelectedColor), typeof(Color), typeof(PortableColorPicker),
-                new FrameworkPropertyMetadata(Colors.Black, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+                new FrameworkPropertyMetadata(Colors.Black, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault | FrameworkPropertyMetadataOptions.AffectsRender));
 
         public PortableColorPicker() { Color = new ColorState(this); }
 
@@ -21,6 +23,20 @@ namespace ColorPicker
         }
 
         public ColorState Color { get; }
+
+        protected override void OnRender(DrawingContext dc)
+        {
+            dc.DrawRectangle(new SolidColorBrush(SelectedColor), new Pen(Brushes.Gray, 1), new Rect(RenderSize));
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            var c = SelectedColor;
+            using var dialog = new System.Windows.Forms.ColorDialog { Color = System.Drawing.Color.FromArgb(c.R, c.G, c.B), FullOpen = true };
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                SelectedColor = System.Windows.Media.Color.FromRgb(dialog.Color.R, dialog.Color.G, dialog.Color.B);
+        }
 
         /// <summary>The red, green and blue channels of SelectedColor.</summary>
         public class ColorState
