@@ -103,9 +103,10 @@ namespace NORRELIX
 
 
         private void Close_Click(object sender, RoutedEventArgs e) {
-            // Setting DialogResult closes the window, and this only works if it was opened with
-            // ShowDialog.
-            this.DialogResult = true;
+            // A window opened with ShowDialog closes by its DialogResult (true: Pan_V2_Race reads it
+            // as confirmed); one opened with Show has none to set and is closed.
+            if (System.Windows.Interop.ComponentDispatcher.IsThreadModal) this.DialogResult = true;
+            else this.Close();
         }
     }
 }

@@ -231,7 +231,7 @@ namespace NORRELIX
 
         /// <summary>
         /// Shared by BTN_ReloadRace and BTN_Setup, with the Tag choosing the mode. A Tag equal to
-        /// Gen_RaceTag opens Pan_V2_Start as Race; any other Tag, such as "Reload", opens it as
+        /// Gen_RaceTag opens Pan_V2_Start as Race; any other Tag, such as "Btn_ReloadRace", opens it as
         /// Relo.
         /// </summary>
         private void BTN_Setup_Click(object sender, RoutedEventArgs e)

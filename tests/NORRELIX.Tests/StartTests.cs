@@ -29,6 +29,12 @@ namespace NORRELIX.Tests
             Assert.Equal(set.RaceTrack.LaneNumber + 1, set.RaceTrack.Color_Lane.Count);
             Assert.Equal("Open", set.RaceCat.Category);
             Assert.Equal("", set.DriverFolder + set.RootDirCategory);
+            // XmlSerializer does not run Init: the file itself carries its numbers and flags, and a rotation over every lane.
+            var init = new DAT_Setting();
+            init.Init();
+            foreach (var p in typeof(DAT_Setting).GetProperties().Where(p => p.PropertyType == typeof(int) || p.PropertyType == typeof(bool)))
+                Assert.True(Equals(p.GetValue(init), p.GetValue(set)), p.Name);
+            Assert.Equal(Enumerable.Range(0, set.RaceTrack.LaneNumber), set.RaceTrack.LaneRotationSequence);
 
             Assert.Equal("---", Assert.Single(ser.LoadXML<List<DAT_Driver>>(folder + "DriverList.xml")).First_Name);
             Assert.Empty(Assert.Single(ser.LoadXML<List<DAT_Team>>(folder + "TeamList.xml")).Drivers);
