@@ -8,7 +8,8 @@ namespace it
     public static class rr
     {
         public static string @do() => nameof(@do);
-        public static string @if() => nameof(@if);
+        // Win_WarmUp.xaml.cs:69: the property it notifies.
+        public static string @if() => "ColorBrush";
         public static string ae() => nameof(ae);
         public static string aF() => nameof(aF);
         public static string aG() => nameof(aG);
@@ -38,7 +39,8 @@ namespace it
         public static string bu() => nameof(bu);
         public static string bV() => nameof(bV);
         public static string bv() => nameof(bv);
-        public static string BW() => nameof(BW);
+        // TimeSpan format: UC_V2_EditLap.xaml.cs:296 PrintDatetime's form, as UC_V2_EditLap.2.xaml.cs:221.
+        public static string BW() => @"hh\:mm\:ss\:fff";
         public static string bW() => nameof(bW);
         public static string bw() => nameof(bw);
         public static string bX() => nameof(bX);
@@ -67,7 +69,8 @@ namespace it
         public static string CE() => nameof(CE);
         public static string Ce() => nameof(Ce);
         public static string cE() => nameof(cE);
-        public static string ce() => nameof(ce);
+        // Number format: ChartUtils.cs:113 bounds of buckets under 0.15 wide, one decimal more than M.
+        public static string ce() => "F2";
         public static string CF() => nameof(CF);
         public static string Cf() => nameof(Cf);
         public static string cF() => nameof(cF);
@@ -75,21 +78,27 @@ namespace it
         public static string CG() => nameof(CG);
         public static string Cg() => nameof(Cg);
         public static string cG() => nameof(cG);
-        public static string cg() => nameof(cg);
+        // Colour: ChartUtils.cs:210 heading once laps were set aside.
+        public static string cg() => "Red";
         public static string CH() => nameof(CH);
         public static string Ch() => nameof(Ch);
-        public static string cH() => nameof(cH);
+        // Colour: ChartUtils.cs:225 outlier text in the tooltip.
+        public static string cH() => "White";
         public static string ch() => nameof(ch);
         public static string CI() => nameof(CI);
         public static string Ci() => nameof(Ci);
-        public static string cI() => nameof(cI);
-        public static string ci() => nameof(ci);
+        // Colour: ChartUtils.cs:229 tooltip background.
+        public static string cI() => "Black";
+        // Colour: ChartUtils.cs:229 tooltip border.
+        public static string ci() => "Gray";
         public static string CJ() => nameof(CJ);
         public static string Cj() => nameof(Cj);
-        public static string cJ() => nameof(cJ);
-        public static string cj() => nameof(cj);
-        // A Bluetooth service GUID (ENG_System): hidden, so it does not parse.
-        public static string CK() => nameof(CK);
+        // Colour: ChartUtils.cs:239 and UC_DataPlotting.xaml.cs:168 chart box border.
+        public static string cJ() => "Gray";
+        // Colour: ChartUtils.cs:239 and UC_DataPlotting.xaml.cs:167 chart box background.
+        public static string cj() => "Black";
+        // GUID: ENG_System.cs:94 Nordic UART Service, spelled so in ENG_System.2.cs:1311.
+        public static string CK() => "6e400001-b5a3-f393-e0a9-e50e24dcca9e";
         public static string Cm() => nameof(Cm);
         public static string CN() => nameof(CN);
         public static string Cn() => nameof(Cn);
@@ -126,7 +135,8 @@ namespace it
         public static string De() => nameof(De);
         public static string DF() => nameof(DF);
         public static string Df() => nameof(Df);
-        public static string Dg() => nameof(Dg);
+        // Dialog filter: Pan_Data_Cat.xaml.cs:99/:524 and Pan_V2_Pract.xaml.cs:913 open log_*.xml races, .XMLP turns and driver lists saved with no extension.
+        public static string Dg() => "*.*|*.*";
         public static string DH() => nameof(DH);
         public static string Dh() => nameof(Dh);
         public static string DI() => nameof(DI);
@@ -153,7 +163,8 @@ namespace it
         public static string Eb() => nameof(Eb);
         public static string eB() => nameof(eB);
         public static string eb() => nameof(eb);
-        public static string EC() => nameof(EC);
+        // Date format: Pan_Sett.xaml.cs:169/:808 expiry date, as MainWindow.xaml.cs:399 prints it.
+        public static string EC() => "dd/MM/yyyy";
         public static string Ec() => nameof(Ec);
         public static string eC() => nameof(eC);
         public static string ec() => nameof(ec);
@@ -170,27 +181,37 @@ namespace it
         public static string eF() => nameof(eF);
         public static string ef() => nameof(ef);
         public static string EG() => nameof(EG);
-        public static string Eg() => nameof(Eg);
+        // Number format: Pan_Sett.xaml.cs:563-568 Duration, Debounce, Penalty of the configuration line.
+        public static string Eg() => "D";
         public static string EH() => nameof(EH);
-        public static string Eh() => nameof(Eh);
+        // Number format: UC_V2_Pract.xaml.cs:228 lap number, "D2" as NORRELIX_UC_V2_Pract.xaml.cs:144; also Pan_Sett.xaml.cs:569 TimeOut.
+        public static string Eh() => "D2";
         public static string EI() => nameof(EI);
         public static string Ei() => nameof(Ei);
         public static string EJ() => nameof(EJ);
-        public static string Ej() => nameof(Ej);
-        public static string EK() => nameof(EK);
+        // Number format: Pan_V2_Pract.xaml.cs:454/:520 lane numbers; Pan_Sett.xaml.cs:614/:616 mode and baud index.
+        public static string Ej() => "D";
+        // Number format: Pan_Sett.xaml.cs:615 bridge baud.
+        public static string EK() => "D";
         public static string Ek() => nameof(Ek);
         public static string EL() => nameof(EL);
         public static string El() => nameof(El);
-        public static string EM() => nameof(EM);
-        public static string Em() => nameof(Em);
-        public static string EN() => nameof(EN);
-        public static string En() => nameof(En);
+        // Number: Pan_Sett.xaml.cs:678 lower limit of the speech rate (-10..10).
+        public static string EM() => "-10";
+        // Number: Pan_Sett.xaml.cs:680 upper limit of the speech rate (-10..10).
+        public static string Em() => "10";
+        // Number: Pan_Sett.xaml.cs:684 what a non-numeric speech rate becomes.
+        public static string EN() => "0";
+        // Dialog filter: Pan_Sett.xaml.cs:785 licence file, which ENG_License.CheckLicense reads under any name.
+        public static string En() => "*.*|*.*";
         public static string EO() => nameof(EO);
         public static string Eo() => nameof(Eo);
         public static string EP() => nameof(EP);
         public static string Ep() => nameof(Ep);
-        public static string EQ() => nameof(EQ);
-        public static string Eq() => nameof(Eq);
+        // Dialog filter: Pan_Sett.xaml.cs:877 club logo, read by BitmapImage.
+        public static string EQ() => "*.png;*.jpg;*.bmp|*.png;*.jpg;*.bmp";
+        // Dialog filter: Pan_Sett.xaml.cs:955 encrypted firmware file, any name.
+        public static string Eq() => "*.*|*.*";
         public static string ER() => nameof(ER);
         public static string Er() => nameof(Er);
         public static string ES() => nameof(ES);
@@ -220,7 +241,8 @@ namespace it
         public static string ez() => nameof(ez);
         public static string F() => nameof(F);
         public static string Fa() => nameof(Fa);
-        public static string FB() => nameof(FB);
+        // Number format: Pan_V2_Pract.xaml.cs:575-595 places and UC_V2_Race_Vert.xaml.cs:156/:278 sector gap (ints).
+        public static string FB() => "D";
         public static string FJ() => nameof(FJ);
         public static string Fq() => nameof(Fq);
         public static string FR() => nameof(FR);
@@ -243,12 +265,17 @@ namespace it
         public static string Gv() => nameof(Gv);
         public static string GW() => nameof(GW);
         public static string Gw() => nameof(Gw);
-        public static string GX() => nameof(GX);
-        public static string Gx() => nameof(Gx);
-        public static string GY() => nameof(GY);
+        // UC_V2_EditLap.xaml.cs:146/:209: the + button's x:Name in UC_V2_EditLap.xaml.
+        public static string GX() => "psb";
+        // UC_V2_EditLap.xaml.cs:170: the - button's x:Name in UC_V2_EditLap.xaml.
+        public static string Gx() => "mns";
+        // UC_V2_EditLap.xaml.cs:223: the - button's x:Name in UC_V2_EditLap.xaml.
+        public static string GY() => "mns";
         public static string Gy() => nameof(Gy);
-        public static string GZ() => nameof(GZ);
-        public static string Gz() => nameof(Gz);
+        // Regex: UC_V2_EditLap.xaml.cs:286 PrintDatetime's HH:mm:ss:fff, as UC_V2_EditLap.2.xaml.cs:215.
+        public static string GZ() => @"^([0-9]{2}):([0-9]{2}):([0-9]{2}):([0-9]{3})$";
+        // TimeSpan format: UC_V2_EditLap.xaml.cs:295, first of the two tried, as UC_V2_EditLap.2.xaml.cs:220.
+        public static string Gz() => @"mm\:ss\:ff\:fff";
         public static string H() => nameof(H);
         public static string h() => nameof(h);
         public static string Ha() => nameof(Ha);
@@ -259,7 +286,8 @@ namespace it
         public static string HD() => nameof(HD);
         public static string Hd() => nameof(Hd);
         public static string HE() => nameof(HE);
-        public static string He() => nameof(He);
+        // TimeSpan format: Win_WarmUp.xaml.cs:301 and Win_RaceSummaryModal.xaml.cs:101, as Pan_V2_Race.xaml.cs:788 prints a duration.
+        public static string He() => @"m\:ss";
         public static string HF() => nameof(HF);
         public static string Hf() => nameof(Hf);
         public static string HG() => nameof(HG);
@@ -275,12 +303,15 @@ namespace it
         public static string HN() => nameof(HN);
         public static string Hn() => nameof(Hn);
         public static string HO() => nameof(HO);
-        // A time format (ENG_System speech): hidden, so it does not parse.
-        public static string hP() => nameof(hP);
-        public static string hp() => nameof(hp);
+        // TimeSpan format: ENG_System.cs:914/:1053 spoken lap time, as ENG_System.2.cs:874.
+        public static string hP() => @"h\:mm\:ss";
+        // TimeSpan format: ENG_System.cs:965 spoken lap time, as ENG_System.2.cs:919.
+        public static string hp() => @"h\:mm\:ss";
         public static string hQ() => nameof(hQ);
-        public static string hq() => nameof(hq);
-        public static string hR() => nameof(hR);
+        // GUID: ENG_System.cs:1476 the NUS TX characteristic (ENG_System.2.cs:1339), as the Nordic UART Service fixes it.
+        public static string hq() => "6e400003-b5a3-f393-e0a9-e50e24dcca9e";
+        // GUID: ENG_System.cs:1478 the NUS RX characteristic (ENG_System.2.cs:1343), as the Nordic UART Service fixes it.
+        public static string hR() => "6e400002-b5a3-f393-e0a9-e50e24dcca9e";
         public static string hr() => nameof(hr);
         public static string hS() => nameof(hS);
         public static string hs() => nameof(hs);
@@ -290,22 +321,32 @@ namespace it
         public static string hu() => nameof(hu);
         public static string hV() => nameof(hV);
         public static string hz() => nameof(hz);
-        public static string IA() => nameof(IA);
+        // Number format: ChartUtils.cs:138 an outlier lap in seconds.
+        public static string IA() => "F3";
         public static string Ia() => nameof(Ia);
-        public static string IB() => nameof(IB);
-        public static string iE() => nameof(iE);
-        public static string ie() => nameof(ie);
-        public static string iF() => nameof(iF);
+        // UC_V2_EditLap.xaml.cs:258: the time box x:Name in UC_V2_EditLap.xaml (comment beside it).
+        public static string IB() => "TB_Bottom";
+        // Win_WarmUp.xaml.cs:61: the property it notifies.
+        public static string iE() => "LaneName";
+        // Win_WarmUp.xaml.cs:62: the property it notifies.
+        public static string ie() => "DriverName";
+        // Win_WarmUp.xaml.cs:63: the property it notifies.
+        public static string iF() => "Remaining";
         public static string Ig() => nameof(Ig);
-        public static string iG() => nameof(iG);
-        public static string ig() => nameof(ig);
+        // Win_WarmUp.xaml.cs:81: the property it notifies.
+        public static string iG() => "ProgressPercent";
+        // Win_WarmUp.xaml.cs:82/:86: the property it notifies.
+        public static string ig() => "CarMargin";
         public static string IH() => nameof(IH);
         public static string Ih() => nameof(Ih);
-        public static string iH() => nameof(iH);
-        public static string ih() => nameof(ih);
+        // Win_WarmUp.xaml.cs:83: the property it notifies.
+        public static string iH() => "ProgressWidth";
+        // Win_WarmUp.xaml.cs:86: the property it notifies.
+        public static string ih() => "CarVerticalOffset";
         public static string II() => nameof(II);
         public static string Ii() => nameof(Ii);
-        public static string iI() => nameof(iI);
+        // Win_WarmUp.xaml.cs:107: the property it notifies.
+        public static string iI() => "Opacity";
         public static string IJ() => nameof(IJ);
         public static string Ij() => nameof(Ij);
         public static string IK() => nameof(IK);
@@ -316,9 +357,11 @@ namespace it
         public static string Ir() => nameof(Ir);
         public static string ir() => nameof(ir);
         public static string IS() => nameof(IS);
-        public static string k() => nameof(k);
+        // Number format "0": ChartUtils.cs:190 Y-axis counts; also Pan_Car Format_date's pad, the zero of UC_V2_Pract/Win_WarmUp, Pan_Sett's off flag.
+        public static string k() => "0";
         public static string l() => nameof(l);
-        public static string M() => nameof(M);
+        // Number format: ChartUtils.cs:66/:113 histogram bucket bounds.
+        public static string M() => "F1";
         public static string O() => nameof(O);
         public static string Q() => nameof(Q);
         public static string u() => nameof(u);
@@ -330,10 +373,12 @@ namespace ia
 {
     public static class qr
     {
-        public static string @as() => nameof(@as);
+        // Time: DSx00_interface.cs:230 the first lap's fixed time, for DateTime.Parse.
+        public static string @as() => "00:00:00";
         public static string @do() => nameof(@do);
         public static string al() => nameof(al);
-        public static string aO() => nameof(aO);
+        // Pan_V2_DriversTeams.xaml.cs:554: the driver tab's Tag in Pan_V2_DriversTeams.xaml:45 (DSx00 countdown text too).
+        public static string aO() => "Driver";
         public static string ao() => nameof(ao);
         public static string aP() => nameof(aP);
         public static string ap() => nameof(ap);
@@ -342,9 +387,12 @@ namespace ia
         public static string aR() => nameof(aR);
         public static string ar() => nameof(ar);
         public static string aS() => nameof(aS);
-        public static string aT() => nameof(aT);
-        public static string at() => nameof(at);
-        public static string aU() => nameof(aU);
+        // Number format: DSx00_interface.cs:233 a BCD byte's two digits (and :305 hex dump).
+        public static string aT() => "X2";
+        // DSx00_interface.cs:233 time separator that DateTime.Parse reads.
+        public static string at() => ":";
+        // DSx00_interface.cs:233 separator before the fraction digits, for DateTime.Parse.
+        public static string aU() => ".";
         public static string au() => nameof(au);
         public static string aV() => nameof(aV);
         public static string av() => nameof(av);
@@ -369,7 +417,8 @@ namespace ia
         public static string Be() => nameof(Be);
         public static string Bh() => nameof(Bh);
         public static string Bl() => nameof(Bl);
-        public static string bN() => nameof(bN);
+        // Pan_V2_DriversTeams.xaml.cs:308/:323/:351 photo extension: SaveAsPng writes PNG.
+        public static string bN() => ".png";
         public static string bT() => nameof(bT);
         public static string bz() => nameof(bz);
         public static string Cd() => nameof(Cd);
@@ -387,13 +436,16 @@ namespace ia
         public static string CM() => nameof(CM);
         public static string Cm() => nameof(Cm);
         public static string CN() => nameof(CN);
-        public static string Cn() => nameof(Cn);
-        public static string CO() => nameof(CO);
-        public static string Co() => nameof(Co);
+        // Dialog filter: Pan_V2_DriversTeams.xaml.cs:430 photo, read by BitmapImage.
+        public static string Cn() => "*.png;*.jpg;*.bmp|*.png;*.jpg;*.bmp";
+        // Pan_V2_DriversTeams.xaml.cs:445 photo name: ID + bN, as the loader builds it.
+        public static string CO() => "{0}.png";
+        // Pan_V2_DriversTeams.xaml.cs:560: the team tab's Tag in Pan_V2_DriversTeams.xaml:113.
+        public static string Co() => "Team";
         public static string dN() => nameof(dN);
         public static string dn() => nameof(dn);
-        // A colour (Pan_Intro background, through ChangeColor): hidden, so it does not parse.
-        public static string dO() => nameof(dO);
+        // Colour: Pan_Intro.cs:35 background through ChangeColor; nothing fixes it: a neutral colour.
+        public static string dO() => "Gray";
         public static string dP() => nameof(dP);
         public static string dp() => nameof(dp);
         public static string dQ() => nameof(dQ);
@@ -466,11 +518,13 @@ namespace NORRELIX
         public static string Go() => nameof(Go);
         public static string GP() => nameof(GP);
         public static string Gq() => nameof(Gq);
-        public static string h() => nameof(h);
+        // Number format: UC_Gauge.Ext.cs:109, as NORRELIX_UC_Gauge.xaml.cs:104.
+        public static string h() => "D";
         public static string IY() => nameof(IY);
         public static string Iy() => nameof(Iy);
         public static string IZ() => nameof(IZ);
-        public static string Iz() => nameof(Iz);
+        // Number format: UC_Gauge.Ext.cs:107-108, as NORRELIX_UC_Gauge.xaml.cs:102-103.
+        public static string Iz() => "N2";
         public static string l() => nameof(l);
         public static string V() => nameof(V);
     }
@@ -493,29 +547,41 @@ namespace NORRELIX
     {
         public const string fonttttt = nameof(fonttttt);
         public const string messageBlock1 = nameof(messageBlock1);
-        public const string messageBlock10 = nameof(messageBlock10);
+        // DateTime format: UC_V2_FinalRank.xaml.cs:569 qualifying time in a form that :682 reads back.
+        public const string messageBlock10 = @"HH\:mm\:ss\.fff";
         public const string messageBlock11 = nameof(messageBlock11);
         public const string messageBlock12 = nameof(messageBlock12);
-        public const string messageBlock13 = nameof(messageBlock13);
-        public const string messageBlock14 = nameof(messageBlock14);
+        // ControlTemplate: UC_V2_FinalRank.xaml.cs:579 XamlReader.Parse, the buttons' own Background, border and content.
+        public const string messageBlock13 = "<ControlTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" TargetType=\"Button\"><Border Background=\"{TemplateBinding Background}\" BorderBrush=\"{TemplateBinding BorderBrush}\" BorderThickness=\"{TemplateBinding BorderThickness}\"><ContentPresenter HorizontalAlignment=\"Center\" VerticalAlignment=\"Center\"/></Border></ControlTemplate>";
+        // Colour: UC_V2_FinalRank.xaml.cs:585 car button.
+        public const string messageBlock14 = "Gray";
         public const string messageBlock15 = nameof(messageBlock15);
         public const string messageBlock16 = nameof(messageBlock16);
-        public const string messageBlock17 = nameof(messageBlock17);
-        public const string messageBlock18 = nameof(messageBlock18);
-        public const string messageBlock19 = nameof(messageBlock19);
+        // Colour: UC_V2_FinalRank.xaml.cs:630 Cancel button.
+        public const string messageBlock17 = "Gray";
+        // Colour: UC_V2_FinalRank.xaml.cs:633 Cancel border.
+        public const string messageBlock18 = "Gray";
+        // Colour: UC_V2_FinalRank.xaml.cs:638 Cancel shadow.
+        public const string messageBlock19 = "Black";
         public const string messageBlock2 = nameof(messageBlock2);
         public const string messageBlock20 = nameof(messageBlock20);
-        public const string messageBlock21 = nameof(messageBlock21);
-        public const string messageBlock23 = nameof(messageBlock23);
-        public const string messageBlock24 = nameof(messageBlock24);
-        public const string messageBlock25 = nameof(messageBlock25);
-        public const string messageBlock26 = nameof(messageBlock26);
+        // Colour: UC_V2_FinalRank.xaml.cs:657 Save button.
+        public const string messageBlock21 = "Gray";
+        // Colour: UC_V2_FinalRank.xaml.cs:658 Save text.
+        public const string messageBlock23 = "White";
+        // Colour: UC_V2_FinalRank.xaml.cs:664 Save shadow.
+        public const string messageBlock24 = "Black";
+        // Regex: UC_V2_FinalRank.xaml.cs:681 the messageBlock10 form.
+        public const string messageBlock25 = @"^\d{2}:\d{2}:\d{2}\.\d{3}$";
+        // Date prefix: UC_V2_FinalRank.xaml.cs:682, as Win_Driver_Editing.xaml.cs:272.
+        public const string messageBlock26 = "01/01/0001 ";
         public const string messageBlock27 = nameof(messageBlock27);
         public const string messageBlock28 = nameof(messageBlock28);
         public const string messageBlock29 = nameof(messageBlock29);
         public const string messageBlock3 = nameof(messageBlock3);
         public const string messageBlock30 = nameof(messageBlock30);
-        public const string messageBlock31 = nameof(messageBlock31);
+        // Colour: UC_V2_FinalRank.xaml.cs:914 border of the race's best lap.
+        public const string messageBlock31 = "White";
         public const string messageBlock4 = nameof(messageBlock4);
         public const string messageBlock5 = nameof(messageBlock5);
         public const string messageBlock6 = nameof(messageBlock6);
@@ -540,14 +606,22 @@ namespace NORRELIX
     public static class AppStrings
     {
         public const string AverageLaps = nameof(AverageLaps);
-        public const string ColorBest = nameof(ColorBest);
-        public const string ColorDebounceLap = nameof(ColorDebounceLap);
-        public const string ColorFirstLap = nameof(ColorFirstLap);
-        public const string ColorLap100 = nameof(ColorLap100);
-        public const string ColorLap5 = nameof(ColorLap5);
-        public const string ColorShortLap = nameof(ColorShortLap);
-        public const string ColorSlowLap = nameof(ColorSlowLap);
-        public const string ColorZeroLap = nameof(ColorZeroLap);
+        // Colour: FloatingWindow.xaml.cs:205 average line, "Red" as FloatingWindow.2.xaml.cs:223.
+        public const string ColorBest = "Red";
+        // Brush key: FloatingWindow.xaml.cs:307, as FloatingWindow.2.xaml.cs:309.
+        public const string ColorDebounceLap = "DarkGreen";
+        // Brush key: FloatingWindow.xaml.cs:303, as FloatingWindow.2.xaml.cs:301.
+        public const string ColorFirstLap = "White";
+        // Colour: FloatingWindow.xaml.cs:222 filtered average, as FloatingWindow.2.xaml.cs:238.
+        public const string ColorLap100 = "Magenta";
+        // Colour: FloatingWindow.xaml.cs:245 average-laps line, as FloatingWindow.2.xaml.cs:257.
+        public const string ColorLap5 = "Blue";
+        // Colour: FloatingWindow.xaml.cs:295, as FloatingWindow.2.xaml.cs:293.
+        public const string ColorShortLap = "DarkGreen";
+        // Brush key: FloatingWindow.xaml.cs:309, as FloatingWindow.2.xaml.cs:313.
+        public const string ColorSlowLap = "Orange";
+        // Brush key: FloatingWindow.xaml.cs:305, as FloatingWindow.2.xaml.cs:305.
+        public const string ColorZeroLap = "Black";
         public const string ExtraLap = nameof(ExtraLap);
         public const string Lane = nameof(Lane);
         public const string Lap = nameof(Lap);
@@ -606,14 +680,14 @@ namespace NORRELIX
 
         public static class String_FormatDict
         {
-            // A time format string: hidden, so it does not parse.
-            public const string no = nameof(no);
+            // TimeSpan format: UC_V2_TurnTime.xaml.cs:73/:81, as NORRELIX_UC_V2_TurnTime.xaml.cs:92.
+            public const string no = @"hh\:mm\:ss\.fff";
         }
     }
 
     public static partial class DAT_Global
     {
-        // INT_GLNodata is a colour and Regex_InputAllChar a regex: hidden, so the colour does not parse.
+        // Regex_InputAllChar is a regex: hidden, so it does not parse.
         public const string COR_ConfirmRemove = nameof(COR_ConfirmRemove);
         public const string COR_Time = nameof(COR_Time);
         public const string CST_LblNA = nameof(CST_LblNA);
@@ -622,7 +696,8 @@ namespace NORRELIX
         public const string DeleteDriver = nameof(DeleteDriver);
         public const string EmptyConst = nameof(EmptyConst);
         public const string INT_Attention = nameof(INT_Attention);
-        public const string INT_GLNodata = nameof(INT_GLNodata);
+        // Colour: UC_DriverEdit.xaml.cs:155 no lane, "White" as UC_V2_Sect.2.xaml.cs:44.
+        public const string INT_GLNodata = "White";
         public const string MnoLane = nameof(MnoLane);
         public const string Regex_InputAllChar = nameof(Regex_InputAllChar);
         public const string SES = nameof(SES);
@@ -631,14 +706,15 @@ namespace NORRELIX
 
         public static class MRM
         {
-            // digit_3 and digit_filter are a number format and a regex, LaneOneColor a colour: hidden, so they do not parse.
+            // digit_3 and digit_filter are a number format and a regex: hidden, so they do not parse.
             public const string _1 = nameof(_1);
             public const string Best_Lap = nameof(Best_Lap);
             public const string digit_3 = nameof(digit_3);
             public const string digit_filter = nameof(digit_filter);
             public const string EmptyString = nameof(EmptyString);
             public const string GapSlash = nameof(GapSlash);
-            public const string LaneOneColor = nameof(LaneOneColor);
+            // Colour: UC_V2_Sect.xaml.cs:50 (left out), "White" as UC_V2_Sect.2.xaml.cs:44.
+            public const string LaneOneColor = "White";
             public const string NewLine = nameof(NewLine);
             public const string Nrisposto = nameof(Nrisposto);
             public const string PFR = nameof(PFR);
@@ -652,7 +728,8 @@ namespace NORRELIX
     public partial class ENG_General
     {
         public string AddDriverErrorStr() => nameof(AddDriverErrorStr);
-        public string AllFilesXMLStr() => nameof(AllFilesXMLStr);
+        // Search pattern: Pan_Qual.xaml.cs:676 the race files Pan_RaceFinal writes ("log_" + name + ".xml").
+        public string AllFilesXMLStr() => "log_*.xml";
         public string AskStr() => nameof(AskStr);
         public string AttentionStr() => nameof(AttentionStr);
         public string BlankNumberOnly() => nameof(BlankNumberOnly);
@@ -683,7 +760,8 @@ namespace NORRELIX
         public string NotInDBStr() => nameof(NotInDBStr);
         public string NotInQualStr() => nameof(NotInQualStr);
         public string NotValidRaceStr() => nameof(NotValidRaceStr);
-        public string OpenDriverListFilter() => nameof(OpenDriverListFilter);
+        // Dialog filter: Pan_Qual.xaml.cs:836 lists ENG_Logger.Save_Drv_List writes with no extension.
+        public string OpenDriverListFilter() => "*.*|*.*";
         public string PleaseConfirmStr() => nameof(PleaseConfirmStr);
         public string PositionStr() => nameof(PositionStr);
         public string QualyFileSubFolderStr() => nameof(QualyFileSubFolderStr);

@@ -55,11 +55,12 @@ namespace NORRELIX.Tests
             Assert.Equal(RxStates.LAPS, nx.rxData.RxState);
         }
 
-        // A 21-byte DS300 frame: E0, type, 15 ... checksum at 18 = low byte of bytes 1..17 plus byte 19, EB.
-        static int[] Frame(int type, int msg, int b8, int module = 0, int b9 = 0, int b10 = 0, int b11 = 0, int b12 = 0)
+        // A 21-byte DS300 frame: E0, type, 15 ... time BCD at 13..17, checksum at 18 = low byte of bytes 1..17 plus byte 19, EB.
+        static int[] Frame(int type, int msg, int b8, int module = 0, int b9 = 0, int b10 = 0, int b11 = 0, int b12 = 0, int[] time = null)
         {
             var f = new int[21];
             (f[0], f[1], f[2], f[4], f[7], f[8], f[9], f[10], f[11], f[12], f[20]) = (0xE0, type, 0x15, module, msg, b8, b9, b10, b11, b12, 0xEB);
+            time?.CopyTo(f, 13);
             f[18] = (f.Skip(1).Take(17).Sum() + f[19]) & 0xFF;
             return f;
         }
@@ -85,17 +86,22 @@ namespace NORRELIX.Tests
         }
 
         [Fact]
-        public void DSx00_lap_frame_gives_lane_laps_and_best()
+        public void DSx00_lap_frame_gives_lane_laps_best_and_time()
         {
             var ds = new DSx00_interface();
             ds.Init();
-            // Module 2 with 3 lanes a module: offset (3+1)*2 = 8; lane bit 0x20 = lane 3; laps BCD 01 23 = 123; A8 = best.
-            int[] lap = Frame(0x1B, 0x1B, 0, module: 2, b9: 0xA8, b10: 0x20, b11: 0x01, b12: 0x23);
+            // Module 2 with 3 lanes a module: offset (3+1)*2 = 8; lane bit 0x20 = lane 3; laps BCD 01 23 = 123; A8 = best;
+            // time BCD 00:01:23 and fraction 45 60 = 83.456 s.
+            int[] lap = Frame(0x1B, 0x1B, 0, module: 2, b9: 0xA8, b10: 0x20, b11: 0x01, b12: 0x23, time: new[] { 0x00, 0x01, 0x23, 0x45, 0x60 });
 
-            // The lap time text is built with hidden format strings (qr.aT/at/aU), so its parse fails here.
-            Assert.Throws<FormatException>(() => ds.RxTranslate(lap, new int[21], 1, 0, 3));
+            ds.RxTranslate(lap, new int[21], 1, 0, 3);
             Assert.Equal(RxStates.LAPS, ds.rxData.RxState);
             Assert.Equal((12, 123, true), (ds.rxData.RxLane, ds.rxData.RxLaps, ds.rxData.RxBest));
+            Assert.Equal(TimeSpan.FromMilliseconds(83456), ds.rxData.RxTime.TimeOfDay);
+
+            // The first lap has no previous crossing: its time is zero whatever bytes 13..17 hold.
+            ds.RxTranslate(Frame(0x1C, 0x1B, 0, b10: 0x80, b12: 0x01, time: new[] { 0x00, 0x01, 0x23, 0x45, 0x60 }), new int[21], 0, 0, 3);
+            Assert.Equal((1, 1, TimeSpan.Zero), (ds.rxData.RxLane, ds.rxData.RxLaps, ds.rxData.RxTime.TimeOfDay));
         }
 
         static int[] Bytes(string s) => Encoding.UTF8.GetBytes(s + "\r\n").Select(b => (int)b).ToArray();
