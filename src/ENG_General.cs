@@ -39,7 +39,8 @@ namespace NORRELIX
             {
                 case string stringValue:
                     colorString = stringValue;
-                    baseColor = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colorString));
+                    try { baseColor = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colorString)); }
+                    catch (FormatException) { goto default; }
 
                     break;
                 case SolidColorBrush solidColorBrush:

@@ -98,8 +98,8 @@ namespace NORRELIX
 
         /// <summary>
         /// Saves the race as a DAT_Race (settings, counters and drivers from DAT_Global) in folder,
-        /// which is made if missing (the RaceStatus backup folder is). saveXML is true when the XML
-        /// is the race's only export (no workbook was made); the file is written the same way.
+        /// which is made if missing (the RaceStatus backup folder is). With saveXML the same race is
+        /// also written as xml_&lt;LogName&gt;.xml in folder, the file Pan_RaceFinal uploads.
         /// </summary>
         public void Save_Race_Status(string folder, string name, List<DAT_Driver_in_Race> drivers, bool saveXML)
         {
@@ -126,6 +126,7 @@ namespace NORRELIX
             };
             Directory.CreateDirectory(folder);
             new ENG_Serialization().SaveXML(Path.Combine(folder, name), race);
+            if (saveXML) new ENG_Serialization().SaveXML(Path.Combine(folder, "xml_" + DAT_Global.LogName + ".xml"), race);
         }
 
         /// <summary>

@@ -192,17 +192,18 @@ namespace NORRELIX
 
         /// <summary>
         /// When WebExpDate is not the zero DateTime, an .xlsm workbook is created too. The final
-        /// flag passed to Save_Race_Status is then false; otherwise it is true.
+        /// flag passed to Save_Race_Status is then true, so the upload copy is written; otherwise
+        /// it is false.
         /// </summary>
         private void Export_XML()
         {
             string outLog = "log_" + DAT_Global.LogName;
             var FileName = DAT_Global.CurrentSetting.RootDirCategory + @"/" + DAT_Global.CurrentSetting.RaceCat.Category.Replace("/", "@") + @"/" + DAT_Global.FolderRace + @"/";
-            bool saveXML = true;
+            bool saveXML = false;
             if (DAT_Global.RegData.WebExpDate != new DateTime(0))
             {
                 DAT_Global.Log.CreateExcel(FileName + outLog+ ".xlsm", LocalraceDrv);
-                saveXML = false;
+                saveXML = true;
             }
             DAT_Global.Log.Save_Race_Status(FileName, outLog + ".xml", LocalraceDrv, saveXML);
         }

@@ -334,7 +334,7 @@ public partial class UC_V2_Race_Vert : UserControl, Interfaces.UC_V2_Race_IF
     {
         Dispatcher.BeginInvoke((new Action(() =>
         {
-            _ = status == it.rr.ir();
+            Penalty.Visibility = status == it.rr.ir() ? Visibility.Visible : Visibility.Collapsed;
         })));
     }
 

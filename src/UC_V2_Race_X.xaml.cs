@@ -238,6 +238,11 @@ namespace NORRELIX
             {
                 if (status != DAT_Global.MRM.PFR)
                 {
+                    Penalty.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    Penalty.Visibility = Visibility.Hidden;
                 }
             }));
         }

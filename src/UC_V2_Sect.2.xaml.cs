@@ -31,8 +31,9 @@ namespace NORRELIX
 		public void InitDrv(DAT_Driver_in_Race drv, int lane, int MaxSectors, bool RCtrue)
 		{
 			this.LocDrv = drv;
-			this.DataContext = LocDrv;
+			// The limit comes first: binding the driver fills TB_sector, which VerifyEntry checks.
 			this.Sectors = MaxSectors;
+			this.DataContext = LocDrv;
 			// Invoke is synchronous but queued at ApplicationIdle, so it waits until
 			// higher-priority dispatcher work has run.
 			this.Dispatcher.Invoke(() =>

@@ -236,9 +236,9 @@ namespace NORRELIX
         }
         private void Manche_ExecuteAction(object sender, UC_V2_MancheGrid.DriverListEventArgs e)
         {
-            if (e.Action == "open")
+            if (e.Action == "Manager:EditDrw")
             {
-                // Toggles the car popup: a second "open" closes it.
+                // Toggles the car popup: a second edit click closes it.
                 if (CarSet.Children.Count > 0) CarSet.Children.Clear();
                 else
                 {
@@ -267,9 +267,9 @@ namespace NORRELIX
             if (regex.IsMatch(TB_Tqual.Text))
             {
                 int i = Drivs.FindIndex(x => x.ID_Driver == int.Parse(TB_ID.Text));
-                // The text is parsed as a time of day on a fixed date; only the time part is kept
-                // as milliseconds.
-                Drivs[i].Tqual = (int)(Convert.ToDateTime("01/01/0001 " + TB_Tqual.Text).TimeOfDay.TotalMilliseconds);
+                // The text is read as ENG_Logger reads a printed time; text around the matched
+                // time leaves Tqual as it was.
+                Drivs[i].Tqual = DAT_Global.Log.ConvertToMilliseconds(TB_Tqual.Text) ?? Drivs[i].Tqual;
 
                 TB_Tqual.Foreground = new SolidColorBrush(Color.FromRgb(255, 255, 255));//White
             }

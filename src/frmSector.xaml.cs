@@ -71,6 +71,8 @@ namespace NORRELIX
             {
                 this.MainGrid.Visibility = Visibility.Hidden;
                 this.RestartMenu.Visibility = Visibility.Visible;
+                // The hidden TbSectors still holds the value that OK checks.
+                this.TbSectors.Text = sectorTeam.ToString();
             }
             else
             {

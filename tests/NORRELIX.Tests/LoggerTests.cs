@@ -166,5 +166,21 @@ namespace NORRELIX.Tests
             var places = DAT_Global.General.RankOrder(race.Driver_Data, race.RaceTrack.FinishLane, 0, 0);
             Assert.Equal(new[] { (2, 26), (1, 18) }, places.Select(d => (d.ID_Driver, d.FinalRankPoints + d.ExtraPoints)));
         }
+
+        [Fact]
+        public void Results_saved_for_the_upload_leave_the_file_the_upload_sends()
+        {
+            var drivers = FinishedRace();
+            DAT_Global.LogName = "GT_race";
+            string folder = Path.Combine(TempDir(), "GT", "Round1") + "/";
+
+            // A manche status is no upload copy; the results saved with a licence are.
+            DAT_Global.Log.Save_Race_Status(folder, "GT_race-Raceend", drivers, false);
+            Assert.False(File.Exists(folder + "xml_GT_race.xml"));
+            DAT_Global.Log.Save_Race_Status(folder, "log_GT_race.xml", drivers, true);
+
+            Assert.Equal(File.ReadAllText(folder + "log_GT_race.xml"), File.ReadAllText(folder + "xml_GT_race.xml"));
+            Assert.Equal(new[] { 10, 12 }, new ENG_Serialization().LoadXML<DAT_Race>(folder + "xml_GT_race.xml").Driver_Data.Select(d => d.Total_Laps));
+        }
     }
 }

@@ -118,5 +118,19 @@ namespace NORRELIX.Tests
             // Finish lane: whoever crossed after the race time (z at 61 s) comes first.
             Assert.Equal(new[] { z, x, y }, DAT_Global.General.RankOrder(all, true, 0, 60000));
         }
+
+        [Fact]
+        public void Sectors_entered_after_the_heat_rank_drivers_level_on_laps()
+        {
+            DAT_Global.CurrentSetting.RaceTrack = new DAT_Track { LaneNumber = 2 };
+            DAT_Driver_in_Race quick = Driver(1), far = Driver(2);
+            quick.Total_Laps = far.Total_Laps = 10;
+            quick.Best_Laps[0] = new DateTime(TimeSpan.FromSeconds(4.5).Ticks);
+            far.Best_Laps[0] = new DateTime(TimeSpan.FromSeconds(4.8).Ticks);
+            // The sector entry writes the typed count to Total_Sectors: a lap part run outranks the faster best lap.
+            far.Total_Sectors = 3;
+
+            Assert.Equal(new[] { far, quick }, DAT_Global.General.RankOrder(new List<DAT_Driver_in_Race> { quick, far }, false, 0, 60000));
+        }
     }
 }
