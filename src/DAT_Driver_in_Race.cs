@@ -12,7 +12,9 @@ using System; //DateTime
 using System.Linq;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
+using NORRELIX;
 
 namespace NORRELIX
 {

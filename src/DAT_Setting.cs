@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO.Ports;
 using System.Xml.Serialization;
 
 namespace NORRELIX

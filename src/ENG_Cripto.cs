@@ -12,14 +12,10 @@ using System.Text;
 
 namespace NORRELIX
 {
-    public class ENG_Cripto
+    public partial class ENG_Cripto
     {
-        // Hidden strings: each stands for its own name.
-        private const string FirmwareSecret = nameof(FirmwareSecret);
-        private const string IvSecret = nameof(IvSecret);
-
         /// <summary>The IV of the encrypted data files.</summary>
-        public byte[] secretkey => MD5.HashData(Encoding.UTF8.GetBytes(IvSecret));
+        public byte[] secretkey => MD5.HashData(Encoding.UTF8.GetBytes(IvSecret()));
 
         /// <summary>A 256-bit AES key: the SHA-256 of the text.</summary>
         public byte[] AesKeyFromString(string text) => SHA256.HashData(Encoding.UTF8.GetBytes(text));
@@ -33,7 +29,7 @@ namespace NORRELIX
         public string DecryptFtpData(string data, string machineId)
             => Encoding.UTF8.GetString(DecryptWithIv(data, AesKeyFromString(machineId)));
 
-        public byte[] DecryptFirmwareBytes(string text) => DecryptWithIv(text, AesKeyFromString(FirmwareSecret));
+        public byte[] DecryptFirmwareBytes(string text) => DecryptWithIv(text, AesKeyFromString(FirmwareSecret()));
 
         public string ComputeHash(string password) => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
 

@@ -1,10 +1,15 @@
+using LiveChartsCore.SkiaSharpView;
+using SkiaSharp;
+using NORRELIX;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Speech.Synthesis;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Media;
+using System.Xaml;
 
 /*norrelixModule is a custom module to this program. Here all the "engine" code goes, all the core custom classes and methods
  * It's supposed to work even if no graphic interface is inserted around it, for automated stuff, or to create new ways

@@ -173,7 +173,7 @@ namespace NORRELIX
         /// </summary>
         public void PrintGrid(List<DAT_Driver_in_Race> drivers, string title)
         {
-            List<string[]> rows = new List<string[]> { new[] { "Pos", "Driver", "Car", "Time", "Heat", "Lane" } };
+            List<string[]> rows = new List<string[]> { new[] { DAT_Global.dict["STRING_position"].ToString(), DAT_Global.dict["STRING_Driver"].ToString(), "Car", "Time", DAT_Global.dict["STRING_heat"].ToString(), DAT_Global.dict["Corsia"].ToString() } };
             for (int i = 0; i < drivers.Count; i++)
                 rows.Add(new[] { (i + 1).ToString(), drivers[i].Family + " " + drivers[i].Name, drivers[i].Car, PrintDatetime(new DateTime(0).AddMilliseconds(drivers[i].Tqual)), drivers[i].Starting_Session.ToString(), (drivers[i].Starting_Lane + 1).ToString() });
             Print(title, new[] { title }, rows);
@@ -195,7 +195,7 @@ namespace NORRELIX
         private List<string[]> RankRows(List<DAT_Driver_in_Race> drivers, bool details)
         {
             int lanes = details ? DAT_Global.CurrentSetting.RaceTrack.LaneNumber : 0;
-            List<string[]> rows = new List<string[]> { new[] { "Pos", "Driver", "Car", "Laps", "Time", "Best", "Points" }.Concat(Enumerable.Range(1, lanes).Select(l => "Lane " + l)).ToArray() };
+            List<string[]> rows = new List<string[]> { new[] { DAT_Global.dict["STRING_position"].ToString(), DAT_Global.dict["STRING_Driver"].ToString(), "Car", DAT_Global.dict["STRING_Laps"].ToString(), "Time", "Best", "Points" }.Concat(Enumerable.Range(1, lanes).Select(l => DAT_Global.dict["Corsia"].ToString() + l)).ToArray() };
             for (int i = 0; i < drivers.Count; i++)
             {
                 DAT_Driver_in_Race d = drivers[i];

@@ -11,6 +11,7 @@ using System.IO;
 using System.Windows;
 using System.Xml;
 using System.Xml.Serialization;
+using System.IO.Ports;
 using System.Text;
 
 namespace NORRELIX

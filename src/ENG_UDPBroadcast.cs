@@ -4,6 +4,7 @@ using System.Net;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Threading;
+using static System.Net.Mime.MediaTypeNames;
 
 
 

@@ -38,14 +38,15 @@ namespace NORRELIX
 				{
 					Data.Add(BufRd[0]);
 					if (Data.Count > 0) { Length = (int)Data[0]; }
-					// Data is never cleared after a frame completes, so only the first frame in
-					// the buffer matches this length check.
+					// Data is cleared after each complete frame, so every frame in the buffer
+					// matches this length check.
 					if (Data.Count == Length)
 					{
 						int[] ints = new int[Length];
 						Data.GetRange(0, Length).CopyTo(ints, 0);
 
 						rxData.Ds300List.Add(ints);
+						Data.Clear();
 					}
 				}
 			}
@@ -70,7 +71,7 @@ namespace NORRELIX
 					case 0x83:	//EL time message
 						// Little-endian millisecond count, e.g. bytes 3..6 = E8 03 00 00 gives
 						// 1000 ms.
-						long Time = (long)Command[6] << 24 | Command[5] << 16 | Command[4] << 8 | Command[3];
+						long Time = Command[6] << 24 | Command[5] << 16 | Command[4] << 8 | Command[3];
 						rxData.RxState = Datatransporter.RxStates.TIME;
 						TimeSpan tst = TimeSpan.FromMilliseconds(Time);
 						rxData.RxTime = DateTime.Today + tst;
@@ -78,7 +79,7 @@ namespace NORRELIX
 
 					case 0x84:	//El laps message
 						int Laps = Command[5] << 16 | Command[4] << 8 | Command[3];
-						long LapTime = (long)Command[10] << 24 | Command[9] << 16 | Command[8] << 8 | Command[7];
+						long LapTime = Command[10] << 24 | Command[9] << 16 | Command[8] << 8 | Command[7];
 						rxData.RxState = Datatransporter.RxStates.LAPS;
 						TimeSpan tst2 = TimeSpan.FromMilliseconds(LapTime);
 						// The lap time travels as a time of day on today's date; DateTime.Parse

@@ -715,3 +715,12 @@ namespace NORRELIX.Properties
         internal static string VERSION => nameof(VERSION);
     }
 }
+
+namespace NORRELIX
+{
+    public partial class ENG_Cripto
+    {
+        private string FirmwareSecret() => nameof(FirmwareSecret);
+        private string IvSecret() => nameof(IvSecret);
+    }
+}

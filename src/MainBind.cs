@@ -3,6 +3,8 @@
  * a new empty object, and each setter raises PropertyChanged under its resource-held name.
  */
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
 
 namespace NORRELIX
 {

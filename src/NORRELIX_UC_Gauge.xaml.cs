@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using DAT_Global;
+using System.Windows;
 
 namespace NORRELIX
 {

@@ -23,6 +23,8 @@ using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
+using System.ComponentModel;
+using System.Speech;
 
 namespace NORRELIX
 {

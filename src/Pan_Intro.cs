@@ -2,9 +2,16 @@
 
 using System;
 using System.IO;
+using System.Management;
 using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using Hardware.Info;
+using MaterialDesignThemes.Wpf;
+using Ookii.Dialogs.Wpf;
 using static NORRELIX.DAT_Global;
 
 #endregion

@@ -6,6 +6,7 @@
  * the categories file at once, and closing saves it again.
  */
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;

@@ -1,13 +1,25 @@
+using LiveChartsCore.SkiaSharpView.Painting;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Forms;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.IO;
+using FluentFTP.Helpers;
+using ScottPlot.DataSources;
 using System.Windows.Input;
+using Microsoft.Win32;
+using ColorPicker;
+using System.CodeDom;
+using System.Runtime.Versioning;
+using Drawing = System.Drawing;
+using Imaging = System.Drawing.Imaging;
 
 namespace NORRELIX
 {

@@ -10,12 +10,17 @@
  * PractEng.ThisRaceHeat, where each Heat's Lane equals its list position; RotateDrivers moves them
  * between heats and ResetView writes them onto the lane controls.
  */
+using Hardware.Info;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -15,12 +15,19 @@ using static NORRELIX.ENG_System;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Security.Authentication;
 using System.Threading;
+using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Xml.Linq;
+using Windows.UI.Popups;
+using Ookii.Dialogs.Wpf;
 using NORRELIX.Interfaces;
 
 namespace NORRELIX

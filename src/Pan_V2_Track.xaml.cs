@@ -6,6 +6,8 @@
  * same trimmed, case-insensitive name exists, it is updated; otherwise the new track is appended
  * with the next ID. Save, Remove and Close each rewrite the whole file from Tracks.
  */
+using Microsoft.Win32;
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

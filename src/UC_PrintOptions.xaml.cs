@@ -5,6 +5,7 @@
  * set.
  */
 using System.ComponentModel;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 

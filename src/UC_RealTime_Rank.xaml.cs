@@ -8,12 +8,16 @@
  * `LoadData` calls. The edit button opens a modal editor on a deep copy of the driver and copies
  * only the car-setup fields back when the editor reports `ChangeDone`.
  */
+using NORRELIX.ExternalRCT;
+using NORRELIX.Page;
+using NORRELIX.Page.LiveTC;
 using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using static System.Collections.Specialized.BitVector32;
 
 
 namespace NORRELIX

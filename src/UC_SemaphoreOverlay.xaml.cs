@@ -6,8 +6,10 @@
  * showing, a mouse handler on the parent window fades the lamps whenever the pointer is over them.
  */
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 

@@ -15,6 +15,7 @@ using System.Windows.Media;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using NORRELIX;
 using static NORRELIX.DAT_Global;
 
 namespace NORRELIX

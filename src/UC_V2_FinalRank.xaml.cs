@@ -972,7 +972,7 @@ namespace NORRELIX
 
                     // Lap times go in sorted and in seconds, with the one-based lane number and
                     // the lane's palette colour, so each histogram matches its chart line and
-                    // table caption; binSeconds is 0.1 and autoScrollIndex 5.
+                    // table caption; the bins are a fixed 0.1 s wide.
                     var container = ChartUtils.CreateHistogram(
                         laneLaps: laps,
                         laneIndex: lane + 1,

@@ -7,10 +7,13 @@
  * directly, moving or swapping TheDriver objects between this and sibling heats found in the
  * enclosing WrapPanel, while IsReadOnly blocks header drags and heat-to-heat drops.
  */
+using Hardware.Info;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Data;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

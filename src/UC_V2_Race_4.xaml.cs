@@ -11,11 +11,13 @@
 using DRV = NORRELIX;
 using NORRELIX.Interfaces;
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 
 namespace NORRELIX
 {

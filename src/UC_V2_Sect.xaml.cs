@@ -5,6 +5,7 @@
  * exceeds Sectors, it is reset to MRM._1 with a warning. Sectors stays 0 until InitDrv runs, so
  * before then any positive entry is reset.
  */
+using NORRELIX.Interfaces;
 using System;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -13,6 +14,7 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Controls.Primitives;
 
 namespace NORRELIX
 {

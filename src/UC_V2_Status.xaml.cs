@@ -5,8 +5,12 @@
  * decides which label gets which reading. When that difference comes within 0.4 s of Alert, a
  * background thread passes Alert and a translated notification text to DAT_Global.General.Syntet.
  */
+using ENG_System;
+using NORRELIX;
 using System;
 using System.Threading;
+using System.Web;
+using System.Windows;
 using System.Windows.Controls;
 
 namespace NORRELIX

@@ -7,6 +7,7 @@
  */
 using System;
 using System.Text.RegularExpressions;
+using System.Web;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

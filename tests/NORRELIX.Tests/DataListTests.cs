@@ -1,4 +1,4 @@
-// Drivers, teams, cars and settings: the screens' save handlers and the start's loaders (Init_*, Get_Init_Settings) show a WPF MessageBox, so each list goes through the SaveXML and LoadXML calls they make; tracks and categories round trips are in SlipTests.
+// Drivers, teams, cars and settings: the screens' save handlers and the start's loaders (Init_*, Get_Init_Settings) show a WPF MessageBox, so each list goes through the SaveXML and LoadXML calls they make; the categories round trip is in SlipTests.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// The heat building that Pan_V2_Start starts (issue 6): PrepareHeat for each session of a new race and
+// The heat building that Pan_V2_Start starts: PrepareHeat for each session of a new race and
 // PrepareReload for a race status saved by the race panel. The panel itself is a WPF control; the tests
 // pass what it passes (the track's lane count and rotation, the drivers numbered by session and lane).
 using System.Collections.Generic;

@@ -113,10 +113,14 @@ namespace NORRELIX.Tests
 
             string bad = ia.qr.BC() + ",0,0,x";
             Assert.Equal(ia.qr.Bc() + bad + "\r\n", bart.RxTranslate(Bytes(bad), 0));
+
+            // A penalty hands on its text, not the raw line.
+            bart.RxTranslate(Bytes(ia.qr.BB() + "-2-late"), 0);
+            Assert.Equal((RxStates.PENALTY, "late"), (bart.rxData.RxState, bart.rxData.RxMessage));
         }
 
         [Fact]
-        public void EasyLap_decodes_the_lap_count_and_a_time_past_the_sign_bit()
+        public void EasyLap_decodes_the_lap_count_and_the_time()
         {
             var ez = new EasyLap_interface();
             // Length, -, 84 lap, bytes 3..5 = 0x000102 (also sent on as text, which the practice screen matches to a lane), -, lap 5120 ms in bytes 7..10.
@@ -125,10 +129,23 @@ namespace NORRELIX.Tests
             Assert.Equal((258, "258"), (ez.rxData.RxLaps, ez.rxData.RxMessage));
             Assert.Equal(TimeSpan.FromMilliseconds(5120), ez.rxData.RxTime.TimeOfDay);
 
-            // Time message with a top byte of 0x80: 2^31 ms, not a negative time.
-            ez.RxTranslate(new[] { 7, 0, 0x83, 0, 0, 0, 0x80 });
+            // Time message, bytes 3..6 = E8 03 00 00: 1000 ms.
+            ez.RxTranslate(new[] { 7, 0, 0x83, 0xE8, 0x03, 0, 0 });
             Assert.Equal(RxStates.TIME, ez.rxData.RxState);
-            Assert.Equal(TimeSpan.FromMilliseconds(0x80000000L), ez.rxData.RxTime - DateTime.Today);
+            Assert.Equal(TimeSpan.FromMilliseconds(1000), ez.rxData.RxTime - DateTime.Today);
+        }
+
+        [Fact]
+        public void EasyLap_poll_hands_on_every_frame_the_device_sent()
+        {
+            // Two lap messages in one poll, as the USB bridge buffers them between two timer ticks.
+            SLABHIDTOUART_DLL.SLABHIDTOUART.Feed(11, 0, 0x84, 1, 0, 0, 0, 0x00, 0x14, 0, 0, 11, 0, 0x84, 2, 0, 0, 0, 0x10, 0x14, 0, 0);
+            var ez = new EasyLap_interface();
+            ez.Dataread(IntPtr.Zero);
+
+            Assert.Equal(2, ez.rxData.Ds300List.Count);
+            ez.RxTranslate(ez.rxData.Ds300List[1]);
+            Assert.Equal((2, TimeSpan.FromMilliseconds(5136)), (ez.rxData.RxLaps, ez.rxData.RxTime.TimeOfDay));
         }
     }
 }

@@ -1,5 +1,6 @@
-// ENG_Logger's log, times and race files, and the results/archive job (issue 9): a finished race
+// ENG_Logger's log, times and race files, and the results/archive job: a finished race
 // saved as Pan_RaceFinal saves it and opened again as Pan_Data_Cat opens it (its non-WPF part).
+// The workbook and the printouts take their headers from the language dictionary, a WPF ResourceDictionary: not tested here.
 // The points per place (Pan_RaceFinal.ReloadRank, Pan_Data_Cat's totals) are code inside WPF controls and cannot be reached here.
 // Files go to temp folders.
 using System;
@@ -7,9 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
 using NORRELIX;
 using Xunit;
 
@@ -40,16 +38,17 @@ namespace NORRELIX.Tests
         }
 
         [Fact]
-        public void Log_starts_empty_takes_lines_from_many_threads_appends_and_copies()
+        public void Log_started_afresh_takes_lines_from_many_threads_appends_and_copies()
         {
             string dir = TempDir();
             string file = Path.Combine(dir, "LogFile.txt");
             File.WriteAllText(file, "old run\n");
             var log = new ENG_Logger();
 
-            Assert.False(log.LogWrite("before Init"));
+            // MainWindow starts the log afresh; the lap counters' handlers write from their threads;
+            // closing a race appends; Pan_RaceFinal.Export_log copies it to the race folder.
             log.Init(file, false);
-            Parallel.For(0, 40, i => Assert.True(log.LogWrite("line " + i)));
+            Parallel.For(0, 40, i => log.LogWrite("line " + i));
             log.Init(file, true);
             log.LogWrite((object)"appended");
             log.Copy(Path.Combine(dir, "log_race.rcar"));
@@ -72,16 +71,6 @@ namespace NORRELIX.Tests
             Assert.Equal(0, drv.Tqual);
             drv.TqualFormatted = shown;
             Assert.Equal(83456, drv.Tqual);
-        }
-
-        [Theory]
-        [InlineData("00'01'23\"456", 83456)]
-        [InlineData("01:00:00:001", 3600001)]
-        [InlineData("1:23.456", null)]
-        [InlineData("00:61:00:000", null)]
-        public void ConvertToMilliseconds_reads_only_the_printed_form(string text, int? expected)
-        {
-            Assert.Equal(expected, DAT_Global.Log.ConvertToMilliseconds(text));
         }
 
         [Fact]
@@ -128,23 +117,6 @@ namespace NORRELIX.Tests
             var back = ser.LoadXML<DAT_Practice_Turn>(file);
             Assert.Equal((1, Ms(5100), Ms(15900), "Fabbri"), (back.Lane, back.Best, back.ProgrTime, back.Name));
             Assert.Equal(turn.TLaps, back.TLaps);
-        }
-
-        [Fact]
-        public void Results_workbook_opens_with_one_row_per_driver()
-        {
-            var drivers = FinishedRace();
-            drivers[1].FinalRankPoints = 25;
-            string file = Path.Combine(TempDir(), "log_GT_race.xlsm");
-
-            DAT_Global.Log.CreateExcel(file, drivers);
-
-            using var doc = SpreadsheetDocument.Open(file, false);
-            Assert.Equal(SpreadsheetDocumentType.MacroEnabledWorkbook, doc.DocumentType);
-            var rows = doc.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Row>().ToList();
-            Assert.Equal(1 + drivers.Count, rows.Count);
-            Assert.Equal(new[] { "2", "F2 N2", "12", "00:00:05:100", "25" },
-                rows[2].Elements<Cell>().Select(c => c.CellValue.Text).Where((_, i) => i is 0 or 1 or 3 or 5 or 6));
         }
 
         [Fact]

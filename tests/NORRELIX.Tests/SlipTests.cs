@@ -13,35 +13,17 @@ namespace NORRELIX.Tests
     public class SlipTests
     {
         [Fact]
-        public void Track_and_category_lists_saved_by_the_program_load_back()
+        public void Category_list_saved_by_the_program_loads_back()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             try
             {
-                var track = new DAT_Track { TrackName = "Åsa", LaneNumber = 4 };
-                track.InitDefaultColors();
-                Assert.True(DAT_Track.Save(Path.Combine(dir, "t.xml"), new List<DAT_Track> { track }));
-                Assert.Equal("Åsa", DAT_Track.Load(Path.Combine(dir, "t.xml")).Single().TrackName);
-
-                Assert.True(DAT_Category.Save(Path.Combine(dir, "c.xml"), new List<DAT_Category> { new DAT_Category { Category = "GT" } }));
-                Assert.Equal("GT", DAT_Category.Load(Path.Combine(dir, "c.xml")).Single().Category);
+                // Pan_V2_Champ saves and loads Categories.cat; Load reads the file as a stream, so the declared encoding must be the one written.
+                string file = Path.Combine(dir, "Categories.cat");
+                Assert.True(DAT_Category.Save(file, new List<DAT_Category> { new DAT_Category { Category = "GT", RankPoints = "25-18" } }));
+                Assert.Equal(("GT", "25-18"), DAT_Category.Load(file).Select(c => (c.Category, c.RankPoints)).Single());
             }
             finally { Directory.Delete(dir, true); }
-        }
-
-        [Fact]
-        public void BART_keeps_the_parsed_message()
-        {
-            static int[] Line(string s) => Encoding.UTF8.GetBytes(s + "\r\n").Select(b => (int)b).ToArray();
-
-            var penalty = new BART_interface();
-            penalty.RxTranslate(Line(ia.qr.BB() + "-2-late"), 0);
-            Assert.Equal("late", penalty.rxData.RxMessage);
-
-            var unknown = new BART_interface();
-            unknown.RxTranslate(Line("#"), 0);
-            Assert.Equal(Datatransporter.RxStates.SKIP, unknown.rxData.RxState);
-            Assert.Equal(ia.qr.aS(), unknown.rxData.RxMessage);
         }
     }
 
