@@ -103,8 +103,9 @@ namespace NORRELIX
 
 
         /// <summary>
-        /// The XmlWriter writes into a MemoryStream, so the declaration names the Encoding setting
-        /// (UTF-8); the result passes through one Replace before SaveXML writes it as UTF-8.
+        /// Because the XmlWriter writes into a StringWriter, the Encoding setting does not choose
+        /// the text's encoding; the result passes through one Replace before SaveXML writes it as
+        /// UTF-8.
         /// </summary>
         public string SerializeToXml<T>(T obj)
         {
@@ -118,11 +119,11 @@ namespace NORRELIX
                 OmitXmlDeclaration = false
             };
 
-            using (MemoryStream ms = new MemoryStream())
-            using (XmlWriter xw = XmlWriter.Create(ms, settings))
+            using (StringWriter sw = new StringWriter())
+            using (XmlWriter xw = XmlWriter.Create(sw, settings))
             {
                 serializer.Serialize(xw, obj!);
-                return Encoding.UTF8.GetString(ms.ToArray()).Replace(it.rr.bq(),it.rr.bR());
+                return sw.ToString().Replace(it.rr.bq(),it.rr.bR());
             }
         }
 

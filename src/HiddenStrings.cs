@@ -9,30 +9,39 @@ namespace it
     {
         public static string @do() => nameof(@do);
         public static string @if() => nameof(@if);
-        public static string ae() => nameof(ae);
-        public static string aF() => nameof(aF);
-        public static string aG() => nameof(aG);
+        // The club logo folder that MainWindow reads (Pan_Sett).
+        public static string ae() => "Logos\\";
+        // The settings file that ENG_Initialization.Get_Init_Settings reads (Pan_Sett saves it).
+        public static string aF() => "Setting.xml";
+        // The track file that Pan_V2_Track saves and loads (Pan_Sett reads it).
+        public static string aG() => "/_TRACK_DAT.dat";
         public static string ah() => nameof(ah);
-        public static string ai() => nameof(ai);
+        // The club logo folder that MainWindow reads (Pan_Sett).
+        public static string ai() => "Logos\\";
         public static string aj() => nameof(aj);
         public static string Bc() => nameof(Bc);
         public static string bg() => nameof(bg);
         public static string bH() => nameof(bH);
         public static string bI() => nameof(bI);
         public static string BL() => nameof(BL);
-        public static string Bl() => nameof(Bl);
+        // The licence file that ENG_License.CheckLicense reads (Pan_Sett copies to it).
+        public static string Bl() => "License.tmp";
         public static string bn() => nameof(bn);
         public static string bO() => nameof(bO);
         public static string bo() => nameof(bo);
         public static string bP() => nameof(bP);
         public static string bp() => nameof(bp);
-        public static string bQ() => nameof(bQ);
-        public static string bq() => nameof(bq);
-        public static string bR() => nameof(bR);
+        // The XmlWriter indentation, its default (ENG_Serialization.SerializeToXml).
+        public static string bQ() => "  ";
+        // The encoding that the StringWriter declares (ENG_Serialization.SerializeToXml).
+        public static string bq() => "utf-16";
+        // The encoding that SaveXML writes (ENG_Serialization.SerializeToXml).
+        public static string bR() => "utf-8";
         public static string br() => nameof(br);
         public static string bS() => nameof(bS);
         public static string bs() => nameof(bs);
-        public static string bT() => nameof(bT);
+        // The interface name that Pan_V2_Race compares (Pan_Sett stores it).
+        public static string bT() => "DSx00-USB Dragster";
         public static string bt() => nameof(bt);
         public static string bU() => nameof(bU);
         public static string bu() => nameof(bu);
@@ -43,8 +52,10 @@ namespace it
         public static string bw() => nameof(bw);
         public static string bX() => nameof(bX);
         public static string bx() => nameof(bx);
-        public static string BY() => nameof(BY);
-        public static string By() => nameof(By);
+        // The path separator that Pan_RaceFinal builds the race folder with (Pan_Data_Cat).
+        public static string BY() => "/";
+        // Its replacement in Pan_RaceFinal's category folder (Pan_Data_Cat).
+        public static string By() => "@";
         public static string bY() => nameof(bY);
         public static string by() => nameof(by);
         public static string bZ() => nameof(bZ);
@@ -54,7 +65,8 @@ namespace it
         public static string ca() => nameof(ca);
         public static string CB() => nameof(CB);
         public static string Cb() => nameof(Cb);
-        public static string cB() => nameof(cB);
+        // The separator that Pan_Intro and Pan_Sett split users-file lines on.
+        public static string cB() => ":";
         public static string cb() => nameof(cb);
         public static string CC() => nameof(CC);
         public static string Cc() => nameof(Cc);
@@ -84,8 +96,10 @@ namespace it
         public static string Ci() => nameof(Ci);
         public static string cI() => nameof(cI);
         public static string ci() => nameof(ci);
-        public static string CJ() => nameof(CJ);
-        public static string Cj() => nameof(Cj);
+        // Cj + CJ start every NORRELIX line (ENG_System AUX framing); the prefixes, left as names, share only the empty start.
+        public static string CJ() => "";
+        // See CJ (ENG_System AUX framing, which prefixes the line from CJ on with Cj).
+        public static string Cj() => "";
         public static string cJ() => nameof(cJ);
         public static string cj() => nameof(cj);
         // A Bluetooth service GUID (ENG_System): hidden, so it does not parse.
@@ -106,8 +120,10 @@ namespace it
         public static string Ct() => nameof(Ct);
         public static string CU() => nameof(CU);
         public static string Cu() => nameof(Cu);
-        public static string cU() => nameof(cU);
-        public static string cu() => nameof(cu);
+        // The club logo pattern that MainWindow searches (Pan_Sett).
+        public static string cU() => "ASDLogo.*";
+        // The club logo path that MainWindow loads (Pan_Sett writes it).
+        public static string cu() => @"Logos\ASDLogo";
         public static string Cv() => nameof(Cv);
         public static string cV() => nameof(cV);
         public static string CW() => nameof(CW);
@@ -122,7 +138,8 @@ namespace it
         public static string da() => nameof(da);
         public static string Db() => nameof(Db);
         public static string dB() => nameof(dB);
-        public static string DE() => nameof(DE);
+        // The car list that ENG_Initialization.Init_Cars reads (Pan_Car, UC_CarPopup).
+        public static string DE() => "CarList.xml";
         public static string De() => nameof(De);
         public static string DF() => nameof(DF);
         public static string Df() => nameof(Df);
@@ -131,20 +148,23 @@ namespace it
         public static string Dh() => nameof(Dh);
         public static string DI() => nameof(DI);
         public static string Di() => nameof(Di);
-        public static string DJ() => nameof(DJ);
+        // The race files that Pan_RaceFinal writes as "log_" + name + ".xml" (Pan_Data_Cat searches them).
+        public static string DJ() => "log_*.xml";
         public static string Dj() => nameof(Dj);
         public static string DK() => nameof(DK);
         public static string Dk() => nameof(Dk);
         public static string DL() => nameof(DL);
         public static string Dl() => nameof(Dl);
         public static string dL() => nameof(dL);
-        public static string DM() => nameof(DM);
+        // The file-name date of LogName that Pan_V2_Start sets (Pan_Data_Cat).
+        public static string DM() => "yyyyMMdd_HHmm";
         public static string Dm() => nameof(Dm);
         public static string DN() => nameof(DN);
         public static string Dn() => nameof(Dn);
         public static string dn() => nameof(dn);
         public static string dO() => nameof(dO);
-        public static string dP() => nameof(dP);
+        // The text WPF gives PreviewTextInput for Enter (UC_CarPopup).
+        public static string dP() => "\r";
         public static string dp() => nameof(dp);
         public static string dR() => nameof(dR);
         public static string Ea() => nameof(Ea);
@@ -163,7 +183,8 @@ namespace it
         public static string ed() => nameof(ed);
         public static string EE() => nameof(EE);
         public static string Ee() => nameof(Ee);
-        public static string eE() => nameof(eE);
+        // The Windows program that opens a folder (Pan_Sett Process.Start).
+        public static string eE() => "explorer.exe";
         public static string ee() => nameof(ee);
         public static string EF() => nameof(EF);
         public static string Ef() => nameof(Ef);
@@ -218,7 +239,8 @@ namespace it
         public static string ey() => nameof(ey);
         public static string eZ() => nameof(eZ);
         public static string ez() => nameof(ez);
-        public static string F() => nameof(F);
+        // The line end that ENG_System.GetCompleteLines consumes (one char, '\r' trimmed) and LoadXML's header end.
+        public static string F() => "\n";
         public static string Fa() => nameof(Fa);
         public static string FB() => nameof(FB);
         public static string FJ() => nameof(FJ);
@@ -250,7 +272,8 @@ namespace it
         public static string GZ() => nameof(GZ);
         public static string Gz() => nameof(Gz);
         public static string H() => nameof(H);
-        public static string h() => nameof(h);
+        // The empty text that ENG_System seeds its buffers with and Pan_Car clears its search boxes to.
+        public static string h() => "";
         public static string Ha() => nameof(Ha);
         public static string HB() => nameof(HB);
         public static string Hb() => nameof(Hb);
@@ -317,12 +340,15 @@ namespace it
         public static string ir() => nameof(ir);
         public static string IS() => nameof(IS);
         public static string k() => nameof(k);
-        public static string l() => nameof(l);
+        // The rotation separator that Pan_V2_Pract parses, also the no-port marker (ENG_System.InitCom) and placeholder.
+        public static string l() => "-";
         public static string M() => nameof(M);
         public static string O() => nameof(O);
         public static string Q() => nameof(Q);
-        public static string u() => nameof(u);
-        public static string V() => nameof(V);
+        // The interface name that Pan_V2_Race compares (Pan_Sett stores it).
+        public static string u() => "NORRELIX RF Master";
+        // The character that Pan_RaceFinal replaces in the category folder (Pan_Data_Cat).
+        public static string V() => "/";
     }
 }
 
@@ -331,7 +357,8 @@ namespace ia
     public static class qr
     {
         public static string @as() => nameof(@as);
-        public static string @do() => nameof(@do);
+        // The login button's name in Pan_Intro.xaml.
+        public static string @do() => "BTN_Go";
         public static string al() => nameof(al);
         public static string aO() => nameof(aO);
         public static string ao() => nameof(ao);
@@ -368,7 +395,8 @@ namespace ia
         public static string BE() => nameof(BE);
         public static string Be() => nameof(Be);
         public static string Bh() => nameof(Bh);
-        public static string Bl() => nameof(Bl);
+        // The driver list that ENG_Initialization.Init_Drivers reads (Pan_V2_DriversTeams).
+        public static string Bl() => "DriverList.xml";
         public static string bN() => nameof(bN);
         public static string bT() => nameof(bT);
         public static string bz() => nameof(bz);
@@ -383,7 +411,8 @@ namespace ia
         public static string CK() => nameof(CK);
         public static string Ck() => nameof(Ck);
         public static string CL() => nameof(CL);
-        public static string Cl() => nameof(Cl);
+        // The team list that ENG_Initialization.Init_Teams reads (Pan_V2_DriversTeams).
+        public static string Cl() => "TeamList.xml";
         public static string CM() => nameof(CM);
         public static string Cm() => nameof(Cm);
         public static string CN() => nameof(CN);
@@ -394,11 +423,14 @@ namespace ia
         public static string dn() => nameof(dn);
         // A colour (Pan_Intro background, through ChangeColor): hidden, so it does not parse.
         public static string dO() => nameof(dO);
-        public static string dP() => nameof(dP);
-        public static string dp() => nameof(dp);
+        // The Slot button's name in Pan_Intro.xaml.
+        public static string dP() => "BTN_Enter";
+        // The RC button's name in Pan_Intro.xaml.
+        public static string dp() => "BTN_Enter_RC";
         public static string dQ() => nameof(dQ);
         public static string dq() => nameof(dq);
-        public static string dR() => nameof(dR);
+        // The users file that Pan_Sett writes (Pan_Intro reads it at login).
+        public static string dR() => it.rr.ah();
         public static string dr() => nameof(dr);
         public static string dS() => nameof(dS);
         public static string ds() => nameof(ds);
@@ -419,13 +451,16 @@ namespace ia
         public static string i() => nameof(i);
         public static string J() => nameof(J);
         public static string j() => nameof(j);
-        public static string K() => nameof(K);
+        // The driver list that ENG_Initialization.Init_Drivers reads (ENG_General).
+        public static string K() => "DriverList.xml";
         public static string k() => nameof(k);
         public static string L() => nameof(L);
         public static string l() => nameof(l);
-        public static string M() => nameof(M);
+        // The separator that ENG_Initialization writes into voice names (ENG_General.Syntet).
+        public static string M() => " - ";
         public static string m() => nameof(m);
-        public static string N() => nameof(N);
+        // The rotation separator that Pan_V2_Track and Pan_V2_Pract parse (ENG_General.GenerateSequence).
+        public static string N() => "-";
     }
 }
 
@@ -477,15 +512,18 @@ namespace NORRELIX
 
     public static class SR
     {
-        public const string DE = nameof(DE);
+        // The car list that ENG_Initialization.Init_Cars reads (Update_Car).
+        public const string DE = "CarList.xml";
         public const string De = nameof(De);
         public const string dR = nameof(dR);
         public const string dy = nameof(dy);
         public const string er = nameof(er);
-        public const string F = nameof(F);
+        // The new line that Update_Car's TB_T (AcceptsReturn) gets for Enter.
+        public const string F = "\r\n";
         public const string gZ = nameof(gZ);
         public const string H = nameof(H);
-        public const string h = nameof(h);
+        // The empty text that Update_Car puts in place of the new line.
+        public const string h = "";
         public const string V = nameof(V);
     }
 
@@ -582,9 +620,12 @@ namespace NORRELIX
     public static class NORRELIXConst
     {
         public const string CMDcharGetLog = nameof(CMDcharGetLog);
-        public const string InterfAuxCan = nameof(InterfAuxCan);
-        public const string InterfCan = nameof(InterfCan);
-        public const string InterfChr = nameof(InterfChr);
+        // The auxiliary interface name that Pan_Sett stores (Pan_Home asks it for GetAuxCfg).
+        public static readonly string InterfAuxCan = it.rr.bS();
+        // The NORRELIX interface name that Pan_Sett stores (Pan_Home asks it for GetHwCfg).
+        public static readonly string InterfCan = it.rr.u();
+        // The DSx00 interface name that Pan_Sett stores: the serial one giving GO/END/ABORT and no CFG (Pan_Home).
+        public static readonly string InterfChr = it.rr.bT();
         public const string SRSHW = nameof(SRSHW);
     }
 
@@ -660,12 +701,14 @@ namespace NORRELIX
         public string BlueLight() => nameof(BlueLight);
         public string CalculateFinalStr() => nameof(CalculateFinalStr);
         public string CarChangedStr() => nameof(CarChangedStr);
-        public string CarXMLFile() => nameof(CarXMLFile);
+        // The car list that ENG_Initialization.Init_Cars reads (Pan_Qual).
+        public string CarXMLFile() => "CarList.xml";
         public string CleanName() => nameof(CleanName);
         public string DbChangedStr() => nameof(DbChangedStr);
         public string DriverAlreadyRaceStr() => nameof(DriverAlreadyRaceStr);
         public string DriverStr() => nameof(DriverStr);
-        public string DriverXMLFile() => nameof(DriverXMLFile);
+        // The driver list that ENG_Initialization.Init_Drivers reads (Pan_Qual).
+        public string DriverXMLFile() => "DriverList.xml";
         public string ErrorInDriverListStr() => nameof(ErrorInDriverListStr);
         public string ErrorStr() => nameof(ErrorStr);
         public string ID() => nameof(ID);
@@ -711,7 +754,8 @@ namespace NORRELIX.Properties
         internal static string NO_ASD => nameof(NO_ASD);
         internal static string NO_DATA => nameof(NO_DATA);
         internal static string OFF => nameof(OFF);
-        internal static string STR_NONE => nameof(STR_NONE);
+        // The no-port marker that ENG_System.InitCom skips (DAT_Setting.Init).
+        internal static string STR_NONE => it.rr.l();
         internal static string VERSION => nameof(VERSION);
     }
 }

@@ -57,8 +57,8 @@ namespace NORRELIX
             }
             else
             {
-                // A saved port that is no longer present falls back to the leading empty entry,
-                // and the selection handler then stores "" in COM_LIST.
+                // A saved port that is no longer present falls back to the leading no-port entry,
+                // and the selection handler then stores it.rr.l() in COM_LIST.
                 CBX_COM_Port.SelectedIndex = 0;
             }
             TB_LANE.Text = DAT_Global.CurrentSetting.ModuleLanes[index].ToString();
@@ -82,8 +82,9 @@ namespace NORRELIX
         private void CB_Com_drop(object sender, EventArgs e)
         {            
             List<string> ports = new List<string>();
-            // The empty first entry stands for no port and is the fallback selection in Init.
-            ports.Add("");
+            // The first entry, the it.rr.l() marker that InitCom skips, stands for no port and is the
+            // fallback selection in Init.
+            ports.Add(it.rr.l());
             ports.AddRange(System.IO.Ports.SerialPort.GetPortNames());         
 
             CBX_COM_Port.ItemsSource = ports;

@@ -51,6 +51,29 @@ namespace NORRELIX.Tests
             finally { Directory.Delete(dir, true); }
         }
 
+        [Fact]
+        public void An_empty_driver_list_and_a_practice_turn_saved_by_the_program_load_back()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName + Path.DirectorySeparatorChar;
+            var ser = new ENG_Serialization();
+            try
+            {
+                // Pan_V2_DriversTeams.SaveEntry after the last driver is removed; Init_Drivers reads the list at the next start.
+                ser.SaveXML(Path.Combine(dir, ia.qr.Bl()), new List<DAT_Driver>());
+                Assert.Empty(ser.LoadXML<List<DAT_Driver>>(dir + "DriverList.xml"));
+
+                // ENG_Logger.Save_Pract_Lane; Pan_Data_Cat opens the .XMLP file.
+                var lap = new DateTime(TimeSpan.FromMilliseconds(5120).Ticks);
+                string file = Path.Combine(dir, "Rossi_20250101_120000.XMLP");
+                ser.SaveXML(file, new DAT_Practice_Turn { Lane = 1, Best = lap, AveBest = lap, ProgrTime = lap, Tag = it.rr.h(), TLaps = new List<DateTime> { lap, lap }, Name = "Rossi" });
+                var turn = ser.LoadXML<DAT_Practice_Turn>(file);
+                Assert.Equal((1, lap, 2, "Rossi"), (turn.Lane, turn.Best, turn.TLaps.Count, turn.Name));
+                // Written as UTF-8, and its declaration says so.
+                Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>", File.ReadAllText(file));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
         [Theory]
         [InlineData(new[] { "White", "White", "Red", "Blue", "Green" }, 2, new[] { "Red", "Blue", "Green" })]
         [InlineData(new[] { "Red" }, 2, new[] { "Red", "White", "White" })]

@@ -1,7 +1,11 @@
-// Lap counters: ENG_System's framing (GetCompleteLines, ProcessDsAndAuxBytes) is private and reached only from the SerialPort DataReceived handler, which needs an open port that InitCom finds in GetPortNames: not tested here.
+// Lap counters: ENG_System's line framing is private and reached only from the SerialPort DataReceived handler that InitCom joins; GetPortNames lists no pseudo-terminal, so the framing test opens one and joins the handler as InitCom does.
 using System;
+using System.Collections.Concurrent;
+using System.IO.Ports;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using NORRELIX;
 using Xunit;
 using static NORRELIX.Datatransporter;
@@ -43,6 +47,59 @@ namespace NORRELIX.Tests
             Assert.Equal(state, nx.rxData.RxState);
             if (state == RxStates.PENALTY) Assert.Equal((6, "late"), (nx.rxData.RxLane, nx.rxData.RxMessage));
             if (state == RxStates.TIME) Assert.Equal(TimeSpan.FromSeconds(90), nx.rxData.RxTime.TimeOfDay);
+        }
+
+        // libc's pseudo-terminal calls.
+        [DllImport("libc")] static extern int posix_openpt(int flags);
+        [DllImport("libc")] static extern int grantpt(int fd);
+        [DllImport("libc")] static extern int unlockpt(int fd);
+        [DllImport("libc")] static extern int ptsname_r(int fd, byte[] buf, nint len);
+        [DllImport("libc")] static extern nint write(int fd, byte[] buf, nint count);
+        [DllImport("libc")] static extern int close(int fd);
+
+        [Fact]
+        public void NORRELIX_lines_that_arrive_split_over_writes_are_cut_at_their_line_ends()
+        {
+            // Windows has no pseudo-terminal that a SerialPort can open.
+            if (!OperatingSystem.IsLinux()) return;
+            // The counter's end of a pseudo-terminal (O_RDWR | O_NOCTTY); the program opens the other end as its port.
+            int counter = posix_openpt(2 | 0x100);
+            var name = new byte[128];
+            Assert.True(counter >= 0 && grantpt(counter) == 0 && unlockpt(counter) == 0 && ptsname_r(counter, name, name.Length) == 0);
+            string pty = Encoding.ASCII.GetString(name).TrimEnd('\0');
+            void Send(string s) { var b = Encoding.ASCII.GetBytes(s); Assert.Equal(b.Length, (int)write(counter, b, b.Length)); }
+
+            DAT_Global.CurrentSetting = new DAT_Setting();
+            DAT_Global.CurrentSetting.Init();
+            DAT_Global.CurrentSetting.SelectedHwInterface = it.rr.u();
+            DAT_Global.CurrentSetting.COM_LIST[0] = pty;
+            DAT_Global.CurrentSetting.ModuleLanes[0] = 1;
+            var sys = new ENG_System();
+            sys.SysInit();
+            var got = new BlockingCollection<Datatransporter>();
+            sys.DataReady += (s, e) => got.Add(e.RxData);
+            SerialPort port = sys.GlobalCOM[0];
+            port.PortName = pty;
+            try
+            {
+                port.Open();
+                // InitCom's join: DataReceived += GlobalDataR.
+                port.DataReceived += (SerialDataReceivedEventHandler)Delegate.CreateDelegate(typeof(SerialDataReceivedEventHandler), sys, "GlobalDataR");
+
+                Send(it.rr.cd() + "2;5;");
+                Thread.Sleep(300);
+                Send(it.rr.cE() + ";00:00:05.120\r\n" + it.rr.cc());
+                Thread.Sleep(300);
+                Send("\r\n");
+
+                Assert.True(got.TryTake(out var lap, 5000));
+                Assert.Equal((RxStates.LAPS, 2, 5, true), (lap.RxState, lap.RxLane, lap.RxLaps, lap.RxBest));
+                Assert.Equal(TimeSpan.FromMilliseconds(5120), lap.RxTime.TimeOfDay);
+                Assert.True(got.TryTake(out var go, 5000));
+                Assert.Equal(RxStates.GO, go.RxState);
+                Assert.False(got.TryTake(out _, 300));
+            }
+            finally { port.Close(); close(counter); }
         }
 
         [Fact]
