@@ -1,8 +1,9 @@
 // Stands for the program's hidden strings: the string tables that the code calls (it.rr, ia.qr, RR,
 // SR, uC_finalRank, Strings, AppStrings, Keys, NORRELIXConst, LangResources,
 // DAT_Global_Translator_Enums and the *Str() and constant members that no class declared). Their
-// text is not in this tree; each member returns its own name. A member whose value must parse
-// (a format string, a regex, a colour, a number) is marked so below: its call stays as it is.
+// text is not in this tree; each member returns its own name, but for a value that data, a file or
+// a control needs in a form (a format, colour, separator, file name, key): the comment above such a
+// member names the caller that fixes it.
 namespace it
 {
     public static class rr
@@ -273,12 +274,6 @@ namespace it
         public static string fy() => nameof(fy);
         public static string fZ() => nameof(fZ);
         public static string Gb() => nameof(Gb);
-        public static string gE() => nameof(gE);
-        public static string ge() => nameof(ge);
-        public static string gF() => nameof(gF);
-        public static string gf() => nameof(gf);
-        public static string gG() => nameof(gG);
-        public static string gg() => nameof(gg);
         public static string gi() => nameof(gi);
         public static string gj() => nameof(gj);
         public static string gm() => nameof(gm);
@@ -378,7 +373,8 @@ namespace it
         public static string iM() => nameof(iM);
         public static string im() => nameof(im);
         public static string Ir() => nameof(Ir);
-        public static string ir() => nameof(ir);
+        // UC_V2_Race_Vert.xaml.cs PenaltyFlag: the text UC_V2_Race_4.xaml.cs:444 shows the flag for.
+        public static string ir() => "true";
         public static string IS() => nameof(IS);
         // Number format "0": ChartUtils.cs:190 Y-axis counts; also Pan_Car Format_date's pad, the zero of UC_V2_Pract/Win_WarmUp, Pan_Sett's off flag.
         public static string k() => "0";
@@ -507,7 +503,8 @@ namespace ia
         public static string K() => "DriverList.xml";
         public static string k() => nameof(k);
         public static string L() => nameof(L);
-        public static string l() => nameof(l);
+        // One-character separator that ENG_General.Syntet joins name and time with and splits on: no name holds it.
+        public static string l() => "|";
         // The separator that ENG_Initialization writes into voice names (ENG_General.Syntet).
         public static string M() => " - ";
         public static string m() => nameof(m);
@@ -542,17 +539,9 @@ namespace NORRELIX
 {
     public static class RR
     {
-        public static string bI() => nameof(bI);
-        public static string Ej() => nameof(Ej);
-        public static string Fq() => nameof(Fq);
-        public static string Ge() => nameof(Ge);
-        public static string GF() => nameof(GF);
-        public static string Gf() => nameof(Gf);
-        public static string Gm() => nameof(Gm);
         public static string GO() => nameof(GO);
         public static string Go() => nameof(Go);
         public static string GP() => nameof(GP);
-        public static string Gq() => nameof(Gq);
         // Number format: UC_Gauge.Ext.cs:109, as NORRELIX_UC_Gauge.xaml.cs:104.
         public static string h() => "D";
         public static string IY() => nameof(IY);
@@ -560,8 +549,6 @@ namespace NORRELIX
         public static string IZ() => nameof(IZ);
         // Number format: UC_Gauge.Ext.cs:107-108, as NORRELIX_UC_Gauge.xaml.cs:102-103.
         public static string Iz() => "N2";
-        public static string l() => nameof(l);
-        public static string V() => nameof(V);
     }
 
     public static class SR
@@ -569,12 +556,10 @@ namespace NORRELIX
         // The car list that ENG_Initialization.Init_Cars reads (Update_Car).
         public const string DE = "CarList.xml";
         public const string De = nameof(De);
-        public const string dR = nameof(dR);
         public const string dy = nameof(dy);
         public const string er = nameof(er);
         // The new line that Update_Car's TB_T (AcceptsReturn) gets for Enter.
         public const string F = "\r\n";
-        public const string gZ = nameof(gZ);
         public const string H = nameof(H);
         // The empty text that Update_Car puts in place of the new line.
         public const string h = "";
@@ -630,7 +615,6 @@ namespace NORRELIX
 
     public static class Strings
     {
-        public static string h() => nameof(h);
         public static string rr_a() => nameof(rr_a);
         public static string rr_r() => nameof(rr_r);
         public static string rr_s() => nameof(rr_s);
@@ -707,7 +691,6 @@ namespace NORRELIX
     {
         public static class KeyDict
         {
-            public const string Notification1 = nameof(Notification1);
             public const string StatusRace = nameof(StatusRace);
             public const string StatusReady = nameof(StatusReady);
             public const string StatusTransfer = nameof(StatusTransfer);
@@ -715,7 +698,6 @@ namespace NORRELIX
 
         public static class KeyString
         {
-            public const string Clear = nameof(Clear);
             public const string Null = nameof(Null);
         }
 
@@ -728,7 +710,6 @@ namespace NORRELIX
 
     public static partial class DAT_Global
     {
-        // Regex_InputAllChar is a regex: hidden, so it does not parse.
         public const string COR_ConfirmRemove = nameof(COR_ConfirmRemove);
         public const string COR_Time = nameof(COR_Time);
         public const string CST_LblNA = nameof(CST_LblNA);
@@ -747,20 +728,16 @@ namespace NORRELIX
 
         public static class MRM
         {
-            // digit_3 and digit_filter are a number format and a regex: hidden, so they do not parse.
-            public const string _1 = nameof(_1);
             public const string Best_Lap = nameof(Best_Lap);
-            public const string digit_3 = nameof(digit_3);
-            public const string digit_filter = nameof(digit_filter);
+            // Number format: UC_V2_Race_X.xaml.cs:277 lap number, "00" as UC_V2_Race_X.2.xaml.cs:259.
+            public const string digit_3 = "00";
             public const string EmptyString = nameof(EmptyString);
             public const string GapSlash = nameof(GapSlash);
-            // Colour: UC_V2_Sect.xaml.cs:50 (left out), "White" as UC_V2_Sect.2.xaml.cs:44.
-            public const string LaneOneColor = "White";
-            public const string NewLine = nameof(NewLine);
-            public const string Nrisposto = nameof(Nrisposto);
-            public const string PFR = nameof(PFR);
+            // UC_V2_Race_X.xaml.cs:277 the mark after the lap number, "." as UC_V2_Race_X.2.xaml.cs:259.
+            public const string Nrisposto = ".";
+            // UC_V2_Race_X.xaml.cs PenaltyFlag hides the flag on this text: the other side of UC_V2_Race_4's "true".
+            public const string PFR = "false";
             public const string Spazio = nameof(Spazio);
-            public const string TB_sector = nameof(TB_sector);
             public const string UMgiro = nameof(UMgiro);
             public const string UMsec = nameof(UMsec);
         }
@@ -826,8 +803,6 @@ namespace NORRELIX.Properties
     internal partial class Resources
     {
         internal static string CULTURE => nameof(CULTURE);
-        internal static string Global_3 => nameof(Global_3);
-        internal static string Global_5 => nameof(Global_5);
         internal static string HW_VERS => nameof(HW_VERS);
         internal static string NO_ASD => nameof(NO_ASD);
         internal static string NO_DATA => nameof(NO_DATA);
