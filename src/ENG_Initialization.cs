@@ -55,6 +55,12 @@ namespace NORRELIX
                 File.Copy(itemPath + @"\TeamList.xml", folderName + @"\TeamList.xml", true);
                 File.Copy(itemPath + @"\TrackList.xml", folderName + @"\TrackList.xml", true);
                 File.Copy(itemPath + @"\DriverList.csv", folderName + @"\DriverList.csv", true);
+                // MainWindow copies these into a data folder chosen in Settings.
+                File.Copy(itemPath + @"\Cars.xml", folderName + @"\Cars.xml", true);
+                File.Copy(itemPath + @"\GroupInt.xml", folderName + @"\GroupInt.xml", true);
+                File.Copy(itemPath + @"\Teams.xml", folderName + @"\Teams.xml", true);
+                File.Copy(itemPath + @"\DriversData.xml", folderName + @"\DriversData.xml", true);
+                File.Copy(itemPath + @"\Users.xml", folderName + @"\Users.xml", true);
 
                 // Must follow the creation of the Lang subfolder, because UpdateUserFolders does
                 // nothing when that folder is missing.

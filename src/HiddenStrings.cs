@@ -8,7 +8,8 @@ namespace it
 {
     public static class rr
     {
-        public static string @do() => nameof(@do);
+        // Search pattern: Pan_Sett, Pan_V2_Pract, UC_CarPopup refuse a typed character it matches in their number boxes, as UC_V2_AddCom.xaml.cs:152.
+        public static string @do() => "[^0-9]+";
         // Win_WarmUp.xaml.cs:69: the property it notifies.
         public static string @if() => "ColorBrush";
         // The club logo folder that MainWindow reads (Pan_Sett).
@@ -480,7 +481,8 @@ namespace ia
         // The users file that Pan_Sett writes (Pan_Intro reads it at login).
         public static string dR() => it.rr.ah();
         public static string dr() => nameof(dr);
-        public static string dS() => nameof(dS);
+        // Format: Pan_Intro.cs:107 login log line of the date and the user; nothing fixes it: both printed plainly.
+        public static string dS() => "{0} {1}";
         public static string ds() => nameof(ds);
         public static string dT() => nameof(dT);
         public static string dt() => nameof(dt);

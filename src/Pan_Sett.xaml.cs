@@ -89,6 +89,8 @@ namespace NORRELIX
 
 
                 CBX_HW_Sel.ItemsSource = SupportedHW;
+                // Fires CBX_HW_SelChanged, which shows only the saved interface's tab.
+                CBX_HW_Sel.SelectedItem = DAT_Global.CurrentSetting.SelectedHwInterface;
 
 
                 CBX_SYS_Lang.ItemsSource = DAT_Global.availableLang;
@@ -381,8 +383,10 @@ namespace NORRELIX
         {
 
             VistaFolderBrowserDialog FB = new VistaFolderBrowserDialog();
+            // The trailing separator gives the folder the form of StdFolder, to which the loaders
+            // append file names (ENG_Initialization.Init_Drivers).
             if (FB.ShowDialog() == true)
-                TB.Text = FB.SelectedPath;
+                TB.Text = FB.SelectedPath + "\\";
         }
 
         /// <summary>
@@ -720,6 +724,7 @@ namespace NORRELIX
                     DSx00tab.Visibility = Visibility.Collapsed;
                     norrelixTab.Visibility = Visibility.Collapsed;
                     EzLapTab.Visibility = Visibility.Visible;
+                    NORRELIXAuxTab.Visibility = Visibility.Collapsed;
                     BARTab.Visibility = Visibility.Collapsed;
 
                     DAT_Global.CurrentSetting.SelectedHwInterface = it.rr.bt();
