@@ -751,7 +751,8 @@ namespace NORRELIX
         public string AskStr() => nameof(AskStr);
         public string AttentionStr() => nameof(AttentionStr);
         public string BlankNumberOnly() => nameof(BlankNumberOnly);
-        public string BlankStr() => nameof(BlankStr);
+        // Separator: Pan_Qual.xaml.cs:408 searches "first name + blank + family name", as its comment says.
+        public string BlankStr() => " ";
         public string BlueLight() => nameof(BlueLight);
         public string CalculateFinalStr() => nameof(CalculateFinalStr);
         public string CarChangedStr() => nameof(CarChangedStr);

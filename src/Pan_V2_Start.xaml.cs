@@ -2,8 +2,9 @@
  * Race set-up panel. Home opens it as Race, to pick the drivers and go on to qualifying or straight
  * to the race, or as Relo, to reload a race status saved by ENG_Logger.Save_Race_Status;
  * qualifying (FromQual) and the race panel after a heat (FromNextHeat) open it with their drivers.
- * Race builds the heat of the next session with ENG_General.PrepareHeat and opens Pan_V2_Race, or
- * the final ranking once the last session is over; Reload rebuilds the saved heat with
+ * Race (as Race, in a category picked from the championship list) shows the race summary before
+ * the first session, builds the heat of the next session with ENG_General.PrepareHeat and opens
+ * Pan_V2_Race, or the final ranking once the last session is over; Reload rebuilds the saved heat with
  * PrepareReload and opens Pan_V2_Race on it.
  */
 using System;
@@ -45,6 +46,8 @@ namespace NORRELIX
                 LsB_Elenco.Items.Add(drv);
             }
             TB_RaceName.Text = DateTime.Now.ToString("yyyyMMdd_HHmm");
+            // The categories that Pan_V2_Champ keeps; with none picked the race keeps RaceCat.
+            CBX_Cat.ItemsSource = DAT_Category.Load(DAT_Global.CurrentSetting.DriverFolder + "/Categories.cat");
 
             // Race picks the drivers, Relo only opens a saved race, and the other two go on with
             // the drivers handed in.
@@ -61,10 +64,11 @@ namespace NORRELIX
 
         /// <summary>
         /// The race folder and the status files are named after the race, which starts with no
-        /// fastest lap and no lap average.
+        /// fastest lap and no lap average, in the picked category.
         /// </summary>
         private void SetRaceName()
         {
+            if (CBX_Cat.SelectedItem is DAT_Category cat) DAT_Global.CurrentSetting.RaceCat = cat;
             DAT_Global.FolderRace = TB_RaceName.Text;
             DAT_Global.LogName = TB_RaceName.Text;
             DAT_Global.RaceDay = DateTime.Now;
@@ -117,6 +121,8 @@ namespace NORRELIX
             }
             if (RaceDrivers.Count == 0 || !DAT_Global.General.ValidateRotation(DAT_Global.CurrentSetting.RaceTrack.LaneRotationSequence, lanes)) return;
             DAT_Global.totSession = RaceDrivers.Max(x => x.Starting_Session);
+            // The race summary (which also reads the hardware configuration) comes before the first session.
+            if (DAT_Global.CurrentSession == 0 && new Win_RaceSummaryModal(RaceDrivers, null) { Owner = Window.GetWindow(this) }.ShowDialog() != true) return;
 
             if (DAT_Global.CurrentSession < DAT_Global.totSession)
             {

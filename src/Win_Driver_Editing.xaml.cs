@@ -44,7 +44,8 @@ namespace NORRELIX
                 // May find no driver for an empty lane, giving a null Selected.
                 Selected = Drivs.Find(x => x.Starting_Session == ViewHeat.Title && x.Starting_Lane == index);
                 DataContext = Selected;
-                PrepareView(index);
+                // index is the row in the heat grid; PrepareView takes the driver's place in Drivs.
+                PrepareView(Drivs.IndexOf(Selected));
             };
             ViewHeat.ExecuteAction += Manche_ExecuteAction;
 
