@@ -146,7 +146,10 @@ namespace NORRELIX
                 Name = lane.GetName(lane.LaneIndex + 1)
             };
             Directory.CreateDirectory(DAT_Global.CurrentSetting.RootDirCategory);
-            new ENG_Serialization().SaveXML(Path.Combine(DAT_Global.CurrentSetting.RootDirCategory, turn.Name + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".XMLP"), turn);
+            // A lane with no driver is named from the dictionary label, a separator and its number;
+            // characters a file name can't hold become '_'.
+            string file = string.Join("_", turn.Name.Split(Path.GetInvalidFileNameChars()));
+            new ENG_Serialization().SaveXML(Path.Combine(DAT_Global.CurrentSetting.RootDirCategory, file + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".XMLP"), turn);
         }
 
         /// <summary>

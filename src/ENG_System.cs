@@ -1518,11 +1518,12 @@ namespace NORRELIX
         private void RxCharacteristic_ValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
             // Each notification is read with a fresh DataReader. Dataread is given the shared
-            // BartCommand list, and a true result means the list now holds a complete command.
+            // BartCommand list, and a true result means the list now holds a complete command;
+            // it stops after that line's LF, so it reads again for the rest of the notification.
             BART_interface tmpLapData = new BART_interface();
             var reader = DataReader.FromBuffer(args.CharacteristicValue);
 
-            if (tmpLapData.Dataread(reader, BartCommand))
+            while (tmpLapData.Dataread(reader, BartCommand))
             {
                 // The assembled command is logged twice, as numbers formatted with it.rr.ca() and
                 // as UTF-8 text, before translation.

@@ -648,7 +648,8 @@ namespace NORRELIX
         public const string Lane = nameof(Lane);
         public const string Lap = nameof(Lap);
         public const string Lap100 = nameof(Lap100);
-        public const string LapNumberFormat = nameof(LapNumberFormat);
+        // Number format: FloatingWindow.xaml.cs:305 lap number, as FloatingWindow.2.xaml.cs:288.
+        public const string LapNumberFormat = "{00,00}";
         public const string NumLap = nameof(NumLap);
         public const string NumOutliers = nameof(NumOutliers);
         public static string RoundRobinEmpty() => nameof(RoundRobinEmpty);
@@ -721,7 +722,8 @@ namespace NORRELIX
         // Colour: UC_DriverEdit.xaml.cs:155 no lane, "White" as UC_V2_Sect.2.xaml.cs:44.
         public const string INT_GLNodata = "White";
         public const string MnoLane = nameof(MnoLane);
-        public const string Regex_InputAllChar = nameof(Regex_InputAllChar);
+        // Regex of rejected input: UC_V2_TurnTime.xaml.cs:125 the turn count, "[^0-9]+" as NORRELIX_UC_V2_TurnTime.xaml.cs:154.
+        public const string Regex_InputAllChar = "[^0-9]+";
         public const string SES = nameof(SES);
         public const string Start = nameof(Start);
         public const string msgCaption = nameof(msgCaption);

@@ -134,6 +134,8 @@ namespace NORRELIX
             this.LBL_lapOfBest.Content = it.rr.l();
             this.LBL_BesttLap.Content = it.rr.l();
             this.LBL_Last.Content = it.rr.l();
+            this.LBL_Name.Content = it.rr.l();
+            this.LBL_Family.Content = it.rr.l();
 
         }
 
@@ -212,13 +214,17 @@ namespace NORRELIX
             // If Reset() runs while we are suspended, Volatile.Read on the other side will see the bump and bail out cleanly.
             int capturedGen = System.Threading.Volatile.Read(in resetGeneration);
 
-            // Queued without waiting, so lists and labels are changed only on the UI thread and
-            // the caller is not blocked.
-            Dispatcher.BeginInvoke((Action)(() =>
+            // On the UI thread (Pan_Data_Cat's replay of a saved turn, outside practice) the lap
+            // is drawn at once, so the lap analysis opened next reads every lap in TLaps.
+            bool replay = Dispatcher.CheckAccess();
+
+            // From another thread it is queued without waiting, so lists and labels are changed
+            // only on the UI thread and the caller is not blocked.
+            Action draw = () =>
             {
                 // Abort if a reset happened while we were queued, or if the practice has already ended (PracticeRunning flipped false).
                 if (capturedGen != System.Threading.Volatile.Read(in resetGeneration)
-                    || !DAT_Global.PracticeRunning) return;
+                    || (!DAT_Global.PracticeRunning && !replay)) return;
 
                 TLaps.Add(last);
                 // Column1 holds the lap number, formatted and given a suffix; Column2 holds the
@@ -287,7 +293,9 @@ namespace NORRELIX
 
                 // Arm the red border under the same guard so a late-arriving Dispatcher callback cannot flash red after Reset() already restored the color
                 Rect_Background.Stroke = BrushRed;
-            }));
+            };
+            if (replay) draw();
+            else Dispatcher.BeginInvoke(draw);
 
             // After 3 s the grey border comes back only if no later lap or reset changed the
             // version. With laps at t=0 s and t=2 s, the first timer sees version 2, not 1, and
