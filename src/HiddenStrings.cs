@@ -164,8 +164,10 @@ namespace it
         public static string Dj() => nameof(Dj);
         public static string DK() => nameof(DK);
         public static string Dk() => nameof(Dk);
-        public static string DL() => nameof(DL);
-        public static string Dl() => nameof(Dl);
+        // Separator: Pan_Data_Cat.xaml.cs:343/:348 the standings table's fields, Properties.Resources.Comma in Pan_Data_Cat.2.xaml.cs:265.
+        public static string DL() => ",";
+        // File suffix: Pan_Data_Cat.xaml.cs:350 the standings table, Properties.Resources.CSV in Pan_Data_Cat.2.xaml.cs:273.
+        public static string Dl() => ".csv";
         public static string dL() => nameof(dL);
         // The file-name date of LogName that Pan_V2_Start sets (Pan_Data_Cat).
         public static string DM() => "yyyyMMdd_HHmm";

@@ -432,9 +432,10 @@ namespace NORRELIX
                         }
                         catch (Exception awsEx) { ReturnMessage += DAT_Global.dict[Keys.ERROR1]; DAT_Global.Log?.LogWrite($"[Save AWS] exc={awsEx.Message}"); }
 
-                        // Display text for the remote folder (ASD\year\category\FolderRace) and
-                        // the log name, shown with the result message. If the progress window has
-                        // not been created yet, the null-conditional call skips this final update.
+                        // The result link: the LOG_FTP_3 address, the remote folder
+                        // (ASD\year\category\FolderRace) and the log name, which ShowEnd makes a Uri
+                        // of. If the progress window has not been created yet, the null-conditional
+                        // call skips this final update.
                         string tmp = DAT_Global.dict[Keys.LOG_FTP_3] + DAT_Global.CurrentSetting.ASD + @"\" + DateTime.Now.ToString("yyyy") + @"\" + DAT_Global.CurrentSetting.RaceCat.Category.ToString().Replace("/", "@") + @"\" + DAT_Global.FolderRace + DAT_Global.dict[Keys.LOG_FTP_1] + DAT_Global.LogName;
                         // Aggiorna UI
                         loadingWindow?.Dispatcher.Invoke(() => loadingWindow.ShowEnd(ReturnMessage, tmp));
