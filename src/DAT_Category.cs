@@ -28,7 +28,9 @@ namespace NORRELIX
         {
             ID = -1;
             Category = "Open";
-            RankPoints = "CBE";
+            // Zero points for every place, split on the '-' that Pan_RaceFinal.ReloadRank reads
+            // (DAT_Category.2.cs gives zeros too).
+            RankPoints = "0-0-0";
             RacesToScrap = 1;
         }
         

@@ -37,14 +37,14 @@ namespace NORRELIX
         public Pan_V2_DriversTeams(ref System.Windows.Controls.DockPanel Parent_Dock)
         {
             // The DataContext is set before InitializeComponent so the XAML bindings to TmpDriver
-            // and TmpTeam resolve against mainBind from the start.
+            // and TmpTeam resolve against mainBind from the start, once Init has filled them.
             DataContext = mainBind;
+            mainBind.TmpDriver.Init();
+            mainBind.TmpTeam.Init();
             InitializeComponent();
             Reference_Dock = Parent_Dock;
-            mainBind.TmpDriver.Init();
             mainBind.TmpDriver.ID = Get_Latest_ID();
             TB_ID.Text = mainBind.TmpDriver.ID.ToString();
-            mainBind.TmpTeam.Init();
             mainBind.TmpTeam.ID = Get_Latest_TeamID();
             TB_TeamID.Text = mainBind.TmpTeam.ID.ToString();
             LsB_Elenco.ItemsSource = DAT_Global.ElencoDriver;
@@ -270,6 +270,10 @@ namespace NORRELIX
                 LsB_ElencoT.SelectedItem = null;
                 Lsb_Drivers.Items.Refresh();
             }
+            // The new object was announced before Init filled it, so the bindings read it again
+            // (its tags and manches).
+            DataContext = null;
+            DataContext = mainBind;
             LoadDriverImage(DAT_Global.StdFolder + ia.qr.CL(), team);
             // Add and Remove stay disabled until the user types in one of the fields checked by
             // TbInsertionNewCheck.

@@ -342,6 +342,8 @@ namespace NORRELIX
             // A fresh object replaces the form, so later edits do not change the entry that was
             // just added.
             SelectedTrack = new DAT_Track(); // reset form
+            // The rotation text stays on screen, so the new form holds the sequence it shows.
+            TB_LaneRotationChanged(null, null);
         }
 
         /// <summary>
@@ -414,11 +416,12 @@ namespace NORRELIX
 
         /// <summary>
         /// Only SelectedTrack is replaced. The colour rows and rotation text keep their contents
-        /// until a track is clicked or the lane count changes.
+        /// until a track is clicked or the lane count changes; the new track takes the rotation shown.
         /// </summary>
         private void BTN_Clear_Click(object sender, RoutedEventArgs e)
         {
             SelectedTrack = new DAT_Track();
+            TB_LaneRotationChanged(null, null);
         }
     }
 

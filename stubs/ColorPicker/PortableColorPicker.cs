@@ -29,6 +29,14 @@ namespace ColorPicker
             dc.DrawRectangle(new SolidColorBrush(SelectedColor), new Pen(Brushes.Gray, 1), new Rect(RenderSize));
         }
 
+        // The press is handled here, so the hosting window (Frm_PanOut drags itself on a press)
+        // does not start a move that swallows the release.
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            e.Handled = true;
+        }
+
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             base.OnMouseLeftButtonUp(e);
