@@ -620,13 +620,18 @@ namespace NORRELIX
     public static class Strings
     {
         public static string rr_a() => nameof(rr_a);
-        public static string rr_r() => nameof(rr_r);
+        // DAT_Driver_in_Race.Car raises its change under this property name (also CarDisplay's text with no car).
+        public static string rr_r() => "Car";
         public static string rr_s() => nameof(rr_s);
-        public static string rr_ww() => nameof(rr_ww);
-        public static string rr_xx() => nameof(rr_xx);
-        public static string rr_yy() => nameof(rr_yy);
+        // DAT_Driver_in_Race.Car also raises CarDisplay, the property that shows it.
+        public static string rr_ww() => "CarDisplay";
+        // DAT_Driver_in_Race.Tqual raises its change under this property name.
+        public static string rr_xx() => "Tqual";
+        // DAT_Driver_in_Race.Tqual and TqualFormatted raise TqualFormatted, the property that shows it.
+        public static string rr_yy() => "TqualFormatted";
         public static string rr_z() => nameof(rr_z);
-        public static string rr_zz() => nameof(rr_zz);
+        // DAT_Driver_in_Race.RankPos raises its change under this property name.
+        public static string rr_zz() => "RankPos";
     }
 
     public static class AppStrings
