@@ -28,8 +28,7 @@ namespace NORRELIX
         {
             ID = -1;
             Category = "Open";
-            // Zero points for every place, split on the '-' that Pan_RaceFinal.ReloadRank reads
-            // (DAT_Category.2.cs gives zeros too).
+            // Zero points for every place, split on the '-' that Pan_RaceFinal.ReloadRank reads.
             RankPoints = "0-0-0";
             RacesToScrap = 1;
         }

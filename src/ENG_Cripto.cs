@@ -3,7 +3,7 @@
  * encrypted (key from AesKeyFromString, IV secretkey), the FTP fields of a licence (encrypted for
  * its MachineID) and the firmware files that Pan_Sett uploads; those two carry their IV in their
  * first 16 bytes, base64 encoded. ComputeHash is the SHA-256 of an operator's password, stored in
- * the accounts file and compared as base64 text. The secret values come from the hidden strings.
+ * the accounts file and compared as base64 text.
  */
 using System;
 using System.IO;

@@ -8,9 +8,9 @@ namespace it
 {
     public static class rr
     {
-        // Search pattern: Pan_Sett, Pan_V2_Pract, UC_CarPopup refuse a typed character it matches in their number boxes, as UC_V2_AddCom.xaml.cs:152.
+        // Search pattern: Pan_Sett, Pan_V2_Pract, UC_CarPopup refuse a typed character it matches in their number boxes, as UC_V2_AddCom.PreviewTextInput.
         public static string @do() => "[^0-9]+";
-        // Win_WarmUp.xaml.cs:69: the property it notifies.
+        // Win_WarmUp LaneCountdown.ColorBrush: the property it notifies.
         public static string @if() => "ColorBrush";
         // The club logo folder that MainWindow reads (Pan_Sett).
         public static string ae() => "Logos\\";
@@ -50,7 +50,7 @@ namespace it
         public static string bu() => nameof(bu);
         public static string bV() => nameof(bV);
         public static string bv() => nameof(bv);
-        // TimeSpan format: UC_V2_EditLap.xaml.cs:296 PrintDatetime's form, as UC_V2_EditLap.2.xaml.cs:221.
+        // TimeSpan format: UC_V2_EditLap.BTN_Save_Click, PrintDatetime's form, as its twin UC_V2_EditLap.2.xaml.cs spells it.
         public static string BW() => @"hh\:mm\:ss\:fff";
         public static string bW() => nameof(bW);
         public static string bw() => nameof(bw);
@@ -66,7 +66,8 @@ namespace it
         public static string bz() => nameof(bz);
         public static string CA() => nameof(CA);
         public static string Ca() => nameof(Ca);
-        public static string ca() => nameof(ca);
+        // Number format: ENG_System logs the command bytes, "X2" as ENG_System.2.cs spells it.
+        public static string ca() => "X2";
         public static string CB() => nameof(CB);
         public static string Cb() => nameof(Cb);
         // The separator that Pan_Intro and Pan_Sett split users-file lines on.
@@ -83,7 +84,7 @@ namespace it
         public static string CE() => nameof(CE);
         public static string Ce() => nameof(Ce);
         public static string cE() => nameof(cE);
-        // Number format: ChartUtils.cs:113 bounds of buckets under 0.15 wide, one decimal more than M.
+        // Number format: ChartUtils.CreateHistogram bounds of buckets under 0.15 wide, one decimal more than M.
         public static string ce() => "F2";
         public static string CF() => nameof(CF);
         public static string Cf() => nameof(Cf);
@@ -92,28 +93,28 @@ namespace it
         public static string CG() => nameof(CG);
         public static string Cg() => nameof(Cg);
         public static string cG() => nameof(cG);
-        // Colour: ChartUtils.cs:210 heading once laps were set aside.
+        // Colour: ChartUtils.Axis heading once laps were set aside.
         public static string cg() => "Red";
         public static string CH() => nameof(CH);
         public static string Ch() => nameof(Ch);
-        // Colour: ChartUtils.cs:225 outlier text in the tooltip.
+        // Colour: ChartUtils.Axis outlier text in the tooltip.
         public static string cH() => "White";
         public static string ch() => nameof(ch);
         public static string CI() => nameof(CI);
         public static string Ci() => nameof(Ci);
-        // Colour: ChartUtils.cs:229 tooltip background.
+        // Colour: ChartUtils.Axis tooltip background.
         public static string cI() => "Black";
-        // Colour: ChartUtils.cs:229 tooltip border.
+        // Colour: ChartUtils.Axis tooltip border.
         public static string ci() => "Gray";
         // Cj + CJ start every NORRELIX line (ENG_System AUX framing); the prefixes, left as names, share only the empty start.
         public static string CJ() => "";
         // See CJ (ENG_System AUX framing, which prefixes the line from CJ on with Cj).
         public static string Cj() => "";
-        // Colour: ChartUtils.cs:239 and UC_DataPlotting.xaml.cs:168 chart box border.
+        // Colour: ChartUtils.Axis and the UC_DataPlotting constructor, chart box border.
         public static string cJ() => "Gray";
-        // Colour: ChartUtils.cs:239 and UC_DataPlotting.xaml.cs:167 chart box background.
+        // Colour: ChartUtils.Axis and the UC_DataPlotting constructor, chart box background.
         public static string cj() => "Black";
-        // GUID: ENG_System.cs:94 Nordic UART Service, spelled so in ENG_System.2.cs:1311.
+        // GUID: ENG_System.NUS_SERVICE_UUID, the Nordic UART Service, spelled so in ENG_System.2.cs.
         public static string CK() => "6e400001-b5a3-f393-e0a9-e50e24dcca9e";
         public static string Cm() => nameof(Cm);
         public static string CN() => nameof(CN);
@@ -154,7 +155,7 @@ namespace it
         public static string De() => nameof(De);
         public static string DF() => nameof(DF);
         public static string Df() => nameof(Df);
-        // Dialog filter: Pan_Data_Cat.xaml.cs:99/:524 and Pan_V2_Pract.xaml.cs:913 open log_*.xml races, .XMLP turns and driver lists saved with no extension.
+        // Dialog filter: Pan_Data_Cat.BTN_ViewRace_Click/BTN_Pract_Click and Pan_V2_Pract.BTN_Driver_Click open log_*.xml races, .XMLP turns and driver lists saved with no extension.
         public static string Dg() => "*.*|*.*";
         public static string DH() => nameof(DH);
         public static string Dh() => nameof(Dh);
@@ -165,29 +166,31 @@ namespace it
         public static string Dj() => nameof(Dj);
         public static string DK() => nameof(DK);
         public static string Dk() => nameof(Dk);
-        // Separator: Pan_Data_Cat.xaml.cs:343/:348 the standings table's fields, Properties.Resources.Comma in Pan_Data_Cat.2.xaml.cs:265.
+        // Separator: Pan_Data_Cat.BTN_ViewCategory_Click, the standings table's fields, Properties.Resources.Comma in Pan_Data_Cat.2.xaml.cs.
         public static string DL() => ",";
-        // File suffix: Pan_Data_Cat.xaml.cs:350 the standings table, Properties.Resources.CSV in Pan_Data_Cat.2.xaml.cs:273.
+        // File suffix: Pan_Data_Cat.BTN_ViewCategory_Click, the standings table, Properties.Resources.CSV in Pan_Data_Cat.2.xaml.cs.
         public static string Dl() => ".csv";
         public static string dL() => nameof(dL);
         // The file-name date of LogName that Pan_V2_Start sets (Pan_Data_Cat).
         public static string DM() => "yyyyMMdd_HHmm";
         public static string Dm() => nameof(Dm);
-        public static string DN() => nameof(DN);
+        // Regex of rejected input: Pan_V2_Pract, Pan_Sett and Pan_Data_Cat rotation and points boxes, as Pan_V2_Track spells it.
+        public static string DN() => "[^0-9-]+$";
         public static string Dn() => nameof(Dn);
         public static string dn() => nameof(dn);
         public static string dO() => nameof(dO);
         // The text WPF gives PreviewTextInput for Enter (UC_CarPopup).
         public static string dP() => "\r";
         public static string dp() => nameof(dp);
-        public static string dR() => nameof(dR);
+        // Regex of rejected input: UC_V2_EditLap lap-time box, as its twin UC_V2_EditLap.2.xaml.cs spells it.
+        public static string dR() => @"^[^0-9:,.]+$";
         public static string Ea() => nameof(Ea);
         public static string eA() => nameof(eA);
         public static string EB() => nameof(EB);
         public static string Eb() => nameof(Eb);
         public static string eB() => nameof(eB);
         public static string eb() => nameof(eb);
-        // Date format: Pan_Sett.xaml.cs:169/:808 expiry date, as MainWindow.xaml.cs:399 prints it.
+        // Date format: the Pan_Sett constructor and Pan_Sett.BTN_Register_Click, expiry date, as MainWindow.OnRegistrationCheckCompleted prints it.
         public static string EC() => "dd/MM/yyyy";
         public static string Ec() => nameof(Ec);
         public static string eC() => nameof(eC);
@@ -206,36 +209,38 @@ namespace it
         public static string eF() => nameof(eF);
         public static string ef() => nameof(ef);
         public static string EG() => nameof(EG);
-        // Number format: Pan_Sett.xaml.cs:563-568 Duration, Debounce, Penalty of the configuration line.
+        // Number format: Pan_Sett.BTN_Send_Cfg_Click Duration, Debounce, Penalty of the configuration line.
         public static string Eg() => "D";
-        public static string EH() => nameof(EH);
-        // Number format: UC_V2_Pract.xaml.cs:228 lap number, "D2" as NORRELIX_UC_V2_Pract.xaml.cs:144; also Pan_Sett.xaml.cs:569 TimeOut.
+        // Pan_V2_Pract live-data line: the field separator, as Pan_V2_Race spells that line (Pan_Sett's configuration lines too).
+        public static string EH() => "\t";
+        // Number format: UC_V2_Pract.Update lap number, "D2" as its twin NORRELIX_UC_V2_Pract.xaml.cs; also Pan_Sett.BTN_Send_Cfg_Click TimeOut.
         public static string Eh() => "D2";
         public static string EI() => nameof(EI);
         public static string Ei() => nameof(Ei);
         public static string EJ() => nameof(EJ);
-        // Number format: Pan_V2_Pract.xaml.cs:454/:520 lane numbers; Pan_Sett.xaml.cs:614/:616 mode and baud index.
+        // Number format: Pan_V2_Pract.RankInit/RefreshRank lane numbers; Pan_Sett.BTN_SdAuxCfg_Click mode and baud index.
         public static string Ej() => "D";
-        // Number format: Pan_Sett.xaml.cs:615 bridge baud.
+        // Number format: Pan_Sett.BTN_SdAuxCfg_Click bridge baud.
         public static string EK() => "D";
-        public static string Ek() => nameof(Ek);
+        // Pan_V2_Pract live-data line: its end, as Pan_V2_Race spells that line (Pan_Sett's AUX configuration line too).
+        public static string Ek() => ";";
         public static string EL() => nameof(EL);
         public static string El() => nameof(El);
-        // Number: Pan_Sett.xaml.cs:678 lower limit of the speech rate (-10..10).
+        // Number: Pan_Sett.TB_Rate_TextInput lower limit of the speech rate (-10..10).
         public static string EM() => "-10";
-        // Number: Pan_Sett.xaml.cs:680 upper limit of the speech rate (-10..10).
+        // Number: Pan_Sett.TB_Rate_TextInput upper limit of the speech rate (-10..10).
         public static string Em() => "10";
-        // Number: Pan_Sett.xaml.cs:684 what a non-numeric speech rate becomes.
+        // Number: Pan_Sett.TB_Rate_TextInput, what a non-numeric speech rate becomes.
         public static string EN() => "0";
-        // Dialog filter: Pan_Sett.xaml.cs:785 licence file, which ENG_License.CheckLicense reads under any name.
+        // Dialog filter: Pan_Sett.BTN_Register_Click licence file, which ENG_License.CheckLicense reads under any name.
         public static string En() => "*.*|*.*";
         public static string EO() => nameof(EO);
         public static string Eo() => nameof(Eo);
         public static string EP() => nameof(EP);
         public static string Ep() => nameof(Ep);
-        // Dialog filter: Pan_Sett.xaml.cs:877 club logo, read by BitmapImage.
+        // Dialog filter: Pan_Sett.BTN_Logo_Click club logo, read by BitmapImage.
         public static string EQ() => "*.png;*.jpg;*.bmp|*.png;*.jpg;*.bmp";
-        // Dialog filter: Pan_Sett.xaml.cs:955 encrypted firmware file, any name.
+        // Dialog filter: Pan_Sett.BTN_Upload_FW_Click encrypted firmware file, any name.
         public static string Eq() => "*.*|*.*";
         public static string ER() => nameof(ER);
         public static string Er() => nameof(Er);
@@ -246,7 +251,8 @@ namespace it
         public static string et() => nameof(et);
         public static string EU() => nameof(EU);
         public static string Eu() => nameof(Eu);
-        public static string eU() => nameof(eU);
+        // Pan_V2_Pract live-data line: its start, as Pan_V2_Race spells that line.
+        public static string eU() => "LaneNumber=";
         public static string eu() => nameof(eu);
         public static string EV() => nameof(EV);
         public static string Ev() => nameof(Ev);
@@ -267,7 +273,7 @@ namespace it
         // The line end that ENG_System.GetCompleteLines consumes (one char, '\r' trimmed) and LoadXML's header end.
         public static string F() => "\n";
         public static string Fa() => nameof(Fa);
-        // Number format: Pan_V2_Pract.xaml.cs:575-595 places and UC_V2_Race_Vert.xaml.cs:156/:278 sector gap (ints).
+        // Number format: Pan_V2_Pract.RefreshRank places and UC_V2_Race_Vert.Update_Lane/Update sector gap (ints).
         public static string FB() => "D";
         public static string FJ() => nameof(FJ);
         public static string Fq() => nameof(Fq);
@@ -285,16 +291,16 @@ namespace it
         public static string Gv() => nameof(Gv);
         public static string GW() => nameof(GW);
         public static string Gw() => nameof(Gw);
-        // UC_V2_EditLap.xaml.cs:146/:209: the + button's x:Name in UC_V2_EditLap.xaml.
+        // UC_V2_EditLap.BTN_AddSubLap_Click: the + button's x:Name in UC_V2_EditLap.xaml.
         public static string GX() => "psb";
-        // UC_V2_EditLap.xaml.cs:170: the - button's x:Name in UC_V2_EditLap.xaml.
+        // UC_V2_EditLap.BTN_AddSubLap_Click: the - button's x:Name in UC_V2_EditLap.xaml.
         public static string Gx() => "mns";
-        // UC_V2_EditLap.xaml.cs:223: the - button's x:Name in UC_V2_EditLap.xaml.
+        // UC_V2_EditLap.BTN_AddSubLap_Click: the - button's x:Name in UC_V2_EditLap.xaml.
         public static string GY() => "mns";
         public static string Gy() => nameof(Gy);
-        // Regex: UC_V2_EditLap.xaml.cs:286 PrintDatetime's HH:mm:ss:fff, as UC_V2_EditLap.2.xaml.cs:215.
+        // Regex: UC_V2_EditLap.BTN_Save_Click, PrintDatetime's HH:mm:ss:fff, as its twin UC_V2_EditLap.2.xaml.cs spells it.
         public static string GZ() => @"^([0-9]{2}):([0-9]{2}):([0-9]{2}):([0-9]{3})$";
-        // TimeSpan format: UC_V2_EditLap.xaml.cs:295, first of the two tried, as UC_V2_EditLap.2.xaml.cs:220.
+        // TimeSpan format: UC_V2_EditLap.BTN_Save_Click, first of the two tried, as its twin UC_V2_EditLap.2.xaml.cs spells it.
         public static string Gz() => @"mm\:ss\:ff\:fff";
         public static string H() => nameof(H);
         // The empty text that ENG_System seeds its buffers with and Pan_Car clears its search boxes to.
@@ -307,7 +313,7 @@ namespace it
         public static string HD() => nameof(HD);
         public static string Hd() => nameof(Hd);
         public static string HE() => nameof(HE);
-        // TimeSpan format: Win_WarmUp.xaml.cs:301 and Win_RaceSummaryModal.xaml.cs:101, as Pan_V2_Race.xaml.cs:788 prints a duration.
+        // TimeSpan format: Win_WarmUp and Win_RaceSummaryModal durations, as Pan_V2_Race.UIupdate prints a duration.
         public static string He() => @"m\:ss";
         public static string HF() => nameof(HF);
         public static string Hf() => nameof(Hf);
@@ -324,14 +330,14 @@ namespace it
         public static string HN() => nameof(HN);
         public static string Hn() => nameof(Hn);
         public static string HO() => nameof(HO);
-        // TimeSpan format: ENG_System.cs:914/:1053 spoken lap time, as ENG_System.2.cs:874.
+        // TimeSpan format: ENG_System.Interpreter spoken lap time, as ENG_System.2.cs spells it.
         public static string hP() => @"h\:mm\:ss";
-        // TimeSpan format: ENG_System.cs:965 spoken lap time, as ENG_System.2.cs:919.
+        // TimeSpan format: ENG_System.Interpreter spoken lap time, as ENG_System.2.cs spells it.
         public static string hp() => @"h\:mm\:ss";
         public static string hQ() => nameof(hQ);
-        // GUID: ENG_System.cs:1476 the NUS TX characteristic (ENG_System.2.cs:1339), as the Nordic UART Service fixes it.
+        // GUID: ENG_System.ConnectBARTAsync, the NUS TX characteristic (also in ENG_System.2.cs), as the Nordic UART Service fixes it.
         public static string hq() => "6e400003-b5a3-f393-e0a9-e50e24dcca9e";
-        // GUID: ENG_System.cs:1478 the NUS RX characteristic (ENG_System.2.cs:1343), as the Nordic UART Service fixes it.
+        // GUID: ENG_System.ConnectBARTAsync, the NUS RX characteristic (also in ENG_System.2.cs), as the Nordic UART Service fixes it.
         public static string hR() => "6e400002-b5a3-f393-e0a9-e50e24dcca9e";
         public static string hr() => nameof(hr);
         public static string hS() => nameof(hS);
@@ -342,31 +348,31 @@ namespace it
         public static string hu() => nameof(hu);
         public static string hV() => nameof(hV);
         public static string hz() => nameof(hz);
-        // Number format: ChartUtils.cs:138 an outlier lap in seconds.
+        // Number format: ChartUtils.CreateHistogram an outlier lap in seconds.
         public static string IA() => "F3";
         public static string Ia() => nameof(Ia);
-        // UC_V2_EditLap.xaml.cs:258: the time box x:Name in UC_V2_EditLap.xaml (comment beside it).
+        // UC_V2_EditLap.FinalChange: the time box x:Name in UC_V2_EditLap.xaml (comment beside it).
         public static string IB() => "TB_Bottom";
-        // Win_WarmUp.xaml.cs:61: the property it notifies.
+        // Win_WarmUp LaneCountdown.LaneName: the property it notifies.
         public static string iE() => "LaneName";
-        // Win_WarmUp.xaml.cs:62: the property it notifies.
+        // Win_WarmUp LaneCountdown.DriverName: the property it notifies.
         public static string ie() => "DriverName";
-        // Win_WarmUp.xaml.cs:63: the property it notifies.
+        // Win_WarmUp LaneCountdown.Remaining: the property it notifies.
         public static string iF() => "Remaining";
         public static string Ig() => nameof(Ig);
-        // Win_WarmUp.xaml.cs:81: the property it notifies.
+        // Win_WarmUp LaneCountdown.ProgressPercent: the property it notifies.
         public static string iG() => "ProgressPercent";
-        // Win_WarmUp.xaml.cs:82/:86: the property it notifies.
+        // Win_WarmUp LaneCountdown.ProgressPercent/CarVerticalOffset: the property it notifies.
         public static string ig() => "CarMargin";
         public static string IH() => nameof(IH);
         public static string Ih() => nameof(Ih);
-        // Win_WarmUp.xaml.cs:83: the property it notifies.
+        // Win_WarmUp LaneCountdown.ProgressPercent: the property it notifies.
         public static string iH() => "ProgressWidth";
-        // Win_WarmUp.xaml.cs:86: the property it notifies.
+        // Win_WarmUp LaneCountdown.CarVerticalOffset: the property it notifies.
         public static string ih() => "CarVerticalOffset";
         public static string II() => nameof(II);
         public static string Ii() => nameof(Ii);
-        // Win_WarmUp.xaml.cs:107: the property it notifies.
+        // Win_WarmUp LaneCountdown.Opacity: the property it notifies.
         public static string iI() => "Opacity";
         public static string IJ() => nameof(IJ);
         public static string Ij() => nameof(Ij);
@@ -376,14 +382,14 @@ namespace it
         public static string iM() => nameof(iM);
         public static string im() => nameof(im);
         public static string Ir() => nameof(Ir);
-        // UC_V2_Race_Vert.xaml.cs PenaltyFlag: the text UC_V2_Race_4.xaml.cs:444 shows the flag for.
+        // UC_V2_Race_Vert.PenaltyFlag: the text UC_V2_Race_4.PenaltyFlag shows the flag for.
         public static string ir() => "true";
         public static string IS() => nameof(IS);
-        // Number format "0": ChartUtils.cs:190 Y-axis counts; also Pan_Car Format_date's pad, the zero of UC_V2_Pract/Win_WarmUp, Pan_Sett's off flag.
+        // Number format "0": ChartUtils.Axis Y-axis counts; also Pan_Car Format_date's pad, the zero of UC_V2_Pract/Win_WarmUp, Pan_Sett's off flag.
         public static string k() => "0";
         // The rotation separator that Pan_V2_Pract parses, also the no-port marker (ENG_System.InitCom) and placeholder.
         public static string l() => "-";
-        // Number format: ChartUtils.cs:66/:113 histogram bucket bounds.
+        // Number format: ChartUtils.CreateHistogram bucket bounds.
         public static string M() => "F1";
         public static string O() => nameof(O);
         public static string Q() => nameof(Q);
@@ -398,12 +404,12 @@ namespace ia
 {
     public static class qr
     {
-        // Time: DSx00_interface.cs:230 the first lap's fixed time, for DateTime.Parse.
+        // Time: DSx00_interface.RxTranslate, the first lap's fixed time, for DateTime.Parse.
         public static string @as() => "00:00:00";
         // The login button's name in Pan_Intro.xaml.
         public static string @do() => "BTN_Go";
         public static string al() => nameof(al);
-        // Pan_V2_DriversTeams.xaml.cs:554: the driver tab's Tag in Pan_V2_DriversTeams.xaml:45 (DSx00 countdown text too).
+        // Pan_V2_DriversTeams.TabC_SelChanged: the driver tab's Tag in Pan_V2_DriversTeams.xaml (DSx00 countdown text too).
         public static string aO() => "Driver";
         public static string ao() => nameof(ao);
         public static string aP() => nameof(aP);
@@ -413,11 +419,11 @@ namespace ia
         public static string aR() => nameof(aR);
         public static string ar() => nameof(ar);
         public static string aS() => nameof(aS);
-        // Number format: DSx00_interface.cs:233 a BCD byte's two digits (and :305 hex dump).
+        // Number format: DSx00_interface.RxTranslate, a BCD byte's two digits (and the hex dump).
         public static string aT() => "X2";
-        // DSx00_interface.cs:233 time separator that DateTime.Parse reads.
+        // DSx00_interface.RxTranslate: time separator that DateTime.Parse reads.
         public static string at() => ":";
-        // DSx00_interface.cs:233 separator before the fraction digits, for DateTime.Parse.
+        // DSx00_interface.RxTranslate: separator before the fraction digits, for DateTime.Parse.
         public static string aU() => ".";
         public static string au() => nameof(au);
         public static string aV() => nameof(aV);
@@ -441,13 +447,15 @@ namespace ia
         public static string Bd() => nameof(Bd);
         public static string BE() => nameof(BE);
         public static string Be() => nameof(Be);
-        public static string Bh() => nameof(Bh);
+        // Regex of rejected input: Pan_V2_DriversTeams.PreviewTextInput, as Pan_V2_Champ.PreviewTextInput spells it.
+        public static string Bh() => "[^0-9.-]+";
         // The driver list that ENG_Initialization.Init_Drivers reads (Pan_V2_DriversTeams).
         public static string Bl() => "DriverList.xml";
-        // Pan_V2_DriversTeams.xaml.cs:308/:323/:351 photo extension: SaveAsPng writes PNG.
+        // Pan_V2_DriversTeams.LV_Driver_MouseClick/LV_Team_MouseClick/Lsb_Drv_Insert photo extension: SaveAsPng writes PNG.
         public static string bN() => ".png";
         public static string bT() => nameof(bT);
-        public static string bz() => nameof(bz);
+        // Regex of rejected input: Pan_V2_DriversTeams.PreviewRank, as Pan_V2_Champ.PreviewRank spells it.
+        public static string bz() => "[^0-9-]+";
         public static string Cd() => nameof(Cd);
         public static string Cg() => nameof(Cg);
         public static string CH() => nameof(CH);
@@ -464,15 +472,15 @@ namespace ia
         public static string CM() => nameof(CM);
         public static string Cm() => nameof(Cm);
         public static string CN() => nameof(CN);
-        // Dialog filter: Pan_V2_DriversTeams.xaml.cs:430 photo, read by BitmapImage.
+        // Dialog filter: Pan_V2_DriversTeams.ImgDriver_MouseLeftButtonDown photo, read by BitmapImage.
         public static string Cn() => "*.png;*.jpg;*.bmp|*.png;*.jpg;*.bmp";
-        // Pan_V2_DriversTeams.xaml.cs:445 photo name: ID + bN, as the loader builds it.
+        // Pan_V2_DriversTeams.ImgDriver_MouseLeftButtonDown photo name: ID + bN, as the loader builds it.
         public static string CO() => "{0}.png";
-        // Pan_V2_DriversTeams.xaml.cs:560: the team tab's Tag in Pan_V2_DriversTeams.xaml:113.
+        // Pan_V2_DriversTeams.TabC_SelChanged: the team tab's Tag in Pan_V2_DriversTeams.xaml.
         public static string Co() => "Team";
         public static string dN() => nameof(dN);
         public static string dn() => nameof(dn);
-        // Colour: Pan_Intro.cs:35 background through ChangeColor; nothing fixes it: a neutral colour.
+        // Colour: the Pan_Intro constructor's background through ChangeColor; nothing fixes it: a neutral colour.
         public static string dO() => "Gray";
         // The Slot button's name in Pan_Intro.xaml.
         public static string dP() => "BTN_Enter";
@@ -483,7 +491,7 @@ namespace ia
         // The users file that Pan_Sett writes (Pan_Intro reads it at login).
         public static string dR() => it.rr.ah();
         public static string dr() => nameof(dr);
-        // Format: Pan_Intro.cs:107 login log line of the date and the user; nothing fixes it: both printed plainly.
+        // Format: Pan_Intro.BTN_Enter_Click login log line of the date and the user; nothing fixes it: both printed plainly.
         public static string dS() => "{0} {1}";
         public static string ds() => nameof(ds);
         public static string dT() => nameof(dT);
@@ -500,7 +508,8 @@ namespace ia
         public static string H() => nameof(H);
         public static string h() => nameof(h);
         public static string I() => nameof(I);
-        public static string i() => nameof(i);
+        // Separator: ENG_General joins a name and the spoken lap time.
+        public static string i() => " ";
         public static string J() => nameof(J);
         public static string j() => nameof(j);
         // The driver list that ENG_Initialization.Init_Drivers reads (ENG_General).
@@ -546,12 +555,12 @@ namespace NORRELIX
         public static string GO() => nameof(GO);
         public static string Go() => nameof(Go);
         public static string GP() => nameof(GP);
-        // Number format: UC_Gauge.Ext.cs:109, as NORRELIX_UC_Gauge.xaml.cs:104.
+        // Number format: UC_Gauge.Update, as its twin NORRELIX_UC_Gauge.xaml.cs spells it.
         public static string h() => "D";
         public static string IY() => nameof(IY);
         public static string Iy() => nameof(Iy);
         public static string IZ() => nameof(IZ);
-        // Number format: UC_Gauge.Ext.cs:107-108, as NORRELIX_UC_Gauge.xaml.cs:102-103.
+        // Number format: UC_Gauge.Update, as its twin NORRELIX_UC_Gauge.xaml.cs spells it.
         public static string Iz() => "N2";
     }
 
@@ -574,43 +583,44 @@ namespace NORRELIX
     {
         public const string fonttttt = nameof(fonttttt);
         public const string messageBlock1 = nameof(messageBlock1);
-        // DateTime format: UC_V2_FinalRank.xaml.cs:569 qualifying time in a form that :682 reads back.
+        // DateTime format: UC_V2_FinalRank.BTN_EditDriver_Click qualifying time, in a form that the same handler reads back.
         public const string messageBlock10 = @"HH\:mm\:ss\.fff";
         public const string messageBlock11 = nameof(messageBlock11);
         public const string messageBlock12 = nameof(messageBlock12);
-        // ControlTemplate: UC_V2_FinalRank.xaml.cs:579 XamlReader.Parse, the buttons' own Background, border and content.
+        // ControlTemplate: UC_V2_FinalRank.BTN_EditDriver_Click XamlReader.Parse, the buttons' own Background, border and content.
         public const string messageBlock13 = "<ControlTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" TargetType=\"Button\"><Border Background=\"{TemplateBinding Background}\" BorderBrush=\"{TemplateBinding BorderBrush}\" BorderThickness=\"{TemplateBinding BorderThickness}\"><ContentPresenter HorizontalAlignment=\"Center\" VerticalAlignment=\"Center\"/></Border></ControlTemplate>";
-        // Colour: UC_V2_FinalRank.xaml.cs:585 car button.
+        // Colour: UC_V2_FinalRank.BTN_EditDriver_Click car button.
         public const string messageBlock14 = "Gray";
         public const string messageBlock15 = nameof(messageBlock15);
         public const string messageBlock16 = nameof(messageBlock16);
-        // Colour: UC_V2_FinalRank.xaml.cs:630 Cancel button.
+        // Colour: UC_V2_FinalRank.BTN_EditDriver_Click Cancel button.
         public const string messageBlock17 = "Gray";
-        // Colour: UC_V2_FinalRank.xaml.cs:633 Cancel border.
+        // Colour: UC_V2_FinalRank.BTN_EditDriver_Click Cancel border.
         public const string messageBlock18 = "Gray";
-        // Colour: UC_V2_FinalRank.xaml.cs:638 Cancel shadow.
+        // Colour: UC_V2_FinalRank.BTN_EditDriver_Click Cancel shadow.
         public const string messageBlock19 = "Black";
         public const string messageBlock2 = nameof(messageBlock2);
         public const string messageBlock20 = nameof(messageBlock20);
-        // Colour: UC_V2_FinalRank.xaml.cs:657 Save button.
+        // Colour: UC_V2_FinalRank.BTN_EditDriver_Click Save button.
         public const string messageBlock21 = "Gray";
-        // Colour: UC_V2_FinalRank.xaml.cs:658 Save text.
+        // Colour: UC_V2_FinalRank.BTN_EditDriver_Click Save text.
         public const string messageBlock23 = "White";
-        // Colour: UC_V2_FinalRank.xaml.cs:664 Save shadow.
+        // Colour: UC_V2_FinalRank.BTN_EditDriver_Click Save shadow.
         public const string messageBlock24 = "Black";
-        // Regex: UC_V2_FinalRank.xaml.cs:681 the messageBlock10 form.
+        // Regex: UC_V2_FinalRank.BTN_EditDriver_Click, the messageBlock10 form.
         public const string messageBlock25 = @"^\d{2}:\d{2}:\d{2}\.\d{3}$";
-        // Date prefix: UC_V2_FinalRank.xaml.cs:682, as Win_Driver_Editing.xaml.cs:272.
+        // Date prefix: UC_V2_FinalRank.BTN_EditDriver_Click, as Win_Driver_Editing.UpdateTqual spells it.
         public const string messageBlock26 = "01/01/0001 ";
         public const string messageBlock27 = nameof(messageBlock27);
         public const string messageBlock28 = nameof(messageBlock28);
         public const string messageBlock29 = nameof(messageBlock29);
         public const string messageBlock3 = nameof(messageBlock3);
         public const string messageBlock30 = nameof(messageBlock30);
-        // Colour: UC_V2_FinalRank.xaml.cs:914 border of the race's best lap.
+        // Colour: UC_V2_FinalRank.BuildLapsGrid border of the race's best lap.
         public const string messageBlock31 = "White";
         public const string messageBlock4 = nameof(messageBlock4);
-        public const string messageBlock5 = nameof(messageBlock5);
+        // Regex of rejected input: UC_V2_FinalRank.PreviewTextInput, the integer points boxes.
+        public const string messageBlock5 = "[^0-9-]+";
         public const string messageBlock6 = nameof(messageBlock6);
         public const string messageBlock7 = nameof(messageBlock7);
         public const string messageBlock8 = nameof(messageBlock8);
@@ -637,27 +647,27 @@ namespace NORRELIX
     public static class AppStrings
     {
         public const string AverageLaps = nameof(AverageLaps);
-        // Colour: FloatingWindow.xaml.cs:205 average line, "Red" as FloatingWindow.2.xaml.cs:223.
+        // Colour: the FloatingWindow constructor's average line, "Red" as its twin FloatingWindow.2.xaml.cs spells it.
         public const string ColorBest = "Red";
-        // Brush key: FloatingWindow.xaml.cs:307, as FloatingWindow.2.xaml.cs:309.
+        // Brush key: the FloatingWindow constructor, as its twin FloatingWindow.2.xaml.cs spells it.
         public const string ColorDebounceLap = "DarkGreen";
-        // Brush key: FloatingWindow.xaml.cs:303, as FloatingWindow.2.xaml.cs:301.
+        // Brush key: the FloatingWindow constructor, as its twin FloatingWindow.2.xaml.cs spells it.
         public const string ColorFirstLap = "White";
-        // Colour: FloatingWindow.xaml.cs:222 filtered average, as FloatingWindow.2.xaml.cs:238.
+        // Colour: the FloatingWindow constructor's filtered average, as its twin FloatingWindow.2.xaml.cs spells it.
         public const string ColorLap100 = "Magenta";
-        // Colour: FloatingWindow.xaml.cs:245 average-laps line, as FloatingWindow.2.xaml.cs:257.
+        // Colour: the FloatingWindow constructor's average-laps line, as its twin FloatingWindow.2.xaml.cs spells it.
         public const string ColorLap5 = "Blue";
-        // Colour: FloatingWindow.xaml.cs:295, as FloatingWindow.2.xaml.cs:293.
+        // Colour: the FloatingWindow constructor, as its twin FloatingWindow.2.xaml.cs spells it.
         public const string ColorShortLap = "DarkGreen";
-        // Brush key: FloatingWindow.xaml.cs:309, as FloatingWindow.2.xaml.cs:313.
+        // Brush key: the FloatingWindow constructor, as its twin FloatingWindow.2.xaml.cs spells it.
         public const string ColorSlowLap = "Orange";
-        // Brush key: FloatingWindow.xaml.cs:305, as FloatingWindow.2.xaml.cs:305.
+        // Brush key: the FloatingWindow constructor, as its twin FloatingWindow.2.xaml.cs spells it.
         public const string ColorZeroLap = "Black";
         public const string ExtraLap = nameof(ExtraLap);
         public const string Lane = nameof(Lane);
         public const string Lap = nameof(Lap);
         public const string Lap100 = nameof(Lap100);
-        // Number format: FloatingWindow.xaml.cs:305 lap number, as FloatingWindow.2.xaml.cs:288.
+        // Number format: the FloatingWindow constructor's lap number, as its twin FloatingWindow.2.xaml.cs spells it.
         public const string LapNumberFormat = "{00,00}";
         public const string NumLap = nameof(NumLap);
         public const string NumOutliers = nameof(NumOutliers);
@@ -713,7 +723,7 @@ namespace NORRELIX
 
         public static class String_FormatDict
         {
-            // TimeSpan format: UC_V2_TurnTime.xaml.cs:73/:81, as NORRELIX_UC_V2_TurnTime.xaml.cs:92.
+            // TimeSpan format: UC_V2_TurnTime.Update, as its twin NORRELIX_UC_V2_TurnTime.xaml.cs spells it.
             public const string no = @"hh\:mm\:ss\.fff";
         }
     }
@@ -728,10 +738,10 @@ namespace NORRELIX
         public const string DeleteDriver = nameof(DeleteDriver);
         public const string EmptyConst = nameof(EmptyConst);
         public const string INT_Attention = nameof(INT_Attention);
-        // Colour: UC_DriverEdit.xaml.cs:155 no lane, "White" as UC_V2_Sect.2.xaml.cs:44.
+        // Colour: UC_DriverEdit.InitDrv no lane, "White" as UC_V2_Sect.2.xaml.cs InitDrv spells it.
         public const string INT_GLNodata = "White";
         public const string MnoLane = nameof(MnoLane);
-        // Regex of rejected input: UC_V2_TurnTime.xaml.cs:125 the turn count, "[^0-9]+" as NORRELIX_UC_V2_TurnTime.xaml.cs:154.
+        // Regex of rejected input: UC_V2_TurnTime.PreviewTextInput the turn count, "[^0-9]+" as its twin NORRELIX_UC_V2_TurnTime.xaml.cs spells it.
         public const string Regex_InputAllChar = "[^0-9]+";
         public const string SES = nameof(SES);
         public const string Start = nameof(Start);
@@ -740,11 +750,11 @@ namespace NORRELIX
         public static class MRM
         {
             public const string Best_Lap = nameof(Best_Lap);
-            // Number format: UC_V2_Race_X.xaml.cs:277 lap number, "00" as UC_V2_Race_X.2.xaml.cs:259.
+            // Number format: UC_V2_Race_X.Update lap number, "00" as its twin UC_V2_Race_X.2.xaml.cs spells it.
             public const string digit_3 = "00";
             public const string EmptyString = nameof(EmptyString);
             public const string GapSlash = nameof(GapSlash);
-            // UC_V2_Race_X.xaml.cs:277 the mark after the lap number, "." as UC_V2_Race_X.2.xaml.cs:259.
+            // UC_V2_Race_X.Update: the mark after the lap number, "." as its twin UC_V2_Race_X.2.xaml.cs spells it.
             public const string Nrisposto = ".";
             // UC_V2_Race_X.xaml.cs PenaltyFlag hides the flag on this text: the other side of UC_V2_Race_4's "true".
             public const string PFR = "false";
@@ -757,12 +767,13 @@ namespace NORRELIX
     public partial class ENG_General
     {
         public string AddDriverErrorStr() => nameof(AddDriverErrorStr);
-        // Search pattern: Pan_Qual.xaml.cs:676 the race files Pan_RaceFinal writes ("log_" + name + ".xml").
+        // Search pattern: Pan_Qual.BTN_Rank_Click, the race files Pan_RaceFinal writes ("log_" + name + ".xml").
         public string AllFilesXMLStr() => "log_*.xml";
         public string AskStr() => nameof(AskStr);
         public string AttentionStr() => nameof(AttentionStr);
-        public string BlankNumberOnly() => nameof(BlankNumberOnly);
-        // Separator: Pan_Qual.xaml.cs:408 searches "first name + blank + family name", as its comment says.
+        // Regex of rejected input: Pan_Qual.PreviewTime, the qualifying time that ENG_Logger.ConvertToMilliseconds reads, as Win_Driver_Editing spells it.
+        public string BlankNumberOnly() => "^[^0-9:'\"]+$";
+        // Separator: Pan_Qual.TxtNameSearch_TextChanged searches "first name + blank + family name", as its comment says.
         public string BlankStr() => " ";
         public string BlueLight() => nameof(BlueLight);
         public string CalculateFinalStr() => nameof(CalculateFinalStr);
@@ -792,7 +803,7 @@ namespace NORRELIX
         public string NotInDBStr() => nameof(NotInDBStr);
         public string NotInQualStr() => nameof(NotInQualStr);
         public string NotValidRaceStr() => nameof(NotValidRaceStr);
-        // Dialog filter: Pan_Qual.xaml.cs:836 lists ENG_Logger.Save_Drv_List writes with no extension.
+        // Dialog filter: Pan_Qual.BTN_List_Click lists ENG_Logger.Save_Drv_List writes with no extension.
         public string OpenDriverListFilter() => "*.*|*.*";
         public string PleaseConfirmStr() => nameof(PleaseConfirmStr);
         public string PositionStr() => nameof(PositionStr);

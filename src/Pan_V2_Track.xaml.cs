@@ -78,7 +78,7 @@ namespace NORRELIX
 
             SelectedTrack = new DAT_Track();
 
-            // mostra la sequenza corrente come testo (senza togliere spazi)
+            // mostra la sequenza corrente come testo (separata da '-')
             TB_LaneRotation.Text = string.Join("-", SelectedTrack.LaneRotationSequence.Select(x => (x + 1).ToString()));
             // The handler is attached only after the first text is set, so the initial fill does
             // not clear or re-parse the new track's sequence.
@@ -179,7 +179,7 @@ namespace NORRELIX
                 CusRot.IsChecked = true;
             }
 
-            // mostra la sequenza corrente come testo (senza togliere spazi)
+            // mostra la sequenza corrente come testo (separata da '-')
             TB_LaneRotation.Text = string.Join("-", SelectedTrack.LaneRotationSequence.Select(x => (x + 1).ToString()));
 
             #endregion

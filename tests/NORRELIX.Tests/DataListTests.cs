@@ -64,10 +64,12 @@ namespace NORRELIX.Tests
 
                 // ENG_Logger.Save_Pract_Lane; Pan_Data_Cat opens the .XMLP file.
                 var lap = new DateTime(TimeSpan.FromMilliseconds(5120).Ticks);
+                var laps = new List<DateTime> { lap.AddMilliseconds(380), lap };
                 string file = Path.Combine(dir, "Rossi_20250101_120000.XMLP");
-                ser.SaveXML(file, new DAT_Practice_Turn { Lane = 1, Best = lap, AveBest = lap, ProgrTime = lap, Tag = it.rr.h(), TLaps = new List<DateTime> { lap, lap }, Name = "Rossi" });
+                ser.SaveXML(file, new DAT_Practice_Turn { Lane = 1, Best = lap, AveBest = lap, ProgrTime = lap.AddMilliseconds(5500), Tag = it.rr.h(), TLaps = laps, Name = "Rossi" });
                 var turn = ser.LoadXML<DAT_Practice_Turn>(file);
-                Assert.Equal((1, lap, 2, "Rossi"), (turn.Lane, turn.Best, turn.TLaps.Count, turn.Name));
+                Assert.Equal((1, lap, lap.AddMilliseconds(5500), "Rossi"), (turn.Lane, turn.Best, turn.ProgrTime, turn.Name));
+                Assert.Equal(laps, turn.TLaps);
                 // Written as UTF-8, and its declaration says so.
                 Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>", File.ReadAllText(file));
             }

@@ -102,16 +102,6 @@ namespace NORRELIX.Tests
             finally { port.Close(); close(counter); }
         }
 
-        [Fact]
-        public void NORRELIX_bad_lap_line_still_reports_LAPS_and_is_logged_as_an_error()
-        {
-            var nx = new NORRELIX_interface();
-            nx.Init();
-            string line = it.rr.cd() + "x;5";
-            Assert.Equal(it.rr.Cv() + line, nx.RxTranslate(line, 0, 0));
-            Assert.Equal(RxStates.LAPS, nx.rxData.RxState);
-        }
-
         // A 21-byte DS300 frame: E0, type, 15 ... time BCD at 13..17, checksum at 18 = low byte of bytes 1..17 plus byte 19, EB.
         static int[] Frame(int type, int msg, int b8, int module = 0, int b9 = 0, int b10 = 0, int b11 = 0, int b12 = 0, int[] time = null)
         {

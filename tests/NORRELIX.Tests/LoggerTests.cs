@@ -98,7 +98,7 @@ namespace NORRELIX.Tests
         }
 
         [Fact]
-        public void Qualifying_list_and_practice_turn_load_back()
+        public void Qualifying_list_loads_back()
         {
             string root = TempDir();
             DAT_Global.CurrentSetting.RootDirCategory = root;
@@ -109,14 +109,6 @@ namespace NORRELIX.Tests
             var ser = new ENG_Serialization();
             var list = ser.LoadXML<List<DAT_Driver_in_Race>>(Path.Combine(root, "Qualy", "GT_race"));
             Assert.Equal(new[] { (1, 0), (2, 5100) }, list.Select(d => (d.ID_Driver, d.Tqual)));
-
-            // Save_Pract_Lane saves the DAT_Practice_Turn it takes from the lane through ENG_Serialization.
-            var turn = new DAT_Practice_Turn { Lane = 1, Best = Ms(5100), AveBest = Ms(5300), ProgrTime = Ms(15900), Tag = "T1", Name = "Fabbri", TLaps = new List<DateTime> { Ms(5500), Ms(5100), Ms(5300) } };
-            string file = Path.Combine(root, "Fabbri.XMLP");
-            ser.SaveXML(file, turn);
-            var back = ser.LoadXML<DAT_Practice_Turn>(file);
-            Assert.Equal((1, Ms(5100), Ms(15900), "Fabbri"), (back.Lane, back.Best, back.ProgrTime, back.Name));
-            Assert.Equal(turn.TLaps, back.TLaps);
         }
 
         [Fact]

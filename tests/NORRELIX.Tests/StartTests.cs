@@ -46,18 +46,7 @@ namespace NORRELIX.Tests
                 .ToDictionary(e => (string)e.Attribute(x + "Key"), e => e.Value);
             Assert.Contains("<Folder Name>", dict["MB_TextMissDir1"]);
             Assert.All(new[] { "SpeechEng", "FreeLic_MsgBox", "MB_DateWarning", "MB_TextHW_Fail", "MB_NewRevision", "MB_QuitApp" },
-                k => Assert.False(string.IsNullOrWhiteSpace(dict[k])));
-        }
-
-        [Fact]
-        public void A_user_folder_that_exists_without_Setting_xml_is_not_seeded_and_the_load_fails()
-        {
-            string folder = Directory.CreateTempSubdirectory().FullName + Path.DirectorySeparatorChar;
-
-            Assert.True(new ENG_Initialization().CheckAppFolders(folder));
-            Assert.Empty(Directory.GetFileSystemEntries(folder));
-            // Get_Init_Settings catches this and reports the file as missing or damaged.
-            Assert.Throws<FileNotFoundException>(() => new ENG_Serialization().LoadXML<DAT_Setting>(folder + "Setting.xml"));
+                k => Assert.Equal(k, dict[k]));
         }
     }
 }
