@@ -65,6 +65,7 @@ namespace NORRELIX
         {
             string message = Encoding.UTF8.GetString(Command.Select(i => (byte)i).ToArray());
             rxData.RxLane = 1;
+            rxData.RxState = Datatransporter.RxStates.NONE;
             string errMessage = message;
             if (message.StartsWith(qr.aV()))
             {
@@ -138,7 +139,6 @@ namespace NORRELIX
             }
             else if (message.StartsWith(qr.BC()))
             {
-                rxData.RxState = Datatransporter.RxStates.LAPS;
                 try
                 {
                     // Lap lines are comma-separated: lane in field 3, laps in field 4, lap time in
@@ -149,6 +149,7 @@ namespace NORRELIX
                     rxData.RxBest = false;
                     TimeSpan tst1 = TimeSpan.FromMilliseconds(Convert.ToInt64(tmpChar[5]));
                     rxData.RxTime = DateTime.Parse(tst1.ToString());
+                    rxData.RxState = Datatransporter.RxStates.LAPS;
                 }
                 catch
                 {

@@ -64,6 +64,7 @@ namespace NORRELIX
 			 // Command[2] is the message type; laps sit little-endian in bytes 3..5 and lap time
 			 // in milliseconds in bytes 7..10.
 			 rxData.RxLane = 1;
+			 rxData.RxState = Datatransporter.RxStates.NONE;
 			try
 			{
 				switch (Command[2])

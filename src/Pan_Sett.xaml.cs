@@ -585,7 +585,7 @@ namespace NORRELIX
 
         private void BTN_SdAuxCmd_Click(object sender, RoutedEventArgs e)
         {
-
+            DAT_Global.SRSsys.ComWrite(TB_Aux_Cmd.Text + it.rr.Cz());
         }
 
         /// <summary>

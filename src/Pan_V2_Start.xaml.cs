@@ -176,5 +176,10 @@ namespace NORRELIX
             Pan_V2_Race Pan = new(ref ParentDock, RaceDrivers, RaceHeat);
             DAT_Global.SRSsys.ChangePanel(ParentDock, Pan, this);
         }
+
+        private void BTN_Close_Click(object sender, RoutedEventArgs e)
+        {
+            Window.GetWindow(this).Close();
+        }
     }
 }

@@ -240,11 +240,6 @@ namespace NORRELIX
             {
                 if (status != DAT_Global.MRM.PFR)
                 {
-                    Penalty.Visibility = Visibility.Visible;
-                }
-                else
-                {
-                    Penalty.Visibility = Visibility.Hidden;
                 }
             }));
         }

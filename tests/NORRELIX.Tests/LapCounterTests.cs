@@ -210,5 +210,26 @@ namespace NORRELIX.Tests
             ez.RxTranslate(ez.rxData.Ds300List[1]);
             Assert.Equal((2, TimeSpan.FromMilliseconds(5136)), (ez.rxData.RxLaps, ez.rxData.RxTime.TimeOfDay));
         }
+
+        [Fact]
+        public void A_bad_frame_after_a_good_one_in_one_poll_gives_one_lap()
+        {
+            // A lap message, then a 5-byte frame too short for one, read by ENG_System's EasyLap poll.
+            var sys = new ENG_System();
+            sys.SysInit();
+            var states = new System.Collections.Generic.List<RxStates>();
+            sys.DataReady += (s, e) => states.Add(e.RxData.RxState);
+            SLABHIDTOUART_DLL.SLABHIDTOUART.Feed(11, 0, 0x84, 1, 0, 0, 0, 0x00, 0x14, 0, 0, 5, 0, 0x84, 2, 0);
+            // SysInit's join: EzLaptimer.Elapsed += EzLaptimer_Tick.
+            ((EventHandler)Delegate.CreateDelegate(typeof(EventHandler), sys, "EzLaptimer_Tick"))(null, EventArgs.Empty);
+            Assert.Equal(new[] { RxStates.LAPS, RxStates.NONE }, states);
+
+            // BART's notification loop translates every line with one BART_interface: a bad lap line after a good one.
+            var bart = new BART_interface();
+            bart.Init();
+            bart.RxTranslate(Bytes(ia.qr.BC() + ",0,0,2,7,5120"), 0);
+            bart.RxTranslate(Bytes(ia.qr.BC() + ",0,0,x"), 0);
+            Assert.NotEqual(RxStates.LAPS, bart.rxData.RxState);
+        }
     }
 }
