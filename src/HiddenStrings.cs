@@ -756,8 +756,7 @@ namespace NORRELIX
             public const string GapSlash = nameof(GapSlash);
             // UC_V2_Race_X.Update: the mark after the lap number, "." as its twin UC_V2_Race_X.2.xaml.cs spells it.
             public const string Nrisposto = ".";
-            // UC_V2_Race_X.xaml.cs PenaltyFlag hides the flag on this text: the other side of UC_V2_Race_4's "true".
-            public const string PFR = "false";
+            public const string PFR = nameof(PFR);
             public const string Spazio = nameof(Spazio);
             public const string UMgiro = nameof(UMgiro);
             public const string UMsec = nameof(UMsec);
