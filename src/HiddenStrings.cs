@@ -508,7 +508,7 @@ namespace ia
         public static string H() => nameof(H);
         public static string h() => nameof(h);
         public static string I() => nameof(I);
-        // Separator: ENG_General joins a name and the spoken lap time.
+        // Separator: ENG_General joins first and family names, and a name and the spoken lap time.
         public static string i() => " ";
         public static string J() => nameof(J);
         public static string j() => nameof(j);
