@@ -30,7 +30,7 @@ namespace NORRELIX.Tests
         [Fact]
         public void A_rotation_box_refuses_a_letter_and_takes_digits_and_the_dash()
         {
-            // Pan_V2_Pract.PreviewTextInput marks a keystroke handled when it.rr.DN() matches it.
+            // Pan_V2_Pract.PreviewRot marks a keystroke handled when it.rr.DN() matches it.
             var regex = new Regex(it.rr.DN());
             Assert.True(regex.IsMatch("a"));
             Assert.False(regex.IsMatch("3") || regex.IsMatch("-"));
