@@ -208,7 +208,7 @@ internal sealed class FrameFeed {
             if (!repair) Rows.Clear();
             Leave = null;
             reset = true;
-        } else restarted = r.Scope is not null;
+        } else restarted = false;
         return new FrameOutcome(restarted, reset, watched, teleport, load, tas, ending);
     }
 
