@@ -310,6 +310,8 @@ namespace NORRELIX
             _manchesAddLaps.Clear();
             LapCorrections.Clear();
             MancheLaps.Clear();
+            DriversIndex.Clear();
+            TeamDrivers.Clear();
             // Lap and time lists start with a zero entry, so the lap count of a lane is Count - 1.
             progrTime.Add(new DateTime(0));
             for (int i = 0; i < DAT_Global.CurrentSetting.RaceTrack.LaneNumber; ++i)
@@ -323,9 +325,6 @@ namespace NORRELIX
                 _manchesAddLaps.Add(0);
                 LapCorrections.Add(new List<LapCorrection>());
                 MancheLaps.Add(0);
-
-                // DriversIndex and TeamDrivers are not cleared before adding, so each call appends
-                // more entries.
                 DriversIndex.Add(0);
             }
             TeamDrivers.Add(string.Empty);
@@ -379,6 +378,7 @@ namespace NORRELIX
             _manchesAddLaps.Clear();
             LapCorrections.Clear();
             MancheLaps.Clear();
+            DriversIndex.Clear();
             progrTime.Add(new DateTime(0));
             for (int i = 0; i < DAT_Global.CurrentSetting.RaceTrack.LaneNumber; ++i)
             {
