@@ -441,6 +441,8 @@ namespace NORRELIX
             // Clearing before refilling keeps each per-lane list at exactly LaneNumber entries
             // instead of appending to old data.
             this.newLapTimes.Clear();
+            this.DriversIndex.Clear();
+            this.TeamDrivers.Clear();
             this.Best_Laps.Clear();
             this.progTmanche.Clear();
             this.progrTime.Clear();
@@ -519,6 +521,7 @@ namespace NORRELIX
             ProjManche = 0;
 
             this.newLapTimes.Clear();
+            this.DriversIndex.Clear();
             this.Best_Laps.Clear();
             this.progTmanche.Clear();
             this.progrTime.Clear();
