@@ -276,7 +276,7 @@ namespace NORRELIX
 									TimeSpan tst = TimeSpan.FromSeconds((((Ds300Data[9] >> 4) * 10 + (Ds300Data[9] & 0xf)) * (3600) + ((Ds300Data[10] >> 4) * 10 + (Ds300Data[10] & 0xf)) * (60) + ((Ds300Data[11] >> 4) * 10 + (Ds300Data[11] & 0xf))));
 									// Clamped just under one day so the TimeSpan string still
 									// parses as a time of day.
-									if (tst.TotalSeconds > 86400) { tst = TimeSpan.FromMilliseconds(86399999); }
+									if (tst.TotalSeconds >= 86400) { tst = TimeSpan.FromMilliseconds(86399999); }
 									rxData.RxTime = DateTime.Parse(tst.ToString());
 									rxData.RxMessage = qr.aO();
 								if (ComVectorIndex == 0) { rxData.RxState = Datatransporter.RxStates.INITCOUNTDOWN; }
