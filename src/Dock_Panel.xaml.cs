@@ -171,9 +171,9 @@ namespace NORRELIX
                 }
 
             }
-            catch
+            catch (System.Exception ex)
             {
-
+                DAT_Global.Log.LogWrite(ex.Message);
             }
         }
 
