@@ -146,10 +146,9 @@ namespace NORRELIX
             
             if (ElencoDriver.Count > 0)
             {
-                // A single entry skips the loop below, so it is tested on its own; here a driver
-                // of the current session is also rejected, unlike in the loop, which uses a strict
-                // less-than.
-                if (ElencoDriver.Count==1 && ElencoDriver[0].Starting_Session<= CurrentSession && CurrentSession>0)
+                // A single entry skips the loop below, so it is tested on its own with the same
+                // strict less-than as the loop.
+                if (ElencoDriver.Count==1 && ElencoDriver[0].Starting_Session< CurrentSession && CurrentSession>0)
                 {
                     MessageBox.Show(String.Format(ia.qr.G(), DAT_Global.dict[ia.qr.g()],ElencoDriver[0].Family, ElencoDriver[0].Name), ia.qr.f(), MessageBoxButton.OK, MessageBoxImage.Warning);
                     return false;
@@ -448,11 +447,20 @@ namespace NORRELIX
 
                     // Shifts the start slot by the heats already run, the same as currManche-1
                     // forward rotations in RotateHeat; e.g. slot 1 of 4 in heat 3 becomes slot 3.
-                    // A lane not in the slots gives -1, which is shifted the same way.
+                    // A lane not in the slots gives -1, which is shifted the same way; if it stays
+                    // negative, the first slot still holding a placeholder is used.
                     int xx = LocalHeat.FindIndex(x => x.Lane == drv.Starting_Lane);
                     // correzione per inseirmeto della corsia (se LaneRotSeq!=di un numero sequenziale
                     // l'inisieme in griglia prende sempre la prima corsia dispononibile)
                     xx = (xx + (DAT_Global.currManche -1 )) % LocalHeat.Count;
+                    if (xx < 0)
+                    {
+                        xx = LocalHeat.FindIndex(x => x.Driver.ID_Driver == -1);
+                        if (xx < 0)
+                        {
+                            continue;
+                        }
+                    }
 
 
                     // Restores laps already done in the lane the driver is now in; lanes past the
@@ -482,11 +490,14 @@ namespace NORRELIX
             frmSector ss = new frmSector();
             // controllo di questo driver
             ss.SetName(tmpDrv.Name + ia.qr.i() + tmpDrv.Family,team,-1);
-            // Positions the dialog relative to the active window; if no window is active this
-            // dereferences null.
+            // Positions the dialog relative to the active window; if no window is active the
+            // default position is kept.
             Window currentActiveWindow = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
-            ss.Left = currentActiveWindow.Left + 300;
-            ss.Top = currentActiveWindow.Top + 300;
+            if (currentActiveWindow != null)
+            {
+                ss.Left = currentActiveWindow.Left + 300;
+                ss.Top = currentActiveWindow.Top + 300;
+            }
 
             if (ss.ShowDialog() != true)
             {
@@ -576,7 +587,7 @@ namespace NORRELIX
             VoiceBox.Add(ReadName + ia.qr.l() + ReadTime);
             if (VoiceBox.Count == 1)
             {
-                SpeechSynthesizer synth = new SpeechSynthesizer();
+                using SpeechSynthesizer synth = new SpeechSynthesizer();
                 // Voice index 0 turns speech off and discards the queue.
                 if (DAT_Global.CurrentSetting.VoiceSel!=0)
                 {
@@ -645,8 +656,7 @@ namespace NORRELIX
                 foreach (var item in Rank)
                 {
                     // Finishers past the duration come first, then the rest, each keeping the lap
-                    // order. A passing exactly at DurationMillis falls in neither group and is
-                    // left out.
+                    // order. A passing exactly at DurationMillis falls in the second group.
                     if (item.progrTime.Last().TimeOfDay.TotalMilliseconds>DurationMillis)
                     {
                         FFF.Add(item);
@@ -654,7 +664,7 @@ namespace NORRELIX
                 }
                 foreach (var item in Rank)
                 {
-                    if (item.progrTime.Last().TimeOfDay.TotalMilliseconds < DurationMillis)
+                    if (item.progrTime.Last().TimeOfDay.TotalMilliseconds <= DurationMillis)
                     {
                         FFF.Add(item);
                     }

@@ -117,6 +117,8 @@ namespace NORRELIX.Tests
             Assert.Equal(new[] { y, x, z }, DAT_Global.General.RankOrder(all, false, 0, 60000));
             // Finish lane: whoever crossed after the race time (z at 61 s) comes first.
             Assert.Equal(new[] { z, x, y }, DAT_Global.General.RankOrder(all, true, 0, 60000));
+            // A crossing right at the race time (x at 50 s) is ranked with those before it, not dropped.
+            Assert.Equal(new[] { y, z, x }, DAT_Global.General.RankOrder(all, true, 0, 50000));
         }
 
         [Fact]
