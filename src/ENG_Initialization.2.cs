@@ -450,7 +450,7 @@ namespace NORRELIX
                     }
                     if (bodyfile.Contains("<s:String x:Key=\"LocalizationLanguageName\">"))
                     {
-                        string lang = bodyfile.Substring(bodyfile.IndexOf("<s:String x:Key=\"LocalizationLanguageName\">") + 14);
+                        string lang = bodyfile.Substring(bodyfile.IndexOf("<s:String x:Key=\"LocalizationLanguageName\">") + "<s:String x:Key=\"LocalizationLanguageName\">".Length);
                         DAT_Global.availableLang.Add(lang.Substring(0, lang.IndexOf("</")));
                         // The culture test searches the whole rest of the file after the key, not
                         // only the language name.
@@ -484,11 +484,13 @@ namespace NORRELIX
         /// </summary>
         public void Syntet(List<string> AvailableVoice) 
         {
-            SpeechSynthesizer synthesizer = new SpeechSynthesizer();
-            foreach (var item in synthesizer.GetInstalledVoices())
+            using (SpeechSynthesizer synthesizer = new SpeechSynthesizer())
             {
-                var info = item.VoiceInfo;
-                AvailableVoice.Add(info.Name + @" - " + info.Culture);
+                foreach (var item in synthesizer.GetInstalledVoices())
+                {
+                    var info = item.VoiceInfo;
+                    AvailableVoice.Add(info.Name + @" - " + info.Culture);
+                }
             }
         }
 
@@ -515,11 +517,15 @@ namespace NORRELIX
 
                     if (SLABHIDTOUART.HidUart_GetString(deviceNum, VID, PID, devicePath, HID_UART_GET_PATH_STR) == HID_UART_SUCCESS)
                     {
-                        ret = SLABHIDTOUART.HidUart_Open(ref Device, 0, VID, PID);
+                        ret = SLABHIDTOUART.HidUart_Open(ref Device, deviceNum, VID, PID);
 
                         // The handle is kept in the settings so other code can reach the device.
                         // XmlIgnore keeps it out of the saved file.
                         DAT_Global.CurrentSetting.EzLapPtr = Device;
+                        if (ret == HID_UART_SUCCESS)
+                        {
+                            break;
+                        }
                     }
                 }
                 if (ret != HID_UART_SUCCESS)
