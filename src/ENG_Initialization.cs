@@ -644,7 +644,7 @@ namespace NORRELIX
         /// </summary>
         public void Syntet(List<string> AvailableVoice)
         {
-            SpeechSynthesizer syntetVoice = new SpeechSynthesizer();
+            using SpeechSynthesizer syntetVoice = new SpeechSynthesizer();
 
             var avVoice = syntetVoice.GetInstalledVoices();
 
@@ -687,9 +687,9 @@ namespace NORRELIX
                 {
                     if (SLABHIDTOUART.HidUart_GetString(i, customPID, customVID, serial, 4) == 0)
                     {
-                        // The device number passed to HidUart_Open is always 0, whatever the loop
-                        // index. Each success overwrites the stored handle.
-                        retVal = SLABHIDTOUART.HidUart_Open(ref val, 0, customPID, customVID);
+                        // The device number passed to HidUart_Open is the loop index. Each
+                        // success overwrites the stored handle.
+                        retVal = SLABHIDTOUART.HidUart_Open(ref val, i, customPID, customVID);
                         DAT_Global.CurrentSetting.EzLapPtr = val;
 
                     }
