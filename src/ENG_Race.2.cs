@@ -334,9 +334,9 @@ namespace NORRELIX
                     }
                     else if (driodistance == 1)
                     {
-                        if (driverList[cnt - 1].progrTime.Last().TimeOfDay > driverList[cnt].progrTime.Last().TimeOfDay)
+                        if (driverList[cnt - 1].timeForRank.TimeOfDay > driverList[cnt].timeForRank.TimeOfDay)
                         {
-                            DateTime temptime = driverList[cnt - 1].progrTime.Last().Subtract(driverList[cnt].progrTime.Last().TimeOfDay);
+                            DateTime temptime = driverList[cnt - 1].timeForRank.Subtract(driverList[cnt].timeForRank.TimeOfDay);
                             // A one-lap gap smaller than zero is shown as zero.
                             if (driverList[cnt - 1].averageTime.TimeOfDay >= temptime.TimeOfDay)
                             {
