@@ -120,7 +120,7 @@ namespace NORRELIX
                 OmitXmlDeclaration = false,
             };
 
-            using (StringWriter stringWriter = new StringWriter())
+            using (StringWriter stringWriter = new Utf8StringWriter())
             {
                 using (System.Xml.XmlWriter xmlWriter = System.Xml.XmlWriter.Create(stringWriter, settings))
                 {
@@ -170,5 +170,13 @@ namespace NORRELIX
             }
         }
         #endregion
+
+        private sealed class Utf8StringWriter : StringWriter
+        {
+            public override Encoding Encoding
+            {
+                get { return new UTF8Encoding(false); }
+            }
+        }
     }
 }
