@@ -97,10 +97,10 @@ namespace NORRELIX
         private static GattCharacteristic txCharacteristic;
         private static GattCharacteristic rxCharacteristic;
         /// <summary>
-        /// The last DSx00 frame seen on each port, by port index 0 to 4. RxTranslate compares the
+        /// The last DSx00 frame seen on each port, by port index 0 to 6. RxTranslate compares the
         /// new frame with it to find what changed.
         /// </summary>
-        private int[][] OldDSx00Data = new int[5][] { new int[21], new int[21], new int[21], new int[21], new int[21] };
+        private int[][] OldDSx00Data = new int[7][] { new int[21], new int[21], new int[21], new int[21], new int[21], new int[21], new int[21] };
         /// <summary>
         /// Collects BART bytes across notifications until BART_interface.Dataread reports a
         /// complete command. It is cleared only after that command has been translated.
@@ -804,7 +804,7 @@ namespace NORRELIX
                                 this.DSx00timer.Stop();
                                 this.DSx00Stopwatch.Stop();
                             }
-                            else if (!DAT_Global.CurrentSetting.SRSAUXraw)
+                            else if (DAT_Global.CurrentSetting.SRSAUXraw)
                             {
                                 this.DSx00timer.Stop();
                                 this.DSx00Stopwatch.Stop();
@@ -1571,7 +1571,7 @@ namespace NORRELIX
 
                     if (ret == HID_UART_SUCCESS)
                     {
-                        ret_val = SLABHIDTOUART_DLL.SLABHIDTOUART.HidUart_Open(ref dev, 0, VID, PID);
+                        ret_val = SLABHIDTOUART_DLL.SLABHIDTOUART.HidUart_Open(ref dev, i, VID, PID);
                         DAT_Global.CurrentSetting.EzLapPtr = dev;
                     }
                 }
