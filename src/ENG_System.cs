@@ -839,7 +839,7 @@ namespace NORRELIX
                                 else
                                 {
                                     //For AMB DS: to stop using aux (to stop the chronometer for DS)
-                                    if (!DAT_Global.CurrentSetting.SRSAUXraw)
+                                    if ((DAT_Global.CurrentSetting.SRSAUXraw | !DAT_Global.CurrentSetting.SRSAUXconv))
                                     {
                                         DSx00timer.Stop();
                                         DSx00Stopwatch.Stop();
@@ -1663,7 +1663,7 @@ namespace NORRELIX
 
                     if (SLABHIDTOUART_DLL.SLABHIDTOUART.HidUart_GetString((UInt32)i, HID_UART_VID, HID_UART_PID, devSN, 4) == HID_UART_SUCCESS)
                     {
-                        status = SLABHIDTOUART_DLL.SLABHIDTOUART.HidUart_Open(ref device, (UInt32)0, HID_UART_VID, HID_UART_PID);
+                        status = SLABHIDTOUART_DLL.SLABHIDTOUART.HidUart_Open(ref device, (UInt32)i, HID_UART_VID, HID_UART_PID);
                         DAT_Global.CurrentSetting.EzLapPtr = device;
                     }
                 }
@@ -1719,6 +1719,11 @@ namespace NORRELIX
             int indx)
         {
             string portName = receiverCOM.PortName;
+            var pending = new System.Collections.Generic.List<SysEventArgs>();
+            try
+            {
+            lock (serialBufferLock)
+            {
             // Buffers are created the first time a port name is seen; ComClear removes them all,
             // and the next read recreates them.
             if (!dsByteBuffers.ContainsKey(portName))
@@ -1786,7 +1791,7 @@ namespace NORRELIX
                     if (DSData.rxData.RxState != Datatransporter.RxStates.SKIP)
                     {
                         var evt = new SysEventArgs(DSData.rxData, ButtonEquivalent.SERIAL);
-                        DataReady?.Invoke(sender, evt);
+                        pending.Add(evt);
                     }
                 }
                 else
@@ -1811,7 +1816,7 @@ namespace NORRELIX
                             var SRSmod = new NORRELIX_interface();
                             DAT_Global.Log.LogWrite(it.rr.Ci() + portName + it.rr.BL() + SRSmod.RxTranslate(framed, laneScaler, indx));
                             var evt = new SysEventArgs(SRSmod.rxData, ButtonEquivalent.SERIAL);
-                            DataReady?.Invoke(sender, evt);
+                            pending.Add(evt);
                         }
                         else if (!string.IsNullOrWhiteSpace(line))
                         {
@@ -1828,6 +1833,14 @@ namespace NORRELIX
                     }
                     // ignore \r and other control bytes
                 }
+            }
+            }
+            }
+            finally
+            {
+                // Frames read before a failing one are still handed on.
+                foreach (var pendingEvt in pending)
+                    DataReady?.Invoke(sender, pendingEvt);
             }
         }
 
