@@ -350,16 +350,17 @@ namespace NORRELIX
         /// </summary>
         private void BTN_Add_Lap_Click(object sender, RoutedEventArgs e)
         {
-            // An empty box makes Convert.ToInt32 throw here.
-            this.SelectedDriver.LapToSum = Convert.ToInt32(LapToEdit.Text);
+            // An empty or non-numeric box is ignored here.
+            if (!int.TryParse(LapToEdit.Text, out int add)) return;
+            this.SelectedDriver.LapToSum = add;
             this.LapToEdit.Text = "0";
         }
         private void BTN_Sub_Lap_Click(object sender, RoutedEventArgs e)
         {
-            int val = Convert.ToInt32(LapToEdit.Text);
-            // A removal is accepted only when it is strictly less than the driver's total laps.
-            // Otherwise LapToSub is cleared and the box turns red.
-            if (this.SelectedDriver.Total_Laps > val)
+            bool parsed = int.TryParse(LapToEdit.Text, out int val);
+            // A removal is accepted only when the box holds a number strictly less than the
+            // driver's total laps. Otherwise LapToSub is cleared and the box turns red.
+            if (parsed && this.SelectedDriver.Total_Laps > val)
             {
                 this.SelectedDriver.LapToSub = val;
                 LapToEdit.Text = "0";
