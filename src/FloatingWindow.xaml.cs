@@ -349,13 +349,14 @@ public partial class FloatingWindow : Window
     private void BTN_Add_Lap_Click(object sender, RoutedEventArgs e)
     {
         // Overwrites the previous request rather than adding to it, then resets the box.
-        SelectedDriver.LapToSum = Convert.ToInt32(LapToEdit.Text);
+        if (!int.TryParse(LapToEdit.Text, out int add)) return;
+        SelectedDriver.LapToSum = add;
         LapToEdit.Text = AppStrings.Zero;
     }
 
     private void BTN_Sub_Lap_Click(object sender, RoutedEventArgs e)
     {
-        int n = Convert.ToInt32(LapToEdit.Text);
+        if (!int.TryParse(LapToEdit.Text, out int n)) return;
         // Accepts only counts strictly below Total_Laps. With 10 laps, 9 is accepted and 10 is
         // rejected. On rejection the request is cleared to 0 and the box turns red while keeping
         // the text; an accepted count restores the white background.
