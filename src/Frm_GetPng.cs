@@ -81,6 +81,10 @@ namespace NORRELIX
                     // driver.
                     DAT_Global.Log.LogWrite($"{savefolder}{it.rr.BY()}{fileName}{it.rr.gT()}");
                 }
+                finally
+                {
+                    file1.Close();
+                }
             }
             this.Close();
         }
@@ -117,8 +121,14 @@ namespace NORRELIX
                 encoder.Frames.Add(BitmapFrame.Create(rtb));
                 FileStream file1 = new FileStream(savefolder + it.rr.BY() + fileName, FileMode.Create);
 
-                encoder.Save(file1);
-                file1.Close();
+                try
+                {
+                    encoder.Save(file1);
+                }
+                finally
+                {
+                    file1.Close();
+                }
             }
             this.Close();
         }
