@@ -62,7 +62,7 @@ public partial class Frm_GetPng : Window
             pngImage.Frames.Add(BitmapFrame.Create(renderBitmap));
             // A file with the same position name is overwritten; a failure to save is only logged
             // and the loop goes on.
-            FileStream fileStream = new(FolderChart + "\\" + Filename, FileMode.Create);
+            using FileStream fileStream = new(FolderChart + "\\" + Filename, FileMode.Create);
             try
             {
                 pngImage.Save(fileStream);
@@ -110,7 +110,7 @@ public partial class Frm_GetPng : Window
             renderBitmap.Render(aDraw);
             PngBitmapEncoder pngImage = new();
             pngImage.Frames.Add(BitmapFrame.Create(renderBitmap));
-            FileStream fileStream = new(FolderChart + "\\" + Filename, FileMode.Create);
+            using FileStream fileStream = new(FolderChart + "\\" + Filename, FileMode.Create);
             pngImage.Save(fileStream);
 
             fileStream.Close();
