@@ -528,6 +528,7 @@ namespace NORRELIX
                 case ENG_System.ButtonEquivalent.STOP:
                     {
                         DAT_Global.SRSsys.SysStop();
+                        DAT_Global.PracticeRunning = false;
                         BtnGo.Content = DAT_Global.dict[TKn.s_GoBtn].ToString();
                         BtnPause.Content = DAT_Global.dict[TKn.s_PauseBtn].ToString();
                         BtnPause.IsChecked = false;
@@ -546,8 +547,9 @@ namespace NORRELIX
             // After that, every event except STOP counts as a new turn.
             if (!StatusUC.TotalTurns.IsReadOnly)
             {
-                // Convert.ToInt32 throws on an empty box.
-                DAT_Global.PractTurns = Convert.ToInt32(StatusUC.TotalTurns.Text);
+                // An empty or non-numeric box keeps the current turn count.
+                if (int.TryParse(StatusUC.TotalTurns.Text, out int turns))
+                    DAT_Global.PractTurns = turns;
                 StatusUC.TotalTurns.IsReadOnly = true;
                 StatusUC.TotalTurns.Foreground = new SolidColorBrush(Colors.DarkGray);
             }
@@ -618,6 +620,7 @@ namespace NORRELIX
                     // runs out, lanes are listed counting down from the last one. For example,
                     // with 4 lanes and 6 drivers the list is lanes 4, 5 and then 3.
                     int nextOne = i + DAT_Global.CurrentSetting.RaceTrack.LaneNumber < PractEng.ThisRaceHeat.Count ? i + DAT_Global.CurrentSetting.RaceTrack.LaneNumber : DAT_Global.CurrentSetting.RaceTrack.LaneNumber- countdown++;
+                    if (nextOne < 0) break;
                     tmpStr.Column1 = (i + 1).ToString();
                     tmpStr.Column2 = PractEng.ThisRaceHeat.Find(x => x.Lane == nextOne).Driver.Family + " " + PractEng.ThisRaceHeat.Find(x => x.Lane == nextOne).Driver.Name;
                     StringNext.Add(tmpStr);
