@@ -154,7 +154,12 @@ namespace NORRELIX
                         // With laps 12.3, 11.8 and 12.0 this gives index 1, and on a tie the first
                         // occurrence wins.
                         int ind = drv.Best_Laps.IndexOf(drv.Best_Laps.OrderBy(x => x.TimeOfDay).First());
-                        LinearGradientBrush colorrank = DAT_Global.General.ChangeColor(DAT_Global.CurrentSetting.RaceTrack.Color_Lane[ind % DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count], DAT_Global.CurrentSetting.Gradient);
+                        // With no lane colours set, the row gets no rank brush.
+                        LinearGradientBrush colorrank = null;
+                        if (DAT_Global.CurrentSetting.RaceTrack.Color_Lane != null && DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count > 0)
+                        {
+                            colorrank = DAT_Global.General.ChangeColor(DAT_Global.CurrentSetting.RaceTrack.Color_Lane[ind % DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count], DAT_Global.CurrentSetting.Gradient);
+                        }
                         
                         string lapprojection = it.rr.id();
                         // The projection text is only built when the driver has not finished and
@@ -321,16 +326,19 @@ namespace NORRELIX
                 sp.Children.Add(new Label { Content = drv.Family + it.rr.V() + drv.Name, Foreground = System.Windows.Media.Brushes.White, FontWeight = FontWeights.Bold, Padding = new Thickness(0, 0, 10, 0) });
                 
                 // The lane hex is parsed with SkiaSharp and rebuilt as an opaque WPF colour, so
-                // any alpha in the string is dropped.
-                var color = SkiaSharp.SKColor.Parse(DAT_Global.CurrentSetting.RaceTrack.Color_Lane[laneInSequence % DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count]);
-                Border colorDot = new Border {
-                    Width = 12,
-                    Height = 12,
-                    Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(color.Red, color.Green, color.Blue)),
-                    CornerRadius = new CornerRadius(2),
-                    VerticalAlignment = VerticalAlignment.Center
-                };
-                sp.Children.Add(colorDot);
+                // any alpha in the string is dropped. With no lane colours set, no dot is shown.
+                if (DAT_Global.CurrentSetting.RaceTrack.Color_Lane != null && DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count > 0)
+                {
+                    var color = SkiaSharp.SKColor.Parse(DAT_Global.CurrentSetting.RaceTrack.Color_Lane[laneInSequence % DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count]);
+                    Border colorDot = new Border {
+                        Width = 12,
+                        Height = 12,
+                        Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(color.Red, color.Green, color.Blue)),
+                        CornerRadius = new CornerRadius(2),
+                        VerticalAlignment = VerticalAlignment.Center
+                    };
+                    sp.Children.Add(colorDot);
+                }
                 
                 int heatsToWait = item.Item2;
                 // A wait of one heat uses a shorter wording; otherwise the wait count is included.
