@@ -133,15 +133,15 @@ namespace NORRELIX
         /// <param name="best">In true if it is the best lap</param>
         public void Update(DateTime last, bool best)
         {
-            // Stored before the UI update so TLaps.Count already includes this lap and gives its
-            // 1-based number.
-            this.TLaps.Add(last);
             this.Dispatcher.Invoke(() =>
             {
+                // Stored on the UI thread before the row is built so TLaps.Count already includes
+                // this lap and gives its 1-based number.
+                this.TLaps.Add(last);
                 LbxItem temp = new LbxItem();
                 // The lap number is zero-padded to two digits, so lap 7 shows as "07" followed by
                 // the separators.
-                temp.Column1 = TLaps.Count.ToString("D2" + StrSepCol) + StrSep;
+                temp.Column1 = TLaps.Count.ToString("D2") + StrSepCol + StrSep;
                 temp.Column2 = Log.PrintDatetime(last);
                 //Refresh Headers
                 if (best == true)
