@@ -67,6 +67,7 @@ namespace NORRELIX
                 if (ComVectorIndex == 0)
                 {
                     rxData.RxState = Datatransporter.RxStates.END;
+                    rxData.RxMessage = qr.ap();
                 }
                 else
                 {
@@ -95,6 +96,8 @@ namespace NORRELIX
             }
             else if (rxString.StartsWith(qr.BB()))
             {
+                try
+                {
                 string[] tmpChar = rxString.Split('-');
                 if (tmpChar.Length == 3)
                 {
@@ -107,6 +110,15 @@ namespace NORRELIX
                     rxData.RxState = Datatransporter.RxStates.NONE;
                     rxData.RxLane = 0;
                     rxData.RxMessage = qr.Bb();
+                }
+                }
+                catch
+                {
+                    rxData.RxState = Datatransporter.RxStates.NONE;
+                    rxData.RxLane = 0;
+                    rxData.RxMessage = qr.Bb();
+                    Console.WriteLine(DateTime.Now.ToString() + qr.al() + rxString);
+                    errMessage = qr.Bc() + rxString;
                 }
             }
             else if (rxString.StartsWith(qr.Bg()))
