@@ -105,6 +105,8 @@ namespace NORRELIX {
                 LaneColorItems.Add(new LaneColorItem { Index = i, LaneLabel = CONST.LANE + (i + 1).ToString(), LaneColor = c });
             }
 
+            var storedSequence = SelectedTrack.LaneRotationSequence.ToList();
+
             // LinAltCust is 0 for Linear, 1 for Alternate and any other value for Custom. Checking
             // a radio button fires ChangeRotation, which regenerates the rotation text.
             if (SelectedTrack.LinAltCust == 0) {
@@ -117,7 +119,7 @@ namespace NORRELIX {
 
             // This runs after the radio buttons are set, so the track's stored sequence replaces
             // the text that ChangeRotation just generated.
-            TB_LaneRotation.Text = string.Join(CONST.D_T, SelectedTrack.LaneRotationSequence.Select(x => (x + 1).ToString()));
+            TB_LaneRotation.Text = string.Join(CONST.D_T, storedSequence.Select(x => (x + 1).ToString()));
         }
 
         private void PreviewTextInput(object sender, TextCompositionEventArgs e) {
