@@ -145,6 +145,7 @@ namespace NORRELIX
         /// </summary>
         private void LV_Car_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            if (LsB_Elenco.SelectedItem == null) return;
             txtNameSearch.Text = LsB_Elenco.SelectedItem.ToString();
         }
 
@@ -272,6 +273,7 @@ namespace NORRELIX
 
         private void LV_Man_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            if (LsB_Man_list.SelectedItem == null) return;
             txtManSearch.Text = LsB_Man_list.SelectedItem.ToString();
         }
 
@@ -346,6 +348,7 @@ namespace NORRELIX
 
         private void LV_Mot_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            if (LsB_Mot_list.SelectedItem == null) return;
             txtMotSearch.Text = LsB_Mot_list.SelectedItem.ToString();
         }
 
@@ -420,6 +423,7 @@ namespace NORRELIX
 
         private void LV_Mount_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            if (LsB_Mount_list.SelectedItem == null) return;
             txtMountSearch.Text = LsB_Mount_list.SelectedItem.ToString();
         }
     }
