@@ -150,7 +150,7 @@ namespace NORRELIX
       {
          // Copies the clicked entry verbatim into the search box, which refilters the column and
          // gives the minus button the exact text it matches on.
-         txtNameSearch.Text = LsB_Elenco.SelectedItem.ToString();
+         if (LsB_Elenco.SelectedItem != null) { txtNameSearch.Text = LsB_Elenco.SelectedItem.ToString(); }
       }
       /// <summary>
       /// The duplicate test is a substring test rather than equality: with "Ferrari 312" in Cars,
@@ -273,7 +273,7 @@ namespace NORRELIX
       private void LV_Man_MouseDoubleClick(object sender, MouseButtonEventArgs e)
       {
          // Fills the box with the exact entry text that the minus button needs.
-         txtManSearch.Text = LsB_Man_list.SelectedItem.ToString();
+         if (LsB_Man_list.SelectedItem != null) { txtManSearch.Text = LsB_Man_list.SelectedItem.ToString(); }
       }
 
       #endregion
@@ -346,7 +346,7 @@ namespace NORRELIX
       }
       private void LV_Mot_MouseDoubleClick(object sender, MouseButtonEventArgs e)
       {
-         txtMotSearch.Text = LsB_Mot_list.SelectedItem.ToString();
+         if (LsB_Mot_list.SelectedItem != null) { txtMotSearch.Text = LsB_Mot_list.SelectedItem.ToString(); }
       }
 
       #endregion
@@ -420,7 +420,7 @@ namespace NORRELIX
       private void LV_Mount_MouseDoubleClick(object sender, MouseButtonEventArgs e)
       {
          // Fills the box with the exact entry text that the minus button needs.
-         txtMountSearch.Text = LsB_Mount_list.SelectedItem.ToString();
+         if (LsB_Mount_list.SelectedItem != null) { txtMountSearch.Text = LsB_Mount_list.SelectedItem.ToString(); }
       }
 
       #endregion
