@@ -164,10 +164,10 @@ namespace NORRELIX
                 FileInfo[] races = directory.GetFiles(Properties.Resources.File_Filter,SearchOption.AllDirectories);
                 foreach (FileInfo f in races)
                 {
-                    // A column is added per file, named after the folder that holds it. Two files
-                    // in folders with the same name would make DataTable throw a
-                    // DuplicateNameException, and this is not caught.
-                    data.Columns.Add(f.DirectoryName.Substring(f.DirectoryName.LastIndexOf('\\') + 1).ToString());
+                    // A column is added per file, named after the folder that holds it. A folder
+                    // name already used gets the race number appended.
+                    string colName = f.DirectoryName.Substring(f.DirectoryName.LastIndexOf('\\') + 1).ToString();
+                    data.Columns.Add(data.Columns.Contains(colName) ? colName + Properties.Resources.White_Space + (countRace + 1) : colName);
                     var serial = new ENG_Serialization();
                     try
                     {
@@ -175,7 +175,8 @@ namespace NORRELIX
                         if (race == null)
                         {
                             MessageBox.Show(Properties.Resources.No_Race, Properties.Resources.Error_M, MessageBoxButton.OK, MessageBoxImage.Error);
-                            return;
+                            countRace++;
+                            continue;
                         }
                         // Ranking uses the current track and duration settings, not values saved
                         // in each race file.
@@ -306,18 +307,18 @@ namespace NORRELIX
                             driver.Starting_Session = Convert.ToInt16(value[3]);
                             driver.Total_Laps = Convert.ToInt16(value[4].Split(',')[0]);
                             driver.Total_Sectors = Convert.ToInt16(value[4].Split(',')[1]);
-                            // The field is read as h:mm:ss,mmm, but the hour part is ignored. For
-                            // example "0:02:05,500" gives 2*60000+5*1000+500 = 125500 ms.
-                            n = Convert.ToInt16(value[13].Split(':')[1]) * 60000 + Convert.ToInt16(value[13].Split(':')[2].Split(',')[0]) * 1000 + Convert.ToInt16(value[13].Split(':')[2].Split(',')[1]);
+                            // The field is read as h:mm:ss,mmm. For
+                            // example "0:02:05,500" gives 0*3600000+2*60000+5*1000+500 = 125500 ms.
+                            n = Convert.ToInt16(value[13].Split(':')[0]) * 3600000 + Convert.ToInt16(value[13].Split(':')[1]) * 60000 + Convert.ToInt16(value[13].Split(':')[2].Split(',')[0]) * 1000 + Convert.ToInt16(value[13].Split(':')[2].Split(',')[1]);
                             TimeSpan ts = TimeSpan.FromMilliseconds(n);
                             // TimeSpan.ToString is round-tripped through DateTime.Parse to get a
                             // time of day on today's date.
                             driver.averageTime = DateTime.Parse(ts.ToString());
-                            // The average per lap is total ticks divided by Total_Laps. Zero laps
-                            // gives infinity or NaN, and the cast to long then gives an invalid
-                            // DateTime, which throws.
+                            // The average per lap is total ticks divided by Total_Laps; with zero
+                            // laps the total time is kept.
                             double avg = (double)driver.averageTime.TimeOfDay.Ticks / (double)driver.Total_Laps;
-                            driver.averageTime = new DateTime((long)avg);
+                            if (driver.Total_Laps != 0)
+                                driver.averageTime = new DateTime((long)avg);
                             // The four heats come from columns 5–8 (lap counts) and 23–26 (best
                             // laps). Each counted lap is filled with the average time, so per-lap
                             // times here are synthetic.
