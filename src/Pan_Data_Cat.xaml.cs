@@ -231,8 +231,11 @@ namespace NORRELIX
                 foreach (FileInfo file in Files)
                 {
                     // The column is named after the folder that holds the file, not after the file
-                    // itself.
-                    tab.Columns.Add(file.DirectoryName.Substring(file.DirectoryName.LastIndexOf('\\') + 1).ToString());
+                    // itself; a folder name already used gets the race number appended.
+                    string colName = file.DirectoryName.Substring(file.DirectoryName.LastIndexOf('\\') + 1).ToString();
+                    if (tab.Columns.Contains(colName))
+                        colName += DAT_Global.General.BlankStr() + (columnCount + 1).ToString();
+                    tab.Columns.Add(colName);
 
                     ENG_Serialization ser_SaveLoad = new ENG_Serialization();
                     try
@@ -242,9 +245,9 @@ namespace NORRELIX
                         if (tmp == null)
                         {
                             MessageBox.Show(rr.Dj(), rr.aj(), MessageBoxButton.OK, MessageBoxImage.Error);
-                            // A null load leaves the method, so no grid is shown and no file is
-                            // written.
-                            return;
+                            // A null load skips this race; the others are still ranked.
+                            columnCount++;
+                            continue;
                         }
 
                         List<DAT_Driver_in_Race> ListaAppoggio = tmp.Driver_Data;
@@ -402,9 +405,10 @@ namespace NORRELIX
                                 n.Total_Laps = Convert.ToInt16(RiderInfo[4].Split(',')[0]);
                                 n.Total_Sectors = Convert.ToInt16(RiderInfo[4].Split(',')[1]);
 
-                                // Uses parts 1 and 2 after splitting on ':'. For example,
+                                // Uses parts 0, 1 and 2 after splitting on ':'. For example,
                                 // "00:01:23,456" gives 1 × 60000 + 23 × 1000 + 456 = 83456.
-                                tmpint = Convert.ToInt16(RiderInfo[13].Split(':')[1]) * 60000 +
+                                tmpint = Convert.ToInt16(RiderInfo[13].Split(':')[0]) * 3600000 +
+                                       Convert.ToInt16(RiderInfo[13].Split(':')[1]) * 60000 +
                                        Convert.ToInt16(RiderInfo[13].Split(':')[2].Split(',')[0]) * 1000 +
                                        Convert.ToInt16(RiderInfo[13].Split(':')[2].Split(',')[1]);
                                 // The time goes through TimeSpan text into a DateTime, and its
@@ -414,7 +418,8 @@ namespace NORRELIX
                                 TimeSpan lapMan = TimeSpan.FromMilliseconds(tmpint);
                                 n.averageTime = DateTime.Parse(lapMan.ToString());
                                 Double tmpDouble = (Double)n.averageTime.TimeOfDay.Ticks / n.Total_Laps;
-                                n.averageTime = new DateTime((Int64)tmpDouble);
+                                if (n.Total_Laps != 0)
+                                    n.averageTime = new DateTime((Int64)tmpDouble);
 
                                 // Four heats. Fields 5–8 give each heat's lap count, and each lap
                                 // is stored as the average time. Fields 23–26 give each heat's
