@@ -125,9 +125,9 @@ namespace NORRELIX
                 {
                     if (e.RxData.RxState == RxStates.CFG)
                     {
+                        DAT_Global.CurrentSetting.GetHwCfg(e.RxData.RxMessage);
                         cfgReceived = true;
                         hwPollTimer?.Stop();
-                        DAT_Global.CurrentSetting.GetHwCfg(e.RxData.RxMessage);
                         errorFlag = true;
                     }
                     else if (!cfgReceived && e.RxData.RxState != RxStates.SKIP)
@@ -208,9 +208,9 @@ namespace NORRELIX
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // ignored.
+                DAT_Global.Log.LogWrite(ex.Message);
             }
         }
 
