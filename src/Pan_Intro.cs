@@ -202,7 +202,13 @@ namespace NORRELIX
                     string rs = httpClient.PostAsync(url, httpContent).Result.Content.ReadAsStringAsync().Result;
                 }
             }
-            catch (Exception er) { }
+            catch (Exception er)
+            {
+                System.Windows.MessageBox.Show(er.GetBaseException().Message,
+                    ia.qr.dT(),
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
         }
         /// <summary>
         /// Return in the password box goes through the same path as clicking BTN_Go. The null event
