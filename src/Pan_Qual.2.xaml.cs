@@ -164,7 +164,7 @@ namespace NORRELIX
                 DAT_Global.SRSsys.Interpreter(e.RxData, DrvInQual.getTime(), DrvInQual.Tag, Datatransporter.RxStates.TIMEQUAL, Qualif);
                 UIupdate(e.RxData);
             }
-            catch { }
+            catch (Exception exc) { DAT_Global.Log.LogWrite(exc.ToString()); }
         }
         public void UIupdate(Datatransporter tmpRx)
         {
@@ -567,7 +567,8 @@ namespace NORRELIX
                 FileInfo[] Files = d.GetFiles(DAT_Global.InternalData.dC, SearchOption.AllDirectories);
                 foreach (FileInfo file in Files)
                 {
-                    dtRace.Columns.Add(file.DirectoryName.Substring(file.DirectoryName.LastIndexOf('\\') + 1)); //aggiunge le colonne al datatable con i nomi delle gare
+                    string raceCol = file.DirectoryName.Substring(file.DirectoryName.LastIndexOf('\\') + 1);
+                    dtRace.Columns.Add(dtRace.Columns.Contains(raceCol) ? raceCol + DAT_Global.InternalData.i + (FolderCount + 1) : raceCol); //aggiunge le colonne al datatable con i nomi delle gare
                     ENG_Serialization Serial = new ENG_Serialization();
                     try
                     {
@@ -576,9 +577,9 @@ namespace NORRELIX
                         if (objSer == null)
                         {
                             System.Windows.MessageBox.Show($"{file.Name}{DAT_Global.InternalData.dc}", DAT_Global.InternalData.cg, MessageBoxButton.OK, MessageBoxImage.Error);
-                            // A file that cannot be read aborts the whole ranking, and nothing is
-                            // shown.
-                            return;
+                            // A file that cannot be read is skipped; the other races are ranked.
+                            FolderCount++;
+                            continue;
                         }
                         //sort order players by total points, total gap
                         var RacePoints = DAT_Global.General.RankOrder(objSer.Driver_Data, DAT_Global.CurrentSetting.RaceTrack.FinishLane, 0, DAT_Global.CurrentSetting.Duration * DAT_Global.CurrentSetting.RaceTrack.LaneNumber * 1000); //order by ranking points and submit points
