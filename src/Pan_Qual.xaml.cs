@@ -239,8 +239,8 @@ namespace NORRELIX {
 
         /// <summary>
         /// Serial frames carry the lap clock and tag from DrvInQual into Interpreter. Any exception
-        /// thrown while interpreting or updating is discarded, so that frame is dropped and the
-        /// handler stays attached.
+        /// thrown while interpreting or updating is written to the log, so that frame is dropped and
+        /// the handler stays attached.
         /// </summary>
         private void LocalDatareceived(object? sender, ENG_System.SysEventArgs e) {
             // only for update race time and lap
@@ -248,7 +248,8 @@ namespace NORRELIX {
                 DAT_Global.SRSsys.Interpreter(e.RxData, DrvInQual.getTime(), DrvInQual.Tag, Datatransporter.RxStates.TIMEQUAL, Qualif);
                 UIupdate(e.RxData);
             }
-            catch {
+            catch (Exception exc) {
+                _ = DAT_Global.Log.LogWrite(exc.ToString());
             }
         }
 
@@ -679,15 +680,20 @@ namespace NORRELIX {
                 FileInfo[] Files = d.GetFiles(DAT_Global.General.AllFilesXMLStr(), SearchOption.AllDirectories);
 
                 foreach (FileInfo foundFile in Files) {
-                    _ = table.Columns.Add(foundFile.DirectoryName.Substring(foundFile.DirectoryName.LastIndexOf('\\') + 1).ToString());
+                    string colName = foundFile.DirectoryName.Substring(foundFile.DirectoryName.LastIndexOf('\\') + 1).ToString();
+                    if (table.Columns.Contains(colName)) {
+                        colName += DAT_Global.General.BlankStr() + (count + 1).ToString();
+                    }
+                    _ = table.Columns.Add(colName);
                     ENG_Serialization ser = new();           // legge il file xml con posizione e tempi
                     try {
                         DAT_Race tmp_race = ser.LoadXML<DAT_Race>(foundFile.FullName.ToString());
                         if (tmp_race == null) {
                             _ = MessageBox.Show(foundFile.Name.ToString() + DAT_Global.General.NotValidRaceStr(), DAT_Global.General.ReadErrorStr(), MessageBoxButton.OK, MessageBoxImage.Error);
-                            // A file that does not load as a race stops the whole build, and the
-                            // grid keeps its previous contents.
-                            return;
+                            // A file that does not load as a race is skipped; the other races are
+                            // still ranked.
+                            count++;
+                            continue;
                         }
                         // ranka i driver
                         List<DAT_Driver_in_Race> tmpdrv = DAT_Global.General.RankOrder(tmp_race.Driver_Data, DAT_Global.CurrentSetting.RaceTrack.FinishLane, 0, DAT_Global.CurrentSetting.Duration * DAT_Global.CurrentSetting.RaceTrack.LaneNumber * 1000);
