@@ -232,16 +232,21 @@ namespace NORRELIX
                 string DateFormat = DateTime.Now.ToString("yyyy_MM_dd");
                 string ftpHost = "";
                 string ftpPath = "";
+                int ftpPort = 0;
 
                 Uri uri;
                 if (Uri.TryCreate(DAT_Global.RegData.FtpHost, UriKind.Absolute, out uri))
                 {
                     ftpHost = uri.Host;
+                    if (uri.Port > 0 && !uri.IsDefaultPort)
+                    {
+                        ftpPort = uri.Port;
+                    }
 
                     // Se c'è un percorso personalizzato nella URL, lo aggiungiamo al basePath
                     if (uri.Segments.Length > 1)  // la prima è "/" stessa
                     {
-                        ftpPath = uri.Segments[1].Trim('/');
+                        ftpPath = string.Concat(uri.Segments.Skip(1)).Trim('/');
                     }
                 }
                 else
@@ -250,7 +255,7 @@ namespace NORRELIX
                     ftpHost = DAT_Global.RegData.FtpHost;
                 }
 
-                FluentFTP.FtpClient client = new FluentFTP.FtpClient(ftpHost, DAT_Global.RegData.FtpRealUser, DAT_Global.RegData.FtpRealPwd);
+                FluentFTP.FtpClient client = new FluentFTP.FtpClient(ftpHost, DAT_Global.RegData.FtpRealUser, DAT_Global.RegData.FtpRealPwd, ftpPort);
 
                 try
                 {
@@ -435,6 +440,7 @@ namespace NORRELIX
                     // The progress window gets its own STA thread and dispatcher, so it keeps
                     // repainting while the upload runs. Any access to it from elsewhere must go
                     // through its Dispatcher.
+                    ManualResetEventSlim windowReady = new ManualResetEventSlim(false);
                     Thread loadingThread = new Thread(() =>
                     {
                         loadingWindow = new UploadingWindow();
@@ -442,6 +448,7 @@ namespace NORRELIX
                         loadingWindow.Left = windowLeft;
                         loadingWindow.Top = windowTop;
                         loadingWindow.Show();
+                        windowReady.Set();
 
                         System.Windows.Threading.Dispatcher.Run(); // Keep this window's thread alive
                     });
@@ -468,8 +475,8 @@ namespace NORRELIX
                         // not follow the nested folder layout built in SaveFtpAsync.
                         string tmp = "/Results/" + DAT_Global.CurrentSetting.ASD + "_" + DateTime.Now.ToString("yyyy_MM_dd") + "_" + DAT_Global.CurrentSetting.RaceCat.Category.Replace(" ", "_") + "_" + DAT_Global.FolderRace + "/status_" + DAT_Global.LogName;
 
-                        // The loading thread may not have created the window yet. In that case the
-                        // null check skips the final message.
+                        // Wait until the loading thread has created and shown the window.
+                        windowReady.Wait();
                         loadingWindow?.Dispatcher.Invoke(() =>
                         {
                             loadingWindow.ShowEnd(ReturnMessage, tmp);
