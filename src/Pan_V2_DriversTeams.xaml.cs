@@ -130,6 +130,8 @@ namespace NORRELIX
                 // same List instance is assigned again.
                 LsB_Elenco.ItemsSource = null;
                 LsB_Elenco.ItemsSource = DAT_Global.ElencoDriver;
+                LsB_ElencoT.ItemsSource = null;
+                LsB_ElencoT.ItemsSource = DAT_Global.TeamList;
                 SaveEntry();
             }
             else
@@ -478,9 +480,13 @@ namespace NORRELIX
         }
         private void LoadDriverImage(string path, char TeamOrDriver)
         {
-            // With no file on disk the current picture stays on screen.
+            // With no file on disk the standard picture is shown, which stays clickable.
             if (!System.IO.File.Exists(path))
+            {
+                if (path != DAT_Global.StdFolder + ia.qr.CL())
+                    LoadDriverImage(DAT_Global.StdFolder + ia.qr.CL(), TeamOrDriver);
                 return;
+            }
 
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
