@@ -698,6 +698,7 @@ namespace NORRELIX
                     break;
                 case ENG_System.ButtonEquivalent.STOP:
                     DAT_Global.SRSsys.SysStop();
+                    DAT_Global.PracticeRunning = false;
                     BtnGo.Content = DAT_Global.dict[it.rr.ex()].ToString();
                     BtnPause.Content = DAT_Global.dict[it.rr.eY()].ToString();
                     BtnPause.IsChecked = false;
@@ -717,7 +718,8 @@ namespace NORRELIX
             // After that, every request except STOP counts as one more turn.
             if (StatusUC.TotalTurns.IsReadOnly == false)
             {
-                DAT_Global.PractTurns = Convert.ToInt32(StatusUC.TotalTurns.Text);
+                if (int.TryParse(StatusUC.TotalTurns.Text, out int turns))
+                    DAT_Global.PractTurns = turns;
                 StatusUC.TotalTurns.IsReadOnly = true;
                 StatusUC.TotalTurns.Foreground = new SolidColorBrush(Colors.DarkGray);
 
