@@ -99,7 +99,7 @@ namespace NORRELIX
                 }
                 PrepareNewSession();
 
-                TimeSpan elapsedTime = TimeSpan.FromSeconds(DAT_Global.CurrentSetting.Duration);
+                TimeSpan elapsedTime = TimeSpan.Zero;
                 
                 // A reloaded race restores its stored elapsed time; any other start clears it to
                 // zero.
@@ -230,6 +230,8 @@ namespace NORRELIX
 
           if (DAT_Global.CurrentSetting.SelectedHwInterface == DAT_Strings.ws)
             DAT_Global.SRSsys.DSx00_tick -= DSx00Tick;
+          else
+            DAT_Global.SRSsys.DSx00_tick += DSx00Tick;
 
           Win_WarmUp form = new(lanes, laneColors, driverNames)
           {
@@ -394,6 +396,7 @@ namespace NORRELIX
             catch
             {
 				Console.WriteLine(DAT_Strings.commErr1_);
+				MessageBox.Show(DAT_Strings.commErr1_, DAT_Strings.errorLB, MessageBoxButton.OK, MessageBoxImage.Warning);
 			}
 		}
 
@@ -521,6 +524,7 @@ namespace NORRELIX
         public void ReleaseListener () 
         {
             DAT_Global.SRSsys.DataReady -= LocalDatareceived;
+            DAT_Global.SRSsys.DSx00_tick -= DSx00Tick;
         }
 
         private void LocalDatareceived(object sender, ENG_System.SysEventArgs e)
