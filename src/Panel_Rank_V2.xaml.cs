@@ -119,7 +119,10 @@ namespace NORRELIX
                         int lane = drv.Best_Laps.IndexOf(drv.Best_Laps.OrderBy(x => x.TimeOfDay).First());
                         // The lane index wraps over the colour list. With 4 colours, lane 5 uses
                         // colour 1.
-                        LinearGradientBrush laneBackground = DAT_Global.General.ChangeColor(DAT_Global.CurrentSetting.RaceTrack.Color_Lane[lane % DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count], DAT_Global.CurrentSetting.Gradient);
+                        // Without lane colours, the row keeps a transparent background.
+                        LinearGradientBrush laneBackground = (DAT_Global.CurrentSetting.RaceTrack.Color_Lane != null && DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count > 0)
+                            ? DAT_Global.General.ChangeColor(DAT_Global.CurrentSetting.RaceTrack.Color_Lane[lane % DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count], DAT_Global.CurrentSetting.Gradient)
+                            : new LinearGradientBrush(Colors.Transparent, Colors.Transparent, 0.0);
                         string proj = DAT_Global.CST_LblNA; 
 
                         // A projection is shown only while the driver is still racing and has a
@@ -290,15 +293,18 @@ namespace NORRELIX
                 };
                 sp.Children.Add(lblName);
                 
-                // Add colored dot for next lane
-                SKColor skC = SKColor.Parse(DAT_Global.CurrentSetting.RaceTrack.Color_Lane[nextLane % DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count]);
-                Border dot = new Border {
-                    Width = 12, Height = 12,
-                    Background = new SolidColorBrush(Color.FromRgb(skC.Red, skC.Green, skC.Blue)),
-                    CornerRadius = new CornerRadius(2),
-                    VerticalAlignment = VerticalAlignment.Center
-                };
-                sp.Children.Add(dot);
+                // Add colored dot for next lane; with no lane colours set, no dot is shown.
+                if (DAT_Global.CurrentSetting.RaceTrack.Color_Lane != null && DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count > 0)
+                {
+                    SKColor skC = SKColor.Parse(DAT_Global.CurrentSetting.RaceTrack.Color_Lane[nextLane % DAT_Global.CurrentSetting.RaceTrack.Color_Lane.Count]);
+                    Border dot = new Border {
+                        Width = 12, Height = 12,
+                        Background = new SolidColorBrush(Color.FromRgb(skC.Red, skC.Green, skC.Blue)),
+                        CornerRadius = new CornerRadius(2),
+                        VerticalAlignment = VerticalAlignment.Center
+                    };
+                    sp.Children.Add(dot);
+                }
                 
                 int cyclesAway = item.Item2;
                 // A driver one step away gets the "next heat" text. Any other count uses the
