@@ -23,6 +23,7 @@ namespace NORRELIX
         /// </summary>
         private Window? _parentWindow;
         private bool _isPaused = false;
+        private int _lampsGeneration = 0;
 
         /// <summary>
         /// Inizializza il componente e registra i gestori di caricamento e scaricamento
@@ -135,6 +136,7 @@ namespace NORRELIX
 
                 bool isValid = true;
                 bool autoHideOnGo = false;
+                int generation = ++_lampsGeneration;
 
                 // Status 6 is checked before the switch, so the pause pattern and the low, long
                 // tone win over the switch cases.
@@ -157,6 +159,7 @@ namespace NORRELIX
                 else
                 {
                     OverlayBackground.Background = new SolidColorBrush(Color.FromArgb(0xD8, 0, 0, 0));
+                    SemaphoreViewbox.Opacity = 1.0;
 
                     // A status code with no case leaves the LEDs as they were, but still shows the
                     // label and plays the default 1200 Hz beep.
@@ -291,7 +294,13 @@ namespace NORRELIX
                             // The overlay hides 200 ms after the beep ends. It must go back
                             // through the Dispatcher because this runs on the beep thread.
                             System.Threading.Thread.Sleep(200);
-                            this.Dispatcher.Invoke(() => this.Visibility = Visibility.Collapsed);
+                            this.Dispatcher.Invoke(() =>
+                            {
+                                if (generation == _lampsGeneration)
+                                {
+                                    this.Visibility = Visibility.Collapsed;
+                                }
+                            });
                         }
                     }).Start();
                 }
