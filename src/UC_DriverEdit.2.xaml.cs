@@ -266,11 +266,10 @@ namespace NORRELIX
 
         public void VerifyAndSave()
         {
-            // The unescaped dot matches any character, and the match is not anchored, so extra
-            // text around a valid time still passes. TB_Tqual is filled with the m:ss.fff format,
-            // which gives one minute digit, so a loaded time must be edited to two minute digits
-            // before it can be saved.
-            Regex regex = new Regex(@"\d{2}:\d{2}.\d{3}");
+            // The match is anchored and the dot is literal, so only a whole time passes. One or
+            // two minute digits are accepted, so a time loaded in the m:ss.fff format can be
+            // saved without editing.
+            Regex regex = new Regex(@"^[0-5]?\d:[0-5]\d\.\d{3}$");
             if (regex.IsMatch(TB_Tqual.Text))
             {
                 int index = LocalList.FindIndex(x => x.ID_Driver == int.Parse(TB_ID.Text));
@@ -299,10 +298,10 @@ namespace NORRELIX
         {
             int index = LocalList.FindIndex(x => x.ID_Driver == int.Parse(TB_ID.Text));
             // With no car chosen, the first car is selected so that SelectedItem is not null when
-            // it is read below. This still throws if the car list is empty.
+            // it is read below. If the car list is empty, "None" is used.
             if (CB_Car.SelectedItem == null)
                 CB_Car.SelectedIndex = 0;
-            LocalList[index].Car = CB_Car.SelectedItem.ToString();
+            LocalList[index].Car = CB_Car.SelectedItem == null ? "None" : CB_Car.SelectedItem.ToString();
 
             CarPopup.ReloadDriver(LocalList[index]);
             myPopup.IsOpen = true;
