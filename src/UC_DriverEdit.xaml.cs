@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -359,7 +360,7 @@ namespace NORRELIX
                 int SaveIndex = LocalList.FindIndex(x => x.ID_Driver == int.Parse(TB_ID.Text));
                 // Stores the parsed time of day as whole milliseconds, the unit InitDrv formats
                 // back.
-                LocalList[SaveIndex].Tqual = (int)Convert.ToDateTime("00:00.00" + TB_Tqual.Text).TimeOfDay.TotalMilliseconds;
+                LocalList[SaveIndex].Tqual = (int)TimeSpan.ParseExact(TB_Tqual.Text.Substring(0, 8), @"mm\:ss\.ff", CultureInfo.InvariantCulture).TotalMilliseconds;
                 TB_Tqual.Foreground = new SolidColorBrush(Color.FromRgb(0, 0, 0));
 
                 // An empty sector box becomes 0 so int.Parse cannot fail on it.
@@ -403,7 +404,7 @@ namespace NORRELIX
             {
                 CB_Car.SelectedIndex = 0;
             }
-            LocalList[SaveIndex].Car = CB_Car.SelectedItem.ToString();
+            LocalList[SaveIndex].Car = CB_Car.SelectedItem == null ? DAT_Global.EmptyConst : CB_Car.SelectedItem.ToString();
 
             CarPopup.ReloadDriver(LocalList[SaveIndex]);
 
