@@ -37,11 +37,12 @@ namespace NORRELIX
             set
             {
                 _driver = value;
-                // Number and LaneColor get no notice here, so their bindings keep their old values
+                // LaneColor gets no notice here, so its bindings keep their old values
                 // after the driver changes.
                 OnPropertyChanged("TheDriver");
                 OnPropertyChanged("ID");
                 OnPropertyChanged("Name");
+                OnPropertyChanged("Number");
             }
         }
         public int ID
