@@ -26,6 +26,7 @@ namespace NORRELIX
         /// whether hover fading applies.
         /// </summary>
         private bool _isPaused = false;
+        private int _updateVersion = 0;
 
         public UC_SemaphoreOverlay()
         {
@@ -125,6 +126,7 @@ namespace NORRELIX
                 this.Visibility = Visibility.Visible;
                 bool playSound = true;
                 bool autoHideOnGo = false;
+                int version = ++_updateVersion;
 
                 // Check if it's a Pause/Hold state and force transparency immediately
                 _isPaused = (status == 6);
@@ -136,6 +138,7 @@ namespace NORRELIX
                 else
                 {
                     OverlayBackground.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xD8, 0x00, 0x00, 0x00));
+                    SemaphoreViewbox.Opacity = 1.0;
                 }
 
                 switch (status)
@@ -236,7 +239,7 @@ namespace NORRELIX
                         if (autoHideOnGo)
                         {
                             System.Threading.Thread.Sleep(200);
-                            this.Dispatcher.Invoke(() => this.Visibility = Visibility.Hidden);
+                            this.Dispatcher.Invoke(() => { if (version == _updateVersion) this.Visibility = Visibility.Hidden; });
                         }
                     });
                     t.Start();
