@@ -111,6 +111,10 @@ namespace NORRELIX
                 Int16.TryParse(Name.Substring(Name.LastIndexOf('_') + 1), out index);
             }
 
+            if (cb.SelectedValue == null)
+            {
+                return;
+            }
             DAT_Global.CurrentSetting.COM_LIST[index] = cb.SelectedValue.ToString();
         }
 
