@@ -143,7 +143,7 @@ namespace NORRELIX
                             // The new running-time entry is the preceding entry plus the second
                             // half of the split, keeping later entries in step with the inserted
                             // lap.
-                            if (ManchaLap > 1)
+                            if (ManchaLap > 0)
                                 LocalList[idx].progrTime.Insert(ManchaLap, LocalList[idx].progrTime[ManchaLap - 1] + splitTime);
                             else
                                 LocalList[idx].progrTime.Insert(ManchaLap, LocalList[idx].progrTime[ManchaLap] + splitTime);
@@ -152,10 +152,9 @@ namespace NORRELIX
                         }
                         else if (name == "BTN_Del1Lap")
                         {
-                            // The running-time entry of the deleted lap goes, and its lap time is
-                            // added to the entry that takes its place.
+                            // The running-time entry of the deleted lap goes; the entry that takes
+                            // its place already holds the running time of the merged lap.
                             LocalList[idx].progrTime.RemoveAt(ManchaLap);
-                            LocalList[idx].progrTime[ManchaLap] += splitTime;
          
                         }
                         // Indices shift after a split or delete, so the list is rebuilt from the
@@ -230,9 +229,13 @@ namespace NORRELIX
                                 ManchaLap += LocalList[idx].MancheLaps[N_lane];
                             }
 
-                            // Only this one running-time entry is recomputed, from the entry
-                            // before it plus the new lap.
+                            // This running-time entry is recomputed from the entry before it plus
+                            // the new lap, and later entries are shifted by the same difference.
+                            DateTime oldRunTime = LocalList[idx].progrTime[ManchaLap];
                             LocalList[idx].progrTime[ManchaLap] = LocalList[idx].progrTime[ManchaLap - 1] + LocalList[idx].newLapTimes[Lane][MancheLap].TimeOfDay;
+                            TimeSpan runShift = LocalList[idx].progrTime[ManchaLap] - oldRunTime;
+                            for (int j = ManchaLap + 1; j < LocalList[idx].progrTime.Count; j++)
+                                LocalList[idx].progrTime[j] += runShift;
                             
                             
                             
