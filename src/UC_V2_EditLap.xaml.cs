@@ -212,7 +212,7 @@ namespace NORRELIX
                             // Inserting the end of the first half before the old entry keeps the
                             // series cumulative, e.g. previous 30 s and lap end 50 s with a 10 s
                             // slice gives 30, 40, 50.
-                            if (x > 1)
+                            if (x > 0)
                             {
                                 LocalList[indexDriver].progrTime.Insert(x, LocalList[indexDriver].progrTime[x - 1] + slice);
                             }
@@ -223,10 +223,9 @@ namespace NORRELIX
                         }
                         else if (ButtonName == it.rr.GY())
                         {// mns - remove sublap
-                            // Dropping the merged lap's cumulative entry and adding its time to
-                            // the next entry.
+                            // Dropping the merged lap's cumulative entry; the next entry already
+                            // includes its time.
                             LocalList[indexDriver].progrTime.RemoveAt(x);
-                            LocalList[indexDriver].progrTime[x] += slice;
                         }
                         // Rebuilding the rows renumbers them and re-applies the highlighting after
                         // the change.
@@ -315,10 +314,14 @@ namespace NORRELIX
                                 }
                                 count += LocalList[indexDriver].MancheLaps[i];
                             }
-                            // Only this cumulative entry is recomputed from the one before it,
-                            // e.g. previous 30 s plus a saved 12 s lap gives 42 s; later entries
-                            // are left as they were.
+                            // This cumulative entry is recomputed from the one before it, e.g.
+                            // previous 30 s plus a saved 12 s lap gives 42 s, and later entries
+                            // shift by the same difference.
+                            DateTime oldTotal = LocalList[indexDriver].progrTime[count];
                             LocalList[indexDriver].progrTime[count] = LocalList[indexDriver].progrTime[count - 1] + LocalList[indexDriver].newLapTimes[Lane][x].TimeOfDay;
+                            TimeSpan shift = LocalList[indexDriver].progrTime[count] - oldTotal;
+                            for (int k = count + 1; k < LocalList[indexDriver].progrTime.Count; k++)
+                                LocalList[indexDriver].progrTime[k] += shift;
 
                             Init(DriverID, Lane);
                             OnChangeDone(e);
