@@ -673,13 +673,13 @@ namespace NORRELIX
             // copy's earlier value.
             btnSave.Click += (s, ev) =>
             {
-                // If the date conversion throws, the catch skips the lap and sector fields, yet
-                // the window still closes and the copy is still applied below.
+                // A qualifying time that fails the date conversion keeps the copy's earlier value,
+                // and the lap and sector fields are still applied.
                 try
                 {
                     // Tempo qualifica
-                    if (Regex.IsMatch(txtTQual.Text, uC_finalRank.messageBlock25))
-                        cloneDrv.Tqual = (int)Convert.ToDateTime(uC_finalRank.messageBlock26 + txtTQual.Text).TimeOfDay.TotalMilliseconds;
+                    if (Regex.IsMatch(txtTQual.Text, uC_finalRank.messageBlock25) && DateTime.TryParse(uC_finalRank.messageBlock26 + txtTQual.Text, out DateTime tq))
+                        cloneDrv.Tqual = (int)tq.TimeOfDay.TotalMilliseconds;
 
                     // Giri precedenti
                     if (int.TryParse(txtPrevLaps.Text, out int prev))
