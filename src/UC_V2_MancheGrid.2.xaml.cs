@@ -314,7 +314,7 @@ namespace NORRELIX
                     return;
 
                 // Sends the row's ID with the Edit action; the host decides what editing means.
-                ExecuteAction.Invoke(this, new DriverListEventArgs
+                ExecuteAction?.Invoke(this, new DriverListEventArgs
                 {
                     DriverID = item.ID,
                     Action = NORRELIX_Short_DriverList.OpAction.Edit.ToString()
