@@ -202,9 +202,9 @@ namespace NORRELIX
         /// <param name="best">Para pintar la nueva vuelta</param>
         public void Update(DateTime last, bool best)
         {
-            // Set on the calling thread at once, so getTime sees the new best before the queued UI
-            // work runs; the queued block sets it again.
-            if (best) Best = last;
+            // Set on the calling thread at once while practice runs, so getTime sees the new best
+            // before the queued UI work runs; the queued block sets it again.
+            if (best && DAT_Global.PracticeRunning) Best = last;
 
             // Increment resets the timer for this update;
             // only the latest press leaves the border red.
