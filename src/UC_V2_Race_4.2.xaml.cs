@@ -79,9 +79,9 @@ namespace NORRELIX
             if (DAT_Global.CurrentSetting.IsEndurance)
             {
                 this.LBL_Team.Content = drv.Family;
-                // Endurance mode shows the team name and, by default, the first team driver; a
-                // double-click on the name can change the driver.
-                this.LBL_Driver.Content = drv.TeamDrivers[0];
+                // Endurance mode shows the team name and the team driver stored in DriversIndex
+                // for this lane; a double-click on the name can change the driver.
+                this.LBL_Driver.Content = drv.TeamDrivers[drv.DriversIndex[lane]];
             }
             else
             {
@@ -107,7 +107,7 @@ namespace NORRELIX
             
             // The lap count is shown net of removed laps, followed by the removed and added counts
             // in brackets. For example, 20 laps with 2 removed shows "18 (2)".
-            this.PanelMancheLap.ContentText = (drv.MancheLaps[lane] - drv.ManchesSubLaps[lane]).ToString() + (drv.ManchesSubLaps[lane] == 0 ? "" : $" ({drv.ManchesSubLaps[lane]})") + (drv.ManchesAddLaps[lane] == 0 ? "" : $" ({drv.ManchesAddLaps[lane]})");
+            this.PanelMancheLap.ContentText = (drv.MancheLaps[lane] - drv.ManchesSubLaps[lane] + drv.ManchesAddLaps[lane]).ToString() + (drv.ManchesSubLaps[lane] == 0 ? "" : $" ({drv.ManchesSubLaps[lane]})") + (drv.ManchesAddLaps[lane] == 0 ? "" : $" ({drv.ManchesAddLaps[lane]})");
             this.PanelTotalLap.ContentText = drv.RealTotalLaps.ToString() + (subtracted == 0 ? "" : $" ({subtracted})") + (added == 0 ? "" : $" ({added})");
             
             // A lane best is shown only after more than one lap in this lane; before that it reads
@@ -119,7 +119,7 @@ namespace NORRELIX
 
             // Entries with zero time of day are unset lanes and are left out; ordering uses only
             // the time of day, so the date part never affects which lap is best.
-            DateTime TBest = drv.Best_Laps.Where(x => x.TimeOfDay.TotalMilliseconds > 0).OrderBy(x => x.TimeOfDay).FirstOrDefault();
+            DateTime TBest = drv.Best_Laps.Where(x => x.TimeOfDay.TotalMilliseconds > 0).OrderBy(x => x.TimeOfDay).DefaultIfEmpty(DateTime.MaxValue).First();
             if (TBest != DateTime.MaxValue)
                 this.PanelBestAll.ContentText = DAT_Global.Log.PrintDatetime(TBest);
             else
@@ -237,7 +237,7 @@ namespace NORRELIX
 
                 // Same overall-best rule as in Update_Lane: zero entries are excluded and only the
                 // time of day is compared.
-                DateTime TBest = this.drvPointer.Best_Laps.Where(x => x.TimeOfDay.TotalMilliseconds > 0).OrderBy(x => x.TimeOfDay).FirstOrDefault();
+                DateTime TBest = this.drvPointer.Best_Laps.Where(x => x.TimeOfDay.TotalMilliseconds > 0).OrderBy(x => x.TimeOfDay).DefaultIfEmpty(DateTime.MaxValue).First();
                 if (TBest != DateTime.MaxValue)
                     this.PanelBestAll.ContentText = DAT_Global.Log.PrintDatetime(TBest);
                 else
@@ -375,7 +375,7 @@ namespace NORRELIX
         }
         private void Change_Driver(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            if (drvPointer.TeamDrivers == null || drvPointer.TeamDrivers.Count == 0)
+            if (drvPointer == null || drvPointer.TeamDrivers == null || drvPointer.TeamDrivers.Count == 0)
                 return;
 
             string current = LBL_Driver.Content?.ToString();
