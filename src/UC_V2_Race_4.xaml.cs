@@ -148,9 +148,9 @@ namespace NORRELIX
             if(DAT_Global.CurrentSetting.IsEndurance)//endurance
             {
                 LBL_Team.Content = drv.Family;
-                // Endurance mode uses the family field as the team label and shows the first entry
-                // of TeamDrivers, which must hold at least one name.
-                LBL_Driver.Content = drv.TeamDrivers[0];
+                // Endurance mode uses the family field as the team label and shows the entry of
+                // TeamDrivers stored in DriversIndex for this lane.
+                LBL_Driver.Content = drv.TeamDrivers[drv.DriversIndex[lane]];
             }
             else//Standard e Event Race
             {
@@ -178,10 +178,10 @@ namespace NORRELIX
                 PanelTotalLap.ContentFontSize = 32;
             }
 
-            // Shows MancheLaps minus the removed laps, followed by the adjustments. Example:
-            // MancheLaps 20, Sub 2, Add 1 gives 18, then "(-2)", then "(+1)", so the text is
-            // "18(-2)(+1)".
-            PanelMancheLap.ContentText = (drv.MancheLaps[lane] - drv.ManchesSubLaps[lane]) 
+            // Shows MancheLaps minus the removed laps plus the added laps, followed by the
+            // adjustments. Example: MancheLaps 20, Sub 2, Add 1 gives 19, then "(-2)", then
+            // "(+1)", so the text is "19(-2)(+1)".
+            PanelMancheLap.ContentText = (drv.MancheLaps[lane] - drv.ManchesSubLaps[lane] + drv.ManchesAddLaps[lane]) 
                 + (drv.ManchesSubLaps[lane] != 0 ? "(-"+ drv.ManchesSubLaps[lane] + ")" : "") 
                 + (drv.ManchesAddLaps[lane] != 0 ? "(+" + drv.ManchesAddLaps[lane] + ")" : "");
 
@@ -330,7 +330,7 @@ namespace NORRELIX
                     PanelTotalLap.ContentFontSize = 32;
                 }
 
-                // Unlike Update_Lane, this count adds the added laps back. Example: MancheLaps 20,
+                // Like Update_Lane, this count adds the added laps back. Example: MancheLaps 20,
                 // Sub 2, Add 1 gives 19, so the text is "19(-2)(+1)".
                 PanelMancheLap.ContentText = (CurDrv.MancheLaps[currLane] - CurDrv.ManchesSubLaps[currLane] + CurDrv.ManchesAddLaps[currLane])
                     + (CurDrv.ManchesSubLaps[currLane] != 0 ? "(-" + CurDrv.ManchesSubLaps[currLane] + ")" : "")
@@ -522,7 +522,7 @@ namespace NORRELIX
         private void Change_Driver(object sender, MouseButtonEventArgs e)
         {
             // Evita errori se la lista dei piloti è vuota
-            if (drvPointer.TeamDrivers == null || drvPointer.TeamDrivers.Count == 0)
+            if (drvPointer == null || drvPointer.TeamDrivers == null || drvPointer.TeamDrivers.Count == 0)
                 return;
 
             // Legge il pilota attualmente selezionato come testo
