@@ -97,9 +97,9 @@ namespace NORRELIX
             if (DAT_Global.CurrentSetting.IsEndurance)
             {
                 this.LBL_Team.Content = drv.Family;
-                // In endurance mode TeamDrivers needs at least one entry; the first one is shown
-                // until the operator picks another.
-                this.LBL_Driver.Content = drv.TeamDrivers[0];
+                // In endurance mode TeamDrivers needs at least one entry; the one stored in
+                // DriversIndex for this lane is shown.
+                this.LBL_Driver.Content = drv.TeamDrivers[drv.DriversIndex[lane]];
             }
             else
             {
@@ -128,7 +128,7 @@ namespace NORRELIX
 
 			// For example, MancheLaps 12 with 2 removed shows "10" followed by the formatted
 			// removed-laps suffix.
-			this.PanelMancheLap.ContentText = (drv.MancheLaps[lane] - drv.ManchesSubLaps[lane]).ToString() + (drv.ManchesSubLaps[lane] == 0 ? "" : string.Format(DAT_Global.dict[(object)"txtSubManche"].ToString(), drv.ManchesSubLaps[lane])) + (drv.ManchesAddLaps[lane] == 0 ? "" : string.Format(DAT_Global.dict[(object)"txtAddManche"].ToString(), drv.ManchesAddLaps[lane]));
+			this.PanelMancheLap.ContentText = (drv.MancheLaps[lane] - drv.ManchesSubLaps[lane] + drv.ManchesAddLaps[lane]).ToString() + (drv.ManchesSubLaps[lane] == 0 ? "" : string.Format(DAT_Global.dict[(object)"txtSubManche"].ToString(), drv.ManchesSubLaps[lane])) + (drv.ManchesAddLaps[lane] == 0 ? "" : string.Format(DAT_Global.dict[(object)"txtAddManche"].ToString(), drv.ManchesAddLaps[lane]));
 
 			PanelTotalLap.ContentText = drv.RealTotalLaps.ToString() + (subManche == 0 ? "" : string.Format(DAT_Global.dict[(object)"txtSubManche"].ToString(), subManche)) + (addManche == 0 ? "" : string.Format(DAT_Global.dict[(object)"txtAddManche"].ToString(), addManche));
 			// A best lap is shown only once more than one lap has been counted in this lane.
@@ -145,7 +145,7 @@ namespace NORRELIX
             // Zero times of day mark lanes with no best yet, so they are filtered out. The
             // earliest time of day is the fastest lap.
             DateTime bestAssoluto = drv.Best_Laps.Where(x => x.TimeOfDay.TotalMilliseconds > 0).OrderBy(x => x.TimeOfDay).FirstOrDefault();
-            if(bestAssoluto != DateTime.MaxValue)
+            if(bestAssoluto != default && bestAssoluto != DateTime.MaxValue)
             {
 				this.PanelBestAll.ContentText = DAT_Global.Log.PrintDatetime(bestAssoluto);
 			}
@@ -282,7 +282,7 @@ namespace NORRELIX
                 }
 
                 DateTime bestAssoluto = drvPointer.Best_Laps.Where(x => x.TimeOfDay.TotalMilliseconds > 0).OrderBy(x => x.TimeOfDay).FirstOrDefault();
-                if (bestAssoluto != DateTime.MaxValue)
+                if (bestAssoluto != default && bestAssoluto != DateTime.MaxValue)
                 {
                     this.PanelBestAll.ContentText = DAT_Global.Log.PrintDatetime(bestAssoluto);
                 }
@@ -423,7 +423,7 @@ namespace NORRELIX
         private void Change_Driver(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
 
-            if (drvPointer.TeamDrivers == null || drvPointer.TeamDrivers.Count == 0)
+            if (drvPointer == null || drvPointer.TeamDrivers == null || drvPointer.TeamDrivers.Count == 0)
             {
                 return;
             }
