@@ -94,12 +94,13 @@ public partial class UC_V2_Race_Vert : UserControl, Interfaces.UC_V2_Race_IF
         // Runs without the Dispatcher, so it must be called on the UI thread; it rewrites every
         // field from drv and stores drv at the end for the incremental Update calls.
         LBL_posManche.Content = drv.ManchePos.ToString();
-        // In endurance mode the family is shown as the team and the first team driver as the
-        // driver; Change_Driver later looks that name up in TeamDrivers.
+        // In endurance mode the family is shown as the team and the team driver stored in
+        // DriversIndex for this lane as the driver; Change_Driver later looks that name up in
+        // TeamDrivers.
         if(CurrentSetting.IsEndurance)
         {
             LBL_Team.Content = drv.Family;
-            LBL_Driver.Content = drv.TeamDrivers[0];
+            LBL_Driver.Content = drv.TeamDrivers[drv.DriversIndex[lane]];
         }
         else
         {
@@ -124,10 +125,10 @@ public partial class UC_V2_Race_Vert : UserControl, Interfaces.UC_V2_Race_IF
             PanelTotalLap.ContentFontSize = 32;
         }
 
-        // Shows manche laps minus removed laps, then the removed and added counts, each wrapped in
-        // its it.rr pieces only when non-zero; e.g. MancheLaps 12, sub 1, add 2 gives 11, then 1,
-        // then 2.
-        PanelMancheLap.ContentText = $"{(drv.MancheLaps[lane] - drv.ManchesSubLaps[lane])}{(drv.ManchesSubLaps[lane] != 0 ? $"{it.rr.bg()}{drv.ManchesSubLaps[lane]}{it.rr.Bc()}" : it.rr.h())}{(drv.ManchesAddLaps[lane] != 0 ? $"{it.rr.bH()}{drv.ManchesAddLaps[lane]}{it.rr.Bc()}" : it.rr.h())}";
+        // Shows manche laps minus removed plus added laps, then the removed and added counts, each
+        // wrapped in its it.rr pieces only when non-zero; e.g. MancheLaps 12, sub 1, add 2 gives
+        // 13, then 1, then 2.
+        PanelMancheLap.ContentText = $"{(drv.MancheLaps[lane] - drv.ManchesSubLaps[lane] + drv.ManchesAddLaps[lane])}{(drv.ManchesSubLaps[lane] != 0 ? $"{it.rr.bg()}{drv.ManchesSubLaps[lane]}{it.rr.Bc()}" : it.rr.h())}{(drv.ManchesAddLaps[lane] != 0 ? $"{it.rr.bH()}{drv.ManchesAddLaps[lane]}{it.rr.Bc()}" : it.rr.h())}";
         PanelTotalLap.ContentText = $"{drv.RealTotalLaps}{(totalSub != 0 ? $"{it.rr.bg()}{totalSub}{it.rr.Bc()}" : it.rr.h())}{(totalAdd != 0 ? $"{it.rr.bH()}{totalAdd}{it.rr.Bc()}" : it.rr.h())}";
 
         // With one manche lap or fewer, the best lap shows the placeholder from l().
@@ -423,7 +424,7 @@ public partial class UC_V2_Race_Vert : UserControl, Interfaces.UC_V2_Race_IF
     {
         // Does nothing when there are no team drivers, while a picker is already open, or when the
         // shown name is not found in TeamDrivers.
-        if(drvPointer.TeamDrivers == null || drvPointer.TeamDrivers.Count == 0) return;
+        if(drvPointer == null || drvPointer.TeamDrivers == null || drvPointer.TeamDrivers.Count == 0) return;
         string currDriver = LBL_Driver.Content?.ToString();
         int currIndex = drvPointer.TeamDrivers.IndexOf(currDriver);
         if(DriversWindow != null)
