@@ -130,9 +130,9 @@ namespace NORRELIX
             // The first matching flag wins: FalseStart beats StartBefore, which beats StartAfter.
             // With none set, the last label is used. Each label comes from application resources,
             // with a literal fallback.
-            TB_StartType.Text = track.FalseStart   ? TryGetResource(rr.Ha(), rr.HB())
-                               : track.StartBefore  ? TryGetResource(rr.Hb(), rr.HC())
-                               : track.StartAfter   ? TryGetResource(rr.Hc(), rr.HD())
+            TB_StartType.Text = track?.FalseStart == true   ? TryGetResource(rr.Ha(), rr.HB())
+                               : track?.StartBefore == true  ? TryGetResource(rr.Hb(), rr.HC())
+                               : track?.StartAfter == true   ? TryGetResource(rr.Hc(), rr.HD())
                                : TryGetResource(rr.cV(), rr.Hd());
 
             TimeSpan raceDuration = TimeSpan.FromSeconds(setting.Duration);
@@ -169,8 +169,8 @@ namespace NORRELIX
             // panel stays empty.
             panel.Children.Clear();
 
-            var sequence   = track.LaneRotationSequence;
-            var laneColors = track.Color_Lane;
+            var sequence   = track?.LaneRotationSequence;
+            var laneColors = track?.Color_Lane;
 
             // If a rotation sequence is defined, show it
             if (sequence != null && sequence.Count > 0)
