@@ -74,7 +74,7 @@ namespace NORRELIX
             {
                 this.Selected = Drivs.Find(x => x.Starting_Session == ViewHeat.Title && x.Starting_Lane == index);
                 this.DataContext = Selected;
-                PrepareView(index);
+                PrepareView(Drivs.IndexOf(Selected));
             };
             ViewHeat.ExecuteAction += Manche_ExecuteAction;
 
@@ -228,6 +228,12 @@ namespace NORRELIX
 
             // Delete All laps
             Stack_Laps.Children.Clear();
+            Plotting.Children.Clear();
+            // A placeholder that is not in Drivs has no laps to edit or plot.
+            if (Index < 0)
+            {
+                return;
+            }
 
             // One lap editor is added per track lane. Each gets the shared list, the driver's ID
             // and the lane index, and its ChangeDone triggers Refresh.
@@ -293,7 +299,10 @@ namespace NORRELIX
                 int row = Drivs.FindIndex(x => x.ID_Driver == int.Parse(TB_ID.Text));
                 // The text is prefixed with a constant, parsed as a date, and its time of day is
                 // stored in milliseconds. For example, 1:23.500 stores 83500.
-                Drivs[row].Tqual = (int)((DateTime)Convert.ToDateTime(rr.GB() + TB_Tqual.Text)).TimeOfDay.TotalMilliseconds;
+                if (row >= 0)
+                {
+                    Drivs[row].Tqual = (int)((DateTime)Convert.ToDateTime(rr.GB() + TB_Tqual.Text)).TimeOfDay.TotalMilliseconds;
+                }
                 TB_Tqual.Foreground = new SolidColorBrush(Color.FromRgb(255, 255, 255));
             }
         }
