@@ -269,6 +269,12 @@ namespace NORRELIX
         // Programm starten in Aufwärmmodus
         public void StartWarmUp()
         {
+            UpdateUIAfterSettingChange();
+            foreach (var lane in ActiveLanes)
+            {
+                lane.IsFinished = false;
+                lane.Opacity = 1.0;
+            }
             IsWarmUpActive = true;
             BTN_Start.Visibility = Visibility.Collapsed;
             BTN_Stop.Content = qr.BS();
