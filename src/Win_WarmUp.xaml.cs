@@ -359,6 +359,7 @@ namespace NORRELIX
         /// </summary>
         public void StartWarmUp()
         {
+            UpdateUIAfterSettingChange();
             IsWarmUpActive = true;
             WasHardwareTriggered = true;
             _hwNeedsStandby = true;
