@@ -100,11 +100,11 @@ namespace NORRELIX
             }
             else if (rxString.StartsWith(it.rr.Co()))
             {
-                // For index zero only the state changes and RxMessage keeps its old text; other
-                // indexes set only the message.
+                // Both port kinds set the message; only index zero changes the state.
                 if (ComVectorIndex == 0)
                 {
                     rxData.RxState = Datatransporter.RxStates.END;
+                    rxData.RxMessage = it.rr.CP();
                 }
                 else
                 {
@@ -151,8 +151,10 @@ namespace NORRELIX
             {
                 // Splitting on '-' must give exactly three parts, the middle one being the
                 // module-relative lane. For example, "2" with ModuleFirstLane 4 gives lane 6.
-                // Unlike the branches above, PENALTY is set for any ComVectorIndex. The conversion
-                // has no try, so a non-numeric lane throws.
+                // Unlike the branches above, PENALTY is set for any ComVectorIndex. A non-numeric
+                // lane is a malformed penalty.
+                try
+                {
                 string[] ret = rxString.Split('-');
                 if (ret.Length == 3)
                 {
@@ -167,6 +169,15 @@ namespace NORRELIX
                     rxData.RxState = Datatransporter.RxStates.NONE;
                     rxData.RxLane = 0;
                     rxData.RxMessage = it.rr.Cu();
+                }
+                }
+                catch
+                {
+                    rxData.RxState = Datatransporter.RxStates.NONE;
+                    rxData.RxLane = 0;
+                    rxData.RxMessage = it.rr.Cu();
+                    Console.WriteLine(DateTime.Now.ToString() + it.rr.BL() + rxString);
+                    rxlogStr = it.rr.Cv() + rxString;
                 }
             }
             else if (rxString.StartsWith(it.rr.cd()))

@@ -35,6 +35,9 @@ namespace NORRELIX.Tests
             { it.rr.cc(), 1, RxStates.SKIP },
             { "?", 0, RxStates.NONE },
             { it.rr.CU() + "-2-late", 1, RxStates.PENALTY },
+            // A penalty whose lane is not a number is dropped as malformed.
+            { it.rr.CU() + "-x-late", 0, RxStates.NONE },
+            { it.rr.Co(), 0, RxStates.END },
             { it.rr.CN() + "90;", 0, RxStates.TIME },
         };
 
@@ -47,6 +50,7 @@ namespace NORRELIX.Tests
             Assert.Equal(state, nx.rxData.RxState);
             if (state == RxStates.PENALTY) Assert.Equal((6, "late"), (nx.rxData.RxLane, nx.rxData.RxMessage));
             if (state == RxStates.TIME) Assert.Equal(TimeSpan.FromSeconds(90), nx.rxData.RxTime.TimeOfDay);
+            if (state == RxStates.END) Assert.Equal(it.rr.CP(), nx.rxData.RxMessage);
         }
 
         // libc's pseudo-terminal calls.
