@@ -166,6 +166,7 @@ namespace NORRELIX
             // rotation text. The text is then set again from the stored sequence, so the saved
             // order wins. Values are stored zero-based and shown one-based, joined with the '-' that
             // TB_LaneRotationChanged splits on: [0,2,1] appears as "1-3-2".
+            var storedSequence = SelectedTrack.LaneRotationSequence.ToList();
             if (SelectedTrack.LinAltCust == 0)
             {
                 LinRot.IsChecked = true;
@@ -180,7 +181,7 @@ namespace NORRELIX
             }
 
             // mostra la sequenza corrente come testo (separata da '-')
-            TB_LaneRotation.Text = string.Join("-", SelectedTrack.LaneRotationSequence.Select(x => (x + 1).ToString()));
+            TB_LaneRotation.Text = string.Join("-", storedSequence.Select(x => (x + 1).ToString()));
 
             #endregion
 
