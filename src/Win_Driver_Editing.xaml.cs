@@ -209,6 +209,10 @@ namespace NORRELIX
                 RCT_LaneColor.Fill = DAT_Global.General.ChangeColor("#FFFFFF", DAT_Global.CurrentSetting.Gradient);
 
             Stack_Laps.Children.Clear();
+            Plotting.Children.Clear();
+            // A placeholder that is not in Drivs has no laps to edit or plot.
+            if (Index < 0)
+                return;
             // One lap editor per physical lane, each bound to the full driver list so edits apply
             // directly to it.
             for (int i = 0; i < DAT_Global.CurrentSetting.RaceTrack.LaneNumber; i++)
@@ -221,7 +225,6 @@ namespace NORRELIX
             }
 
             UC_DataPlotting uC_dataplot = new UC_DataPlotting(Selected.ID_Driver, Drivs);
-            // The plot panel is added without clearing, so each refresh stacks another plot.
             Plotting.Children.Add(uC_dataplot);
         }
         private void Refresh(object sender, EventArgs e)
@@ -270,7 +273,8 @@ namespace NORRELIX
                 int i = Drivs.FindIndex(x => x.ID_Driver == int.Parse(TB_ID.Text));
                 // The text is read as ENG_Logger reads a printed time; text around the matched
                 // time leaves Tqual as it was.
-                Drivs[i].Tqual = DAT_Global.Log.ConvertToMilliseconds(TB_Tqual.Text) ?? Drivs[i].Tqual;
+                if (i >= 0)
+                    Drivs[i].Tqual = DAT_Global.Log.ConvertToMilliseconds(TB_Tqual.Text) ?? Drivs[i].Tqual;
 
                 TB_Tqual.Foreground = new SolidColorBrush(Color.FromRgb(255, 255, 255));//White
             }
