@@ -98,6 +98,8 @@ namespace NORRELIX
             {
                 short.TryParse(this.Name.RemovePrefix("ADDCOM_C"), out index);
             }
+            if (combo.SelectedValue == null)
+                return;
             CurrentSetting.COM_LIST[index] = combo.SelectedValue.ToString();
         }
         private void Module_tChanged(object sender, TextChangedEventArgs e)
