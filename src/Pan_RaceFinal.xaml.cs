@@ -222,19 +222,22 @@ namespace NORRELIX
                 string Asd = DateTime.Now.ToString("yyyy");
                 string FtpHost = "";
                 string FtpRootPath = "";
+                int FtpPort = 0;
                 if (Uri.TryCreate(DAT_Global.RegData.FtpHost, UriKind.Absolute, out Uri ftpUri))
                 {
                     // Scheme ftp rilevato
                     FtpHost = ftpUri.Host;
+                    if (ftpUri.Port > 0 && !ftpUri.IsDefaultPort)
+                        FtpPort = ftpUri.Port;
                     if (ftpUri.Segments.Length > 1)
-                        FtpRootPath = ftpUri.Segments[1].Trim('/');
+                        FtpRootPath = string.Concat(ftpUri.Segments.Skip(1)).Trim('/');
                 }
                 else
                 {
                     // Non è un dominio con scheme, usa così com'è
                     FtpHost = DAT_Global.RegData.FtpHost;
                 }
-                FtpClient? ftpClient = new FtpClient(FtpHost, DAT_Global.RegData.FtpRealUser, DAT_Global.RegData.FtpRealPwd);
+                FtpClient? ftpClient = new FtpClient(FtpHost, DAT_Global.RegData.FtpRealUser, DAT_Global.RegData.FtpRealPwd, FtpPort);
                 try
                 {
                     // Connetti al server FTP
@@ -389,6 +392,7 @@ namespace NORRELIX
                 {
                     // The upload flow is intentionally launched only after explicit confirmation.
                     UploadingWindow? loadingWindow = null;
+                    ManualResetEventSlim windowReady = new ManualResetEventSlim(false);
                     {
                         // The position is read here on the UI thread, because the window thread
                         // below cannot touch this control's window.
@@ -404,6 +408,7 @@ namespace NORRELIX
                                 Top = top,                                
                             };
                             loadingWindow.Show();
+                            windowReady.Set();
                             System.Windows.Threading.Dispatcher.Run(); // mantiene la finestra viva
                         });
                         windowThread.SetApartmentState(ApartmentState.STA);
@@ -434,10 +439,10 @@ namespace NORRELIX
 
                         // The result link: the LOG_FTP_3 address, the remote folder
                         // (ASD\year\category\FolderRace) and the log name, which ShowEnd makes a Uri
-                        // of. If the progress window has not been created yet, the null-conditional
-                        // call skips this final update.
+                        // of, once the window thread has created and shown the window.
                         string tmp = DAT_Global.dict[Keys.LOG_FTP_3] + DAT_Global.CurrentSetting.ASD + @"\" + DateTime.Now.ToString("yyyy") + @"\" + DAT_Global.CurrentSetting.RaceCat.Category.ToString().Replace("/", "@") + @"\" + DAT_Global.FolderRace + DAT_Global.dict[Keys.LOG_FTP_1] + DAT_Global.LogName;
                         // Aggiorna UI
+                        windowReady.Wait();
                         loadingWindow?.Dispatcher.Invoke(() => loadingWindow.ShowEnd(ReturnMessage, tmp));
 
                     });
