@@ -27,6 +27,7 @@ namespace NORRELIX
                 OnPropertyChanged(it.rr.ap());
                 OnPropertyChanged(it.rr.dM());
                 OnPropertyChanged(it.rr.DD());
+                OnPropertyChanged(nameof(Number));
             }
         }
         public int ID => TheDriver?.ID_Driver ?? -1;
