@@ -163,7 +163,7 @@ namespace NORRELIX
             // port, and the status control is still added to the grid afterwards.
             try
             {
-                TimeSpan tmpt = TimeSpan.FromSeconds(DAT_Global.CurrentSetting.Duration);
+                TimeSpan tmpt = TimeSpan.Zero;
                 // A reloaded race resumes the clock from the stored elapsed time. Any other start
                 // zeroes raceduration, so StartRace sends no resume time and the warm-up and
                 // pre-start checks treat the manche as not started.
