@@ -73,7 +73,6 @@ namespace NORRELIX
                 try
                 {
                     encoder.Save(file1);
-                    file1.Close();
                 }
                 catch
                 {

@@ -66,7 +66,6 @@ public partial class Frm_GetPng : Window
             try
             {
                 pngImage.Save(fileStream);
-                fileStream.Close();
             }
 
             catch
@@ -112,8 +111,6 @@ public partial class Frm_GetPng : Window
             pngImage.Frames.Add(BitmapFrame.Create(renderBitmap));
             using FileStream fileStream = new(FolderChart + "\\" + Filename, FileMode.Create);
             pngImage.Save(fileStream);
-
-            fileStream.Close();
         }
         this.Close();
     }

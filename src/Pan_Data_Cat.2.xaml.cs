@@ -166,7 +166,7 @@ namespace NORRELIX
                 {
                     // A column is added per file, named after the folder that holds it. A folder
                     // name already used gets the race number appended.
-                    string colName = f.DirectoryName.Substring(f.DirectoryName.LastIndexOf('\\') + 1).ToString();
+                    string colName = f.DirectoryName.Substring(f.DirectoryName.LastIndexOf('\\') + 1);
                     data.Columns.Add(data.Columns.Contains(colName) ? colName + Properties.Resources.White_Space + (countRace + 1) : colName);
                     var serial = new ENG_Serialization();
                     try

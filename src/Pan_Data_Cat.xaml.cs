@@ -232,7 +232,7 @@ namespace NORRELIX
                 {
                     // The column is named after the folder that holds the file, not after the file
                     // itself; a folder name already used gets the race number appended.
-                    string colName = file.DirectoryName.Substring(file.DirectoryName.LastIndexOf('\\') + 1).ToString();
+                    string colName = file.DirectoryName.Substring(file.DirectoryName.LastIndexOf('\\') + 1);
                     if (tab.Columns.Contains(colName))
                         colName += DAT_Global.General.BlankStr() + (columnCount + 1).ToString();
                     tab.Columns.Add(colName);

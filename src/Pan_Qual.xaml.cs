@@ -680,7 +680,7 @@ namespace NORRELIX {
                 FileInfo[] Files = d.GetFiles(DAT_Global.General.AllFilesXMLStr(), SearchOption.AllDirectories);
 
                 foreach (FileInfo foundFile in Files) {
-                    string colName = foundFile.DirectoryName.Substring(foundFile.DirectoryName.LastIndexOf('\\') + 1).ToString();
+                    string colName = foundFile.DirectoryName.Substring(foundFile.DirectoryName.LastIndexOf('\\') + 1);
                     if (table.Columns.Contains(colName)) {
                         colName += DAT_Global.General.BlankStr() + (count + 1).ToString();
                     }
