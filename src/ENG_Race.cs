@@ -216,8 +216,8 @@ namespace NORRELIX
                             DateTime lapDateTime = leaderDateTime.Subtract(c.TimeOfDay);
                             if (ave >= lapDateTime.TimeOfDay)
                             {
-                                DateTime blah2 = d.Subtract(lapDateTime.TimeOfDay);
-                                if (DriversManche[i].mancheDelay.TimeOfDay > blah2.TimeOfDay)
+                                DateTime oneLapDelay = d.Subtract(lapDateTime.TimeOfDay);
+                                if (DriversManche[i].mancheDelay.TimeOfDay > oneLapDelay.TimeOfDay)
                                 {
                                     DriversManche[i].Distancerduced = true;
                                 }
@@ -225,7 +225,7 @@ namespace NORRELIX
                                 {
                                     DriversManche[i].Distancerduced = false;
                                 }
-                                DriversManche[i].mancheDelay = blah2;
+                                DriversManche[i].mancheDelay = oneLapDelay;
                             }
                             else
                             {
@@ -658,7 +658,7 @@ namespace NORRELIX
         /// </summary>
         public bool CheckLapEdit()
         {
-            bool blah = false;//flag to recalculate projection
+            bool anyEdited = false;//flag to recalculate projection
             bool edit = false;
             foreach (Heat h in ThisRaceHeat)//modifica as duas listas
             {
@@ -729,11 +729,11 @@ namespace NORRELIX
                     else if (h.Driver.newLapTimes[h.Lane].Last().TimeOfDay.TotalMilliseconds < DAT_Global.RaceLapAve_ms * 1.5) { DAT_Global.RaceLapAve_ms = (h.Driver.newLapTimes[h.Lane].Last().TimeOfDay.TotalMilliseconds + DAT_Global.RaceLapAve_ms) / 2; }
                     #endregion
 
-                    blah = true;
+                    anyEdited = true;
                     edit = false;
                 }
             }
-            return blah;
+            return anyEdited;
         }
     }
 }
