@@ -310,22 +310,22 @@ namespace NORRELIX
             // a lane nobody starts in gets its own placeholder.
             if (i<=LaneNumber)
             {
-                foreach (int ttt in LaneRotationSequence)
+                foreach (int rotationLane in LaneRotationSequence)
                 {
-                    Heat oo = new Heat();
+                    Heat slot = new Heat();
 
-                    if (ttt!=-1 && ttt < LaneNumber)
+                    if (rotationLane!=-1 && rotationLane < LaneNumber)
                     {
-                        oo.Lane = ttt;
-                        oo.Driver = TmpDriverList.Find(x => x.Starting_Lane == ttt);
-                        if (oo.Driver==null)
+                        slot.Lane = rotationLane;
+                        slot.Driver = TmpDriverList.Find(x => x.Starting_Lane == rotationLane);
+                        if (slot.Driver==null)
                         {
                             DAT_Driver_in_Race InitDriver = new DAT_Driver_in_Race();
                             InitDriver.Init();
-                            oo.Driver = InitDriver;
+                            slot.Driver = InitDriver;
                         }
                         
-                        LocalHeat.Add(oo);
+                        LocalHeat.Add(slot);
                     }
 
                     
@@ -335,27 +335,27 @@ namespace NORRELIX
             else if (i == LaneRotationSequence.Count)
             {
                 // a questo punto le corsie del sistema sono pieni
-                foreach (int ttt in LaneRotationSequence)
+                foreach (int rotationLane in LaneRotationSequence)
                 {
-                    Heat oo = new Heat();
-                    oo.Lane = ttt;
-                    oo.Driver = TmpDriverList.Find(x => x.Starting_Lane == ttt);
-                    LocalHeat.Add(oo);
+                    Heat slot = new Heat();
+                    slot.Lane = rotationLane;
+                    slot.Driver = TmpDriverList.Find(x => x.Starting_Lane == rotationLane);
+                    LocalHeat.Add(slot);
                 }
             }
             else 
             {
-                foreach (int ttt in LaneRotationSequence)
+                foreach (int rotationLane in LaneRotationSequence)
                 {
-                    Heat oo = new Heat();
+                    Heat slot = new Heat();
                
                     // When drivers outnumber lanes, only the first i rotation entries become
                     // slots.
                     if (i>0)
                     {
-                        oo.Lane = ttt;
-                        oo.Driver = TmpDriverList.Find(x => x.Starting_Lane == ttt);
-                        LocalHeat.Add(oo);
+                        slot.Lane = rotationLane;
+                        slot.Driver = TmpDriverList.Find(x => x.Starting_Lane == rotationLane);
+                        LocalHeat.Add(slot);
                         i--;
                     }
                 }
@@ -425,13 +425,13 @@ namespace NORRELIX
 
 
             }
-            foreach (int ttt in LaneRotLst)
+            foreach (int rotationLane in LaneRotLst)
             {
-                Heat oo = new Heat();
-                oo.Lane = ttt;
-                oo.Driver = new DAT_Driver_in_Race();
-                oo.Driver.Init();
-                LocalHeat.Add(oo);
+                Heat slot = new Heat();
+                slot.Lane = rotationLane;
+                slot.Driver = new DAT_Driver_in_Race();
+                slot.Driver.Init();
+                LocalHeat.Add(slot);
                 if (LocalHeat.Count == TmpDriverList.Count)
                 {
                     break;
@@ -449,14 +449,14 @@ namespace NORRELIX
                     // forward rotations in RotateHeat; e.g. slot 1 of 4 in heat 3 becomes slot 3.
                     // A lane not in the slots gives -1, which is shifted the same way; if it stays
                     // negative, the first slot still holding a placeholder is used.
-                    int xx = LocalHeat.FindIndex(x => x.Lane == drv.Starting_Lane);
+                    int slotIndex = LocalHeat.FindIndex(x => x.Lane == drv.Starting_Lane);
                     // correzione per inseirmeto della corsia (se LaneRotSeq!=di un numero sequenziale
                     // l'inisieme in griglia prende sempre la prima corsia dispononibile)
-                    xx = (xx + (DAT_Global.currManche -1 )) % LocalHeat.Count;
-                    if (xx < 0)
+                    slotIndex = (slotIndex + (DAT_Global.currManche -1 )) % LocalHeat.Count;
+                    if (slotIndex < 0)
                     {
-                        xx = LocalHeat.FindIndex(x => x.Driver.ID_Driver == -1);
-                        if (xx < 0)
+                        slotIndex = LocalHeat.FindIndex(x => x.Driver.ID_Driver == -1);
+                        if (slotIndex < 0)
                         {
                             continue;
                         }
@@ -465,11 +465,11 @@ namespace NORRELIX
 
                     // Restores laps already done in the lane the driver is now in; lanes past the
                     // track's count have no lap entry.
-                    if (LocalHeat[xx].Lane < DAT_Global.CurrentSetting.RaceTrack.LaneNumber)
+                    if (LocalHeat[slotIndex].Lane < DAT_Global.CurrentSetting.RaceTrack.LaneNumber)
                     {
-                        drv.LapsForRestoredrace = drv.MancheLaps[LocalHeat[xx].Lane];
+                        drv.LapsForRestoredrace = drv.MancheLaps[LocalHeat[slotIndex].Lane];
                     }
-                    LocalHeat[xx].Driver = drv;
+                    LocalHeat[slotIndex].Driver = drv;
                 }
                 #endregion
             }
@@ -635,19 +635,19 @@ namespace NORRELIX
         /// </summary>
         public List<DAT_Driver_in_Race> RankOrder(List<DAT_Driver_in_Race>Rank,bool FinishLane,int NoneProgStart, long DurationMillis)
         {
-            List<DAT_Driver_in_Race> FFF = new List<DAT_Driver_in_Race>();
+            List<DAT_Driver_in_Race> ranked = new List<DAT_Driver_in_Race>();
             if (NoneProgStart == 1)
             {
-                FFF = Rank.OrderByDescending(order => order.RealTotalLaps).ThenBy(order =>
+                ranked = Rank.OrderByDescending(order => order.RealTotalLaps).ThenBy(order =>
                             order.progrTime.Last()).ToList();
-                return FFF;
+                return ranked;
             }
             else if (NoneProgStart == 2)
             {
-                FFF = Rank.OrderByDescending(order => order.RealTotalLaps).ThenByDescending(order =>
+                ranked = Rank.OrderByDescending(order => order.RealTotalLaps).ThenByDescending(order =>
                             order.Total_Sectors).ThenBy(order => order.Starting_Session)
                             .ThenBy(order => order.Starting_Lane).ToList();
-                return FFF;
+                return ranked;
             }
             else if (FinishLane)
             {
@@ -659,24 +659,24 @@ namespace NORRELIX
                     // order. A passing exactly at DurationMillis falls in the second group.
                     if (item.progrTime.Last().TimeOfDay.TotalMilliseconds>DurationMillis)
                     {
-                        FFF.Add(item);
+                        ranked.Add(item);
                     }
                 }
                 foreach (var item in Rank)
                 {
                     if (item.progrTime.Last().TimeOfDay.TotalMilliseconds <= DurationMillis)
                     {
-                        FFF.Add(item);
+                        ranked.Add(item);
                     }
                 }
             }
             else
             {
-                FFF = Rank.OrderByDescending(order => order.RealTotalLaps).ThenByDescending(order =>
+                ranked = Rank.OrderByDescending(order => order.RealTotalLaps).ThenByDescending(order =>
                             order.Total_Sectors).ThenBy(order =>
                             order.Best_Laps.Min(t => t.TimeOfDay)).ToList();
             }
-            return FFF;
+            return ranked;
         }
         /// <summary>
         /// Order 0 gives lanes 1..N in order; order 1 gives odd lanes up, then even lanes down,
