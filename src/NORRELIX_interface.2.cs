@@ -67,12 +67,8 @@ namespace NORRELIX
                 if (ComVectorIndex == 0)
                 {
                     rxData.RxState = Datatransporter.RxStates.END;
-                    rxData.RxMessage = qr.ap();
                 }
-                else
-                {
-                    rxData.RxMessage = qr.ap();
-                }
+                rxData.RxMessage = qr.ap();
             }
             else if (rxString.StartsWith(qr.aY()))
             {
@@ -96,13 +92,11 @@ namespace NORRELIX
             }
             else if (rxString.StartsWith(qr.BB()))
             {
-                try
-                {
                 string[] tmpChar = rxString.Split('-');
-                if (tmpChar.Length == 3)
+                if (tmpChar.Length == 3 && short.TryParse(tmpChar[1], out short penaltyLane))
                 {
                     rxData.RxState = Datatransporter.RxStates.PENALTY;
-                    rxData.RxLane = Convert.ToInt16(tmpChar[1]) + ModuleFirstLane;
+                    rxData.RxLane = penaltyLane + ModuleFirstLane;
                     rxData.RxMessage = tmpChar[2].Trim();
                 }
                 else
@@ -110,15 +104,6 @@ namespace NORRELIX
                     rxData.RxState = Datatransporter.RxStates.NONE;
                     rxData.RxLane = 0;
                     rxData.RxMessage = qr.Bb();
-                }
-                }
-                catch
-                {
-                    rxData.RxState = Datatransporter.RxStates.NONE;
-                    rxData.RxLane = 0;
-                    rxData.RxMessage = qr.Bb();
-                    Console.WriteLine(DateTime.Now.ToString() + qr.al() + rxString);
-                    errMessage = qr.Bc() + rxString;
                 }
             }
             else if (rxString.StartsWith(qr.Bg()))

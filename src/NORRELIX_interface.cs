@@ -104,12 +104,9 @@ namespace NORRELIX
                 if (ComVectorIndex == 0)
                 {
                     rxData.RxState = Datatransporter.RxStates.END;
-                    rxData.RxMessage = it.rr.CP();
                 }
-                else
-                {
-                    rxData.RxMessage = it.rr.CP();
-                }
+
+                rxData.RxMessage = it.rr.CP();
             }
             else if (rxString.StartsWith(it.rr.Cp()))
             {
@@ -153,13 +150,11 @@ namespace NORRELIX
                 // module-relative lane. For example, "2" with ModuleFirstLane 4 gives lane 6.
                 // Unlike the branches above, PENALTY is set for any ComVectorIndex. A non-numeric
                 // lane is a malformed penalty.
-                try
-                {
                 string[] ret = rxString.Split('-');
-                if (ret.Length == 3)
+                if (ret.Length == 3 && short.TryParse(ret[1], out short penaltyLane))
                 {
                     rxData.RxState = Datatransporter.RxStates.PENALTY;
-                    rxData.RxLane = Convert.ToInt16(ret[1]) + ModuleFirstLane;
+                    rxData.RxLane = penaltyLane + ModuleFirstLane;
                     rxData.RxMessage = ret[2].Trim();
                 }
                 else
@@ -169,15 +164,6 @@ namespace NORRELIX
                     rxData.RxState = Datatransporter.RxStates.NONE;
                     rxData.RxLane = 0;
                     rxData.RxMessage = it.rr.Cu();
-                }
-                }
-                catch
-                {
-                    rxData.RxState = Datatransporter.RxStates.NONE;
-                    rxData.RxLane = 0;
-                    rxData.RxMessage = it.rr.Cu();
-                    Console.WriteLine(DateTime.Now.ToString() + it.rr.BL() + rxString);
-                    rxlogStr = it.rr.Cv() + rxString;
                 }
             }
             else if (rxString.StartsWith(it.rr.cd()))
