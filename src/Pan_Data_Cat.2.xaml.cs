@@ -307,8 +307,8 @@ namespace NORRELIX
                             driver.Starting_Session = Convert.ToInt16(value[3]);
                             driver.Total_Laps = Convert.ToInt16(value[4].Split(',')[0]);
                             driver.Total_Sectors = Convert.ToInt16(value[4].Split(',')[1]);
-                            // The field is read as h:mm:ss,mmm. For
-                            // example "0:02:05,500" gives 0*3600000+2*60000+5*1000+500 = 125500 ms.
+                            // The field is read as h:mm:ss,mmm. For example "0:02:05,500" gives
+                            // 0*3600000+2*60000+5*1000+500 = 125500 ms.
                             n = Convert.ToInt16(value[13].Split(':')[0]) * 3600000 + Convert.ToInt16(value[13].Split(':')[1]) * 60000 + Convert.ToInt16(value[13].Split(':')[2].Split(',')[0]) * 1000 + Convert.ToInt16(value[13].Split(':')[2].Split(',')[1]);
                             TimeSpan ts = TimeSpan.FromMilliseconds(n);
                             // TimeSpan.ToString is round-tripped through DateTime.Parse to get a
