@@ -582,8 +582,8 @@ namespace NORRELIX
                         DAT_Global.availableLang.Add(name.Substring(0, name.IndexOf("')")));
 
                         // CurrentCulture.ToString gives a name such as "it-IT", so a match needs
-                        // that exact text between the prefix and ".xml".
-                        if (name.Contains("Setting.xml" + Thread.CurrentThread.CurrentCulture.ToString() + ".xml"))
+                        // that exact text between two dots after the marker.
+                        if (name.Contains("." + Thread.CurrentThread.CurrentCulture.ToString() + "."))
                         {
                             resourceDictionary = (ResourceDictionary)XamlReader.Parse(Xaml);
                             dict.MergedDictionaries.Add(resourceDictionary);
