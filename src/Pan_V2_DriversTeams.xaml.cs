@@ -307,6 +307,7 @@ namespace NORRELIX
             catch
             {
                 DAT_Global.Log.LogWrite(ia.qr.Cm());
+                System.Windows.MessageBox.Show(ia.qr.Cm(), ia.qr.Cg(), MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
