@@ -56,8 +56,7 @@ namespace NORRELIX
 
         /// <summary>
         /// Saves the whole catalogue (cars, makers, motors, mounts) in one file. If saving fails,
-        /// the failure is only logged and the window still closes, so any edits made since the last
-        /// successful save are lost.
+        /// the failure is logged and shown, and the window still closes.
         /// </summary>
         private void BTN_Close_Click(object sender, RoutedEventArgs e)
         {
@@ -70,6 +69,7 @@ namespace NORRELIX
             catch
             {
                 DAT_Global.Log.LogWrite(ia.qr.BL());
+                MessageBox.Show(ia.qr.BL(), ia.qr.f(), MessageBoxButton.OK, MessageBoxImage.Error);
             }
             Window.GetWindow(this).Close();
             GC.SuppressFinalize(this);

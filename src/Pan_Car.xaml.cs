@@ -80,9 +80,10 @@ namespace NORRELIX
          }
          catch
          {
-            // Any exception from saving is only logged here, so the window still closes whether or
-            // not the file was written.
+            // A failed save is logged and shown; the window still closes, and the list stays in
+            // memory.
             DAT_Global.Log.LogWrite(it.rr.DF());
+            MessageBox.Show(it.rr.DF(), it.rr.u(), MessageBoxButton.OK, MessageBoxImage.Error);
          }
 
          Window CloseMe = Window.GetWindow(this);
