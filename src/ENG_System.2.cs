@@ -106,6 +106,8 @@ namespace NORRELIX
         /// complete command. It is cleared only after that command has been translated.
         /// </summary>
         List<int> BartCommand = new List<int>();
+        // The port that the last TestCom left open for the unit's answer; the next test releases it.
+        SerialPort? TestedCom;
 
         public List<SerialPort> GlobalCOM { get; set; }
         public event EventHandler<SysEventArgs> DataReady;
@@ -1280,6 +1282,10 @@ namespace NORRELIX
             COM.Parity = System.IO.Ports.Parity.None;
             COM.StopBits = System.IO.Ports.StopBits.One;
             COM.Handshake = System.IO.Ports.Handshake.None;
+
+            // The previous test's port is released, so the same port can be tested again.
+            TestedCom?.Dispose();
+            TestedCom = COM;
 
             if (!COM.IsOpen)
             {

@@ -109,6 +109,11 @@ namespace NORRELIX
         /// </summary>
         private List<int> BartCommand = new List<int>();
         /// <summary>
+        /// The port that the last TestCom left open for the module's reply; the next test
+        /// releases it.
+        /// </summary>
+        private SerialPort? TestedCom;
+        /// <summary>
         /// Taken by GetCompleteLines, ComClear and ClearSecondaryBuffers around access to the
         /// per-port text and byte buffers.
         /// </summary>
@@ -1422,6 +1427,10 @@ namespace NORRELIX
             TmpCom.StopBits = StopBits.One;
             TmpCom.Handshake = Handshake.None;
 
+            // The previous test's port is released, so the same port can be tested again.
+            TestedCom?.Dispose();
+            TestedCom = TmpCom;
+
             //Porta chiusa?
             if (!TmpCom.IsOpen)
             {
@@ -1430,9 +1439,9 @@ namespace NORRELIX
                     //Apertura Porta
                     TmpCom.Open();
                     Console.WriteLine(DateTime.Now.ToString() + it.rr.Ch());
-                    // On success the port stays open with GlobalDataR attached and has received
-                    // the same configuration string as SysSRSHWcfg, so its replies reach DataReady
-                    // like those of a connected port.
+                    // On success the port stays open, until the next test, with GlobalDataR
+                    // attached and has received the same configuration string as SysSRSHWcfg, so
+                    // its replies reach DataReady like those of a connected port.
                     TmpCom.DataReceived += new SerialDataReceivedEventHandler(GlobalDataR);
                     TmpCom.Write(it.rr.bZ());
                 }
