@@ -1728,7 +1728,7 @@ namespace NORRELIX
             int indx)
         {
             string portName = receiverCOM.PortName;
-            var pending = new System.Collections.Generic.List<SysEventArgs>();
+            var pending = new List<SysEventArgs>();
             try
             {
             lock (serialBufferLock)
